@@ -1,0 +1,5 @@
+namespace PrideDor.WordAddIn.Services;
+
+internal sealed partial class WordStyleReader
+{
+}
