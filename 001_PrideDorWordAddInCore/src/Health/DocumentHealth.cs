@@ -156,7 +156,7 @@ namespace PrideDor.WordAddIn.Core.Health
                     return risk == HealthRiskLevel.Definite ? HealthImpactLevel.Required : HealthImpactLevel.Recommended;
                 // Unknown rules fall back to the risk level: informational to notice, definite to
                 // required, anything else recommended.
-                default: return risk == HealthRiskLevel.Informational ? HealthImpactLevel.Notice : risk == HealthRiskLevel.Definite ? HealthImpactLevel.Required : HealthImpactLevel.Recommended;
+                default: return risk == HealthRiskLevel.Information ? HealthImpactLevel.Notice : risk == HealthRiskLevel.Definite ? HealthImpactLevel.Required : HealthImpactLevel.Recommended;
             }
         }
 

@@ -38,7 +38,7 @@ namespace PrideDor.WordAddIn.Core.Styles
             Items = Array.AsReadOnly(ordered);
             // All succeeded gives Success, none gives Failed, anything between gives Partial; with
             // an empty catalog zero of zero counts as Success.
-            Status = successes == ordered.Length ? StyleApplyStatus.Success : successes == 0 ? StyleApplyStatus.Failed : StyleApplyStatus.Partial;
+            Status = successes == ordered.Length ? StyleApplyStatus.Complete : successes == 0 ? StyleApplyStatus.Failed : StyleApplyStatus.Partial;
         }
 
         public IReadOnlyList<StyleVerificationItem> Items { get; }

@@ -1572,7 +1572,7 @@ namespace PrideDor.WordAddIn.Commands
 
         private void ShowVerificationResult(StyleApplyVerificationResult verification, string backupPath)
         {
-            string status = verification.Status == StyleApplyStatus.Success ? "全部成功"
+            string status = verification.Status == StyleApplyStatus.Complete ? "全部成功"
                 : verification.Status == StyleApplyStatus.Partial ? "部分成功" : "失败";
             var differences = new List<string>();
             for (int index = 0; index < verification.Items.Count; index++)
