@@ -447,7 +447,10 @@ namespace PrideDor.WordAddIn.Core.Health
             // break, removing it would alter structure, so it is left alone.
             if (earlier < 0 || value[earlier] == '\a' || value[earlier] == '\f' || value[earlier] == '\x000e') return false;
 
+            // The run starts at the last text paragraph's mark; blanks before that mark are
+            // that paragraph's own trailing spaces or tabs and are kept.
             var candidateStart = earlier + 1;
+            while (value[candidateStart] != '\r') candidateStart++;
             for (var index = candidateStart; index < tailStart; index++)
             {
                 var character = value[index];

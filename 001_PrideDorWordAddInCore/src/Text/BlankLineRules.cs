@@ -32,6 +32,13 @@ namespace PrideDor.WordAddIn.Core.Text
                     return false;
                 }
 
+                // A form feed is a page or section break, which is structure rather than blank
+                // space, so a paragraph holding one is not removed either.
+                if (value == '\f')
+                {
+                    return false;
+                }
+
                 if (!char.IsWhiteSpace(value) && value != '\uFEFF')
                 {
                     return false;
