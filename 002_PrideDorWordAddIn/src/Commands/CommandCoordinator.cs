@@ -88,7 +88,7 @@ namespace PrideDor.WordAddIn.Commands
 
         internal void ConvertPunctuation(PunctuationDirection direction)
         {
-            string operationName = direction == PunctuationDirection.ChineseToEnglish
+            string operationName = direction == PunctuationDirection.ZhToEn
                 ? "中文标点转英文" : "英文标点转中文";
             Execute(operationName, false, "仅转换正文标点；表格内容不会修改。",
                 snapshot => new ValueTuple<int, int>(
@@ -126,8 +126,8 @@ namespace PrideDor.WordAddIn.Commands
                 // A preset is saved only after an import that completed. A failure to save is kept
                 // as text and reported with the result, so a preset error never hides a successful
                 // import.
-                if (result.Status == ReferenceStyleWorkflowStatus.ImportCompleted
-                    || result.Status == ReferenceStyleWorkflowStatus.ImportAndKeySetApplied)
+                if (result.Status == ReferenceStyleWorkflowStatus.ImportedToGallery
+                    || result.Status == ReferenceStyleWorkflowStatus.Completed)
                 {
                     try { savedPreset = port.SavePreset(GetPresetStore()); }
                     catch (Exception presetException) { presetError = GetFriendlyMessage(presetException); }
@@ -946,14 +946,14 @@ namespace PrideDor.WordAddIn.Commands
                 }
                 // Format unification needs at least one template and one target. The first entry
                 // is always the template.
-                if (options.Action == Core.Tables.TableToolAction.SplitCommonFormat
+                if (options.Action == Core.Tables.TableToolAction.UnifyFormat
                     && entries.Count < 2)
                 {
                     environment.ShowError(
                         "表格格式统一至少需要两张表格；请先点击“选中全文表格”。第一张表格将作为模板。");
                     return;
                 }
-                if (options.Action == Core.Tables.TableToolAction.RotateRowsAndColumns)
+                if (options.Action == Core.Tables.TableToolAction.Transpose)
                 {
                     // Rotation requires a .docx file, and it is the only table action that takes a
                     // backup, done after confirmation and before any edit.
@@ -1010,7 +1010,7 @@ namespace PrideDor.WordAddIn.Commands
                 using (environment.BeginUndo("Word小黑盒：" + operationName))
                 {
                     TableToolsService.TableFormatTemplate template = null;
-                    if (options.Action == Core.Tables.TableToolAction.SplitCommonFormat)
+                    if (options.Action == Core.Tables.TableToolAction.UnifyFormat)
                     {
                         // The template must itself pass the skip rules. A template that cannot be
                         // used aborts the action before any table changes.
@@ -1023,9 +1023,9 @@ namespace PrideDor.WordAddIn.Commands
                         }
                         template = TableToolsService.TableFormatTemplate.Capture(entries[0].Table);
                     }
-                    // Repaginating first makes page positions current before the pagination action
+                    // Repaginating first makes page positions current before the row-split action
                     // reads them.
-                    if (options.Action == Core.Tables.TableToolAction.Pagination)
+                    if (options.Action == Core.Tables.TableToolAction.PreventRowSplit)
                     {
                         document.Repaginate();
                     }
@@ -1035,7 +1035,7 @@ namespace PrideDor.WordAddIn.Commands
                         TableToolEntry entry = entries[index];
                         progress?.SetStage(operationName + " · 表格 " + entry.Number);
                         // The template table is counted as processed but never changed.
-                        if (options.Action == Core.Tables.TableToolAction.SplitCommonFormat
+                        if (options.Action == Core.Tables.TableToolAction.UnifyFormat
                             && index == 0)
                         {
                             processed++;
@@ -1152,7 +1152,7 @@ namespace PrideDor.WordAddIn.Commands
                 ExecuteTableTool("表格内容字体调整",
                     new Core.Tables.TableToolOptions
                     {
-                        Action = Core.Tables.TableToolAction.FontSize,
+                        Action = Core.Tables.TableToolAction.SetFont,
                         FontName = dialog.Font.Name,
                         FontSize = dialog.Font.SizeInPoints
                     });
@@ -1480,7 +1480,7 @@ namespace PrideDor.WordAddIn.Commands
 
 
         /// <summary>
-        /// Maps workflow outcomes to messages. Cancelled and ManageDialogOpened stay silent, and
+        /// Maps workflow outcomes to messages. Cancelled and UserCancelled stay silent, and
         /// any status not listed is reported as incomplete.
         /// </summary>
         private void ShowReferenceWorkflowResult(ReferenceStyleWorkflowResult result,
@@ -1489,22 +1489,22 @@ namespace PrideDor.WordAddIn.Commands
             switch (result.Status)
             {
                 case ReferenceStyleWorkflowStatus.Cancelled:
-                case ReferenceStyleWorkflowStatus.ManageDialogOpened:
+                case ReferenceStyleWorkflowStatus.UserCancelled:
                     return;
-                case ReferenceStyleWorkflowStatus.NoReferenceSelected:
+                case ReferenceStyleWorkflowStatus.UnsupportedReference:
                     environment.ShowError("请选择扩展名为 .docx 或 .dotx 的参考文件。 ");
                     return;
-                case ReferenceStyleWorkflowStatus.ReferenceIncomplete:
+                case ReferenceStyleWorkflowStatus.InvalidReferenceStyles:
                     environment.ShowError("参考文件缺少五类必需样式，未修改当前文档。 ");
                     return;
-                case ReferenceStyleWorkflowStatus.TargetIncomplete:
+                case ReferenceStyleWorkflowStatus.InvalidTargetStyles:
                     environment.ShowError("当前文档缺少五类必需样式，未执行套版。 ");
                     return;
                 case ReferenceStyleWorkflowStatus.BackupFailed:
                     environment.ShowError(string.IsNullOrWhiteSpace(backupError)
                         ? "创建备份失败，未修改当前文档。 " : backupError);
                     return;
-                case ReferenceStyleWorkflowStatus.ImportCompleted:
+                case ReferenceStyleWorkflowStatus.ImportedToGallery:
                     string importedSummary = FormatImportedStyleSummary(
                         result.ImportedStyleNames, 12);
                     environment.ShowInformation(
@@ -1518,7 +1518,7 @@ namespace PrideDor.WordAddIn.Commands
                         + FormatPresetResult(savedPreset, presetError)
                         + "\r\n备份：" + result.BackupPath);
                     return;
-                case ReferenceStyleWorkflowStatus.ImportAndKeySetApplied:
+                case ReferenceStyleWorkflowStatus.Completed:
                     ShowVerificationResult(result.Verification, result.BackupPath);
                     // The verification result comes first. The preset outcome is shown in a second
                     // box only when there is something to report.

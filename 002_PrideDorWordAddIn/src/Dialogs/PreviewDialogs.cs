@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using PrideDor.WordAddIn.Core.SmartInsert;
+using PrideDor.WordAddIn.Core.Styles;
 using PrideDor.WordAddIn.Services;
 
 namespace PrideDor.WordAddIn.Dialogs
@@ -332,5 +333,130 @@ namespace PrideDor.WordAddIn.Dialogs
             AcceptButton = ok; CancelButton = cancel;
         }
         internal IReadOnlyList<TenderPackageOption> SelectedPackages { get; private set; }
+    }
+
+    /// <summary>
+    /// Shows how the reference's catalog styles differ from the current document's, lets the user
+    /// tick the styles to import and choose the action: import to the style gallery, or apply to
+    /// the document. SelectedStyleNames and SelectedAction are set only when the dialog closes
+    /// with OK.
+    /// </summary>
+    internal sealed class StylePreviewForm : Form
+    {
+        private static readonly Dictionary<string, string> PropertyNames = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            { "Key", "样式键" }, { "DisplayName", "样式名称" }, { "FontNameAscii", "西文字体" }, { "FontNameFarEast", "中文字体" },
+            { "FontSize", "字号" }, { "Bold", "加粗" }, { "Italic", "倾斜" }, { "FontColor", "颜色" }, { "Underline", "下划线" },
+            { "Alignment", "对齐" }, { "LeftIndent", "左缩进" }, { "RightIndent", "右缩进" }, { "FirstLineIndent", "首行缩进" },
+            { "LineSpacing", "行距" }, { "LineSpacingRule", "行距规则" }, { "SpaceBefore", "段前" }, { "SpaceAfter", "段后" },
+            { "KeepWithNext", "与下段同页" }, { "KeepTogether", "段中不分页" }, { "PageBreakBefore", "段前分页" },
+            { "WidowControl", "孤行控制" }, { "QuickStyle", "快速样式" }, { "Priority", "样式优先级" }, { "Visibility", "可见性" }
+        };
+        private readonly ListView conflicts = new ListView();
+        private readonly ListView styles = new ListView();
+
+        internal StylePreviewForm(
+            IReadOnlyList<StyleConflictPreview> preview,
+            IReadOnlyList<StyleDefinition> referenceStyles,
+            IReadOnlyList<StyleDefinition> targetStyles,
+            string title,
+            bool allowApplyToDocument,
+            IReadOnlyList<ImportableWordStyle> importableStyles)
+        {
+            if (preview == null) throw new ArgumentNullException(nameof(preview));
+            Text = string.IsNullOrWhiteSpace(title) ? "Word小黑盒 - 参考文件样式" : title;
+            Font = new Font("Microsoft YaHei UI", 9F);
+            StartPosition = FormStartPosition.CenterParent;
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MinimizeBox = false;
+            MaximizeBox = false;
+            ShowInTaskbar = false;
+            ClientSize = new Size(900, 640);
+
+            var note = new Label { AutoSize = false, Bounds = new Rectangle(18, 14, 864, 40), ForeColor = Color.DarkRed,
+                Text = "执行前会先备份当前文档。“导入到样式库”只更新样式并加入“开始 → 样式”；“应用到文档”还会让标题 1～4 和正文段落按新样式重新排版。" };
+            var conflictLabel = new Label { AutoSize = true, Location = new Point(18, 60), Text = "样式差异（参考文件 → 当前文档）：" };
+            conflicts.Bounds = new Rectangle(18, 84, 864, 190);
+            conflicts.View = View.Details; conflicts.FullRowSelect = true; conflicts.GridLines = true; conflicts.MultiSelect = false; conflicts.HideSelection = false;
+            conflicts.Columns.Add("样式", 110); conflicts.Columns.Add("受影响段落", 90); conflicts.Columns.Add("参考文件", 200); conflicts.Columns.Add("当前文档", 200); conflicts.Columns.Add("变化项", 260);
+            for (int i = 0; i < preview.Count; i++)
+            {
+                var reference = FindByKey(referenceStyles, preview[i].Key);
+                var target = FindByKey(targetStyles, preview[i].Key);
+                var item = new ListViewItem(reference?.DisplayName ?? target?.DisplayName ?? preview[i].Key);
+                item.SubItems.Add(preview[i].AffectedParagraphs.ToString());
+                item.SubItems.Add(Describe(reference)); item.SubItems.Add(Describe(target));
+                item.SubItems.Add(preview[i].ChangedProperties.Count == 0 ? "无变化" : string.Join("、", System.Linq.Enumerable.Select(preview[i].ChangedProperties, name => PropertyNames.TryGetValue(name, out var label) ? label : name)));
+                item.Tag = preview[i];
+                conflicts.Items.Add(item);
+            }
+
+            var stylesLabel = new Label { AutoSize = true, Location = new Point(18, 288), Text = "勾选要导入的样式（所依赖的基准样式、链接样式会一并复制）：" };
+            styles.Bounds = new Rectangle(18, 312, 864, 250);
+            styles.View = View.Details; styles.CheckBoxes = true; styles.FullRowSelect = true; styles.GridLines = true; styles.HideSelection = false;
+            styles.Columns.Add("样式名称", 220); styles.Columns.Add("类型", 70); styles.Columns.Add("字体", 200); styles.Columns.Add("字号", 70); styles.Columns.Add("说明", 280);
+            var required = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+            if (referenceStyles != null) for (int i = 0; i < referenceStyles.Count; i++) if (!string.IsNullOrWhiteSpace(referenceStyles[i]?.DisplayName)) required.Add(referenceStyles[i].DisplayName);
+            if (importableStyles != null) for (int i = 0; i < importableStyles.Count; i++) AddStyle(importableStyles[i], required.Contains(importableStyles[i]?.Name ?? string.Empty));
+
+            var selectAll = new Button { Text = "全选", AutoSize = true, Location = new Point(18, 590) };
+            selectAll.Click += (s, e) => SetAllChecked(true);
+            var selectNone = new Button { Text = "全不选", AutoSize = true, Location = new Point(104, 590) };
+            selectNone.Click += (s, e) => SetAllChecked(false);
+            var cancel = new Button { Text = "取消", DialogResult = DialogResult.Cancel, AutoSize = true, Location = new Point(530, 590) };
+            var import = new Button { Text = "导入到样式库", AutoSize = true, Location = new Point(616, 590) };
+            import.Click += (s, e) => Choose(ReferenceStyleAction.ImportToGallery);
+            var apply = new Button { Text = "应用到文档", AutoSize = true, Location = new Point(752, 590), Enabled = allowApplyToDocument };
+            apply.Click += (s, e) => Choose(ReferenceStyleAction.ApplyToDocument);
+            Controls.Add(note); Controls.Add(conflictLabel); Controls.Add(conflicts); Controls.Add(stylesLabel); Controls.Add(styles);
+            Controls.Add(selectAll); Controls.Add(selectNone); Controls.Add(cancel); Controls.Add(import); Controls.Add(apply);
+            AcceptButton = import; CancelButton = cancel;
+        }
+
+        internal IReadOnlyList<string> SelectedStyleNames { get; private set; }
+        internal ReferenceStyleAction SelectedAction { get; private set; } = ReferenceStyleAction.Cancel;
+
+        private void AddStyle(ImportableWordStyle style, bool required)
+        {
+            if (style == null || string.IsNullOrWhiteSpace(style.Name)) return;
+            var notes = new List<string>();
+            if (required) notes.Add("标题/正文必需");
+            if (style.InUse) notes.Add("参考文件中已使用");
+            if (style.QuickStyle) notes.Add("快速样式");
+            notes.Add(style.BuiltIn ? "内置" : "自定义");
+            var item = new ListViewItem(style.Name) { Checked = true, Tag = style };
+            item.SubItems.Add(style.TypeName ?? string.Empty);
+            item.SubItems.Add(style.FontName ?? string.Empty);
+            item.SubItems.Add(style.FontSize > 0 && style.FontSize < 9999999 ? style.FontSize.ToString("0.#") : string.Empty);
+            item.SubItems.Add(string.Join("、", notes));
+            styles.Items.Add(item);
+        }
+
+        private void SetAllChecked(bool value)
+        {
+            for (int i = 0; i < styles.Items.Count; i++) styles.Items[i].Checked = value;
+        }
+
+        private void Choose(ReferenceStyleAction action)
+        {
+            // CheckedItems follows list order, so the names keep the order the reader gave them.
+            var names = new List<string>();
+            foreach (ListViewItem item in styles.CheckedItems) names.Add(item.Text);
+            if (names.Count == 0) { MessageBox.Show(this, "请至少选择一个要导入的样式。", "Word小黑盒", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+            SelectedStyleNames = names.AsReadOnly(); SelectedAction = action; DialogResult = DialogResult.OK; Close();
+        }
+
+        private static StyleDefinition FindByKey(IReadOnlyList<StyleDefinition> definitions, string key)
+        {
+            if (definitions == null) return null;
+            for (int i = 0; i < definitions.Count; i++) if (definitions[i] != null && definitions[i].Key == key) return definitions[i];
+            return null;
+        }
+
+        private static string Describe(StyleDefinition definition)
+        {
+            if (definition == null) return "（缺少）";
+            return string.Format("{0} / {1}，{2} 磅，段前 {3} 段后 {4}", definition.FontNameFarEast, definition.FontNameAscii, definition.FontSize, definition.SpaceBefore, definition.SpaceAfter);
+        }
     }
 }

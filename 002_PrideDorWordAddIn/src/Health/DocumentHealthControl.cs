@@ -143,10 +143,10 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
             Margin = new System.Windows.Forms.Padding(0, 5, 4, 0),
             Text = "检查项目："
         });
-        AddScanCategory(HealthCategory.Format, "格式");
-        AddScanCategory(HealthCategory.Page, "页面");
+        AddScanCategory(HealthCategory.Formatting, "格式");
+        AddScanCategory(HealthCategory.Pagination, "页面");
         AddScanCategory(HealthCategory.Table, "表格");
-        AddScanCategory(HealthCategory.Image, "图片");
+        AddScanCategory(HealthCategory.Picture, "图片");
         AddScanCategory(HealthCategory.Cleanup, "清理");
         AddScanCategory(HealthCategory.Revision, "修订");
 
@@ -170,10 +170,10 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
             Width = 120
         };
         categoryFilter.Items.Add(new CategoryFilterItem(null, "全部问题"));
-        categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Format, "格式"));
-        categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Page, "页面"));
+        categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Formatting, "格式"));
+        categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Pagination, "页面"));
         categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Table, "表格"));
-        categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Image, "图片"));
+        categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Picture, "图片"));
         categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Cleanup, "清理"));
         categoryFilter.Items.Add(new CategoryFilterItem(HealthCategory.Revision, "修订"));
         categoryFilter.SelectedIndex = 0;
@@ -296,11 +296,11 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
         // Index 0 is the "重点问题" filter. The page category turns on page, table and image checks
         // together and shows all categories.
         resultFilter.SelectedIndex = 0;
-        if (category == HealthCategory.Page)
+        if (category == HealthCategory.Pagination)
         {
             foreach (var item in scanCategoryChecks)
             {
-                item.Value.Checked = item.Key is HealthCategory.Page or HealthCategory.Table or HealthCategory.Image;
+                item.Value.Checked = item.Key is HealthCategory.Pagination or HealthCategory.Table or HealthCategory.Picture;
             }
             categoryFilter.SelectedIndex = 0;
             return;
@@ -521,7 +521,7 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
                 {
                     item.ForeColor = System.Drawing.Color.Firebrick;
                 }
-                else if (issue.Status == HealthIssueStatus.Fixed)
+                else if (issue.Status == HealthIssueStatus.Resolved)
                 {
                     item.ForeColor = System.Drawing.Color.ForestGreen;
                 }
@@ -529,11 +529,11 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
                 {
                     item.ForeColor = System.Drawing.Color.DimGray;
                 }
-                else if (issue.Impact == HealthImpactLevel.MustFix)
+                else if (issue.Impact == HealthImpactLevel.Required)
                 {
                     item.ForeColor = System.Drawing.Color.Firebrick;
                 }
-                else if (issue.Impact == HealthImpactLevel.Suggested)
+                else if (issue.Impact == HealthImpactLevel.Recommended)
                 {
                     item.ForeColor = System.Drawing.Color.DarkGoldenrod;
                 }
@@ -556,11 +556,11 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
             // The summary counts only pending issues from the current scan, whatever filter is
             // set; processed items are counted separately through ProcessedCount.
             var mustFixCount = session.Issues.Count(issue =>
-                issue.IsPending && !issue.IsHistorical && issue.Impact == HealthImpactLevel.MustFix);
+                issue.IsPending && !issue.IsHistorical && issue.Impact == HealthImpactLevel.Required);
             var suggestedCount = session.Issues.Count(issue =>
-                issue.IsPending && !issue.IsHistorical && issue.Impact == HealthImpactLevel.Suggested);
+                issue.IsPending && !issue.IsHistorical && issue.Impact == HealthImpactLevel.Recommended);
             var informationCount = session.Issues.Count(issue =>
-                issue.IsPending && !issue.IsHistorical && issue.Impact == HealthImpactLevel.Information);
+                issue.IsPending && !issue.IsHistorical && issue.Impact == HealthImpactLevel.Notice);
             summaryLabel.Text = "必须 " + mustFixCount
                 + " · 建议 " + suggestedCount
                 + " · 提醒 " + informationCount
@@ -833,7 +833,7 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
                         try
                         {
                             repairer.Repair(document, issue);
-                            issue.SetStatus(HealthIssueStatus.Fixed);
+                            issue.SetStatus(HealthIssueStatus.Resolved);
                             successCount++;
                         }
                         catch (Exception exception)
@@ -899,7 +899,7 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
 
         if (issue.Status == HealthIssueStatus.Ignored)
         {
-            issue.SetStatus(HealthIssueStatus.Pending);
+            issue.SetStatus(HealthIssueStatus.Unresolved);
             statusLabel.Text = "已恢复为待处理：“" + issue.Title + "”。";
         }
         else if (issue.IsPending)
@@ -926,7 +926,7 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
     /// Fixed, ignored and manual-only issues cannot be repaired again; failed ones can be retried.
     /// </summary>
     private static bool CanRetryRepair(HealthIssue issue)
-        => issue is not null && issue.Status is HealthIssueStatus.Pending or HealthIssueStatus.Failed;
+        => issue is not null && issue.Status is HealthIssueStatus.Unresolved or HealthIssueStatus.Failed;
 
     private static bool MatchesResultFilter(HealthIssue issue, ResultFilter filter)
     {
@@ -938,7 +938,7 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
         // Any filter value not listed, namely All, matches every issue, including historical ones.
         return filter switch
         {
-            ResultFilter.Actionable => issue.IsPending && !issue.IsHistorical && issue.Impact != HealthImpactLevel.Information,
+            ResultFilter.Actionable => issue.IsPending && !issue.IsHistorical && issue.Impact != HealthImpactLevel.Notice,
             ResultFilter.Pending => issue.IsPending && !issue.IsHistorical,
             ResultFilter.Processed => issue.IsProcessed,
             _ => true
@@ -954,14 +954,14 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
 
         return issue.Status switch
         {
-            HealthIssueStatus.Fixed => issue.IsHistorical ? "已修复（历史）" : "已修复",
+            HealthIssueStatus.Resolved => issue.IsHistorical ? "已修复（历史）" : "已修复",
             HealthIssueStatus.Ignored => issue.IsHistorical ? "已忽略（历史）" : "已忽略",
-            HealthIssueStatus.ManualOnly => "需人工处理",
+            HealthIssueStatus.Unsupported => "需人工处理",
             HealthIssueStatus.Failed => "修复失败",
             _ => issue.Impact switch
             {
-                HealthImpactLevel.MustFix => "待处理",
-                HealthImpactLevel.Suggested => "待确认",
+                HealthImpactLevel.Required => "待处理",
+                HealthImpactLevel.Recommended => "待确认",
                 _ => "仅提醒"
             }
         };
@@ -969,8 +969,8 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
 
     private static string ImpactText(HealthImpactLevel impact) => impact switch
     {
-        HealthImpactLevel.MustFix => "必须处理",
-        HealthImpactLevel.Suggested => "建议优化",
+        HealthImpactLevel.Required => "必须处理",
+        HealthImpactLevel.Recommended => "建议优化",
         _ => "排版提醒"
     };
 
@@ -1129,10 +1129,10 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
 
     private static string CategoryText(HealthCategory category) => category switch
     {
-        HealthCategory.Format => "格式",
-        HealthCategory.Page => "页面",
+        HealthCategory.Formatting => "格式",
+        HealthCategory.Pagination => "页面",
         HealthCategory.Table => "表格",
-        HealthCategory.Image => "图片",
+        HealthCategory.Picture => "图片",
         HealthCategory.Cleanup => "清理",
         HealthCategory.Revision => "修订",
         _ => "其他"

@@ -53,5 +53,28 @@ namespace PrideDor.WordAddIn.Health
                 ComRelease.Final(range);
             }
         }
+
+        /// <summary>
+        /// Selects the span inside the text box the scan recorded by name; the offsets address the
+        /// text frame story, so the range is taken from that text box's own text.
+        /// </summary>
+        private void LocateTextBox(WordDocument document, DocumentLocation location)
+        {
+            WordRange range = null;
+            Microsoft.Office.Interop.Word.Window window = null;
+            try
+            {
+                range = DocumentHealthScanner.FindTextBoxRange(document, location);
+                range.Select();
+                window = application.ActiveWindow;
+                object moveToCenter = true;
+                window.ScrollIntoView(range, ref moveToCenter);
+            }
+            finally
+            {
+                ComRelease.Final(window);
+                ComRelease.Final(range);
+            }
+        }
     }
 }

@@ -127,6 +127,7 @@ namespace PrideDor.WordAddIn.Health
             }
 
             internal DocumentHealthControl Control { get; }
+            internal CustomTaskPane Pane { get; }
             internal EventHandler VisibilityChanged { get; }
         }
     }

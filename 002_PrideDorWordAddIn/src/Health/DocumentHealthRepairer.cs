@@ -489,5 +489,23 @@ namespace PrideDor.WordAddIn.Health
                 ComRelease.Final(range);
             }
         }
+
+        /// <summary>
+        /// Resolves a text box location inside the text box the scan recorded by name, runs the
+        /// action, and always releases the range. A missing or changed text box throws.
+        /// </summary>
+        private static void WithTextBoxRange(WordDocument document, DocumentLocation location, Action<WordRange> action)
+        {
+            WordRange range = null;
+            try
+            {
+                range = DocumentHealthScanner.FindTextBoxRange(document, location);
+                action(range);
+            }
+            finally
+            {
+                ComRelease.Final(range);
+            }
+        }
     }
 }

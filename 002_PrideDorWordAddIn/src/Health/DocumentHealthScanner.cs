@@ -44,6 +44,468 @@ namespace PrideDor.WordAddIn.Health
         }
 
         /// <summary>
+        /// Runs the scan over the main story, or over the objects that meet [scanStart, scanEnd)
+        /// when both bounds are given. Floating shapes are read once: pictures go to the picture
+        /// check and shapes holding text are checked as text boxes (fonts and special characters)
+        /// in the text frame story. Progress counts paragraphs, tables, pictures and revisions;
+        /// once MaximumIssues issues exist the remaining checks add nothing and the session is
+        /// marked partial.
+        /// </summary>
+        internal InspectionSession Scan(Word.Document document, ISet<HealthCategory> selectedCategories, int? scanStart, int? scanEnd, System.Action<int, int> reportProgress, System.Func<bool> cancellationRequested)
+        {
+            if (document == null)
+            {
+                throw new System.ArgumentNullException("document");
+            }
+
+            if (selectedCategories == null)
+            {
+                throw new System.ArgumentNullException("selectedCategories");
+            }
+
+            if (scanStart.HasValue != scanEnd.HasValue)
+            {
+                throw new System.ArgumentException("检查范围的起点和终点必须同时指定。");
+            }
+
+            var startedAt = DateTime.UtcNow;
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            var identity = GetDocumentIdentity(document);
+            // The fingerprint is taken before any reading, from the same method locate and repair
+            // call later, so an unchanged document always matches its session.
+            var fingerprint = CaptureFingerprint(document);
+            var checkFormatting = selectedCategories.Contains(HealthCategory.Formatting);
+            var checkPagination = selectedCategories.Contains(HealthCategory.Pagination);
+            var checkTables = selectedCategories.Contains(HealthCategory.Table);
+            var checkPictures = selectedCategories.Contains(HealthCategory.Picture);
+            var checkCleanup = selectedCategories.Contains(HealthCategory.Cleanup);
+            var checkRevisions = selectedCategories.Contains(HealthCategory.Revision);
+            var issues = new List<HealthIssue>();
+            var warnings = new List<string>();
+            var floatingPictures = new List<ScannedShape>();
+            var textBoxes = new List<ScannedShape>();
+            var visualAnchorPositions = new List<int>();
+            var floatingObjectCount = 0;
+            Word.Range content = null;
+            Word.Range scope = null;
+            Word.Paragraphs paragraphs = null;
+            Word.Tables tables = null;
+            Word.InlineShapes inlineShapes = null;
+            Word.InlineShapes allInlineShapes = null;
+            Word.Shapes shapes = null;
+            Word.Revisions revisions = null;
+            try
+            {
+                content = document.Content;
+                var contentEnd = content.End;
+                var windowStart = scanStart.HasValue ? Math.Min(scanStart.Value, contentEnd) : content.Start;
+                var windowEnd = scanEnd.HasValue ? Math.Min(scanEnd.Value, contentEnd) : contentEnd;
+                scope = scanStart.HasValue ? document.Range(windowStart, windowEnd) : document.Content;
+                paragraphs = scope.Paragraphs;
+                tables = scope.Tables;
+                inlineShapes = scope.InlineShapes;
+                revisions = scope.Revisions;
+
+                shapes = document.Shapes;
+                var shapeCount = shapes.Count;
+                for (var index = 1; index <= shapeCount; index++)
+                {
+                    ThrowIfCancellationRequested(cancellationRequested);
+                    Word.Shape shape = null;
+                    Word.Range anchor = null;
+                    Word.TextFrame textFrame = null;
+                    Word.Range textRange = null;
+                    Word.Paragraphs textParagraphs = null;
+                    try
+                    {
+                        shape = shapes[index];
+                        anchor = shape.Anchor;
+                        if (anchor.StoryType != Word.WdStoryType.wdMainTextStory)
+                        {
+                            continue;
+                        }
+
+                        // Every floating object in the main story can push a heading's text to
+                        // the next page, so its anchor is recorded whatever the scan window.
+                        visualAnchorPositions.Add(anchor.Start);
+                        if (scanStart.HasValue && !RangeIntersects(anchor.Start, anchor.End, windowStart, windowEnd))
+                        {
+                            continue;
+                        }
+
+                        floatingObjectCount++;
+                        if (IsPictureShape(shape.Type))
+                        {
+                            floatingPictures.Add(new ScannedShape(shape, anchor, null, null, floatingPictures.Count + 1));
+                            shape = null;
+                            anchor = null;
+                            continue;
+                        }
+
+                        textFrame = shape.TextFrame;
+                        if (textFrame.HasText == 0)
+                        {
+                            continue;
+                        }
+
+                        textRange = textFrame.TextRange;
+                        textParagraphs = textRange.Paragraphs;
+                        textBoxes.Add(new ScannedShape(shape, anchor, textRange, textParagraphs, textBoxes.Count + 1));
+                        shape = null;
+                        anchor = null;
+                        textRange = null;
+                        textParagraphs = null;
+                    }
+                    catch (COMException)
+                    {
+                        // A shape without a readable anchor or text frame is neither a picture
+                        // nor a text box this scan can check.
+                    }
+                    finally
+                    {
+                        ComRelease.Final(textParagraphs);
+                        ComRelease.Final(textRange);
+                        ComRelease.Final(textFrame);
+                        ComRelease.Final(anchor);
+                        ComRelease.Final(shape);
+                    }
+                }
+
+                var paragraphCount = paragraphs.Count;
+                var textBoxParagraphCount = 0;
+                foreach (var textBox in textBoxes)
+                {
+                    textBoxParagraphCount += textBox.Paragraphs.Count;
+                }
+
+                var tableCount = tables.Count;
+                var inlineShapeCount = inlineShapes.Count;
+                var revisionCount = revisions.Count;
+                var runFontPass = checkFormatting || checkPagination;
+                var total = (runFontPass ? paragraphCount : 0) +
+                    (checkFormatting ? textBoxParagraphCount : 0) +
+                    (checkCleanup ? paragraphCount + textBoxParagraphCount : 0) +
+                    (checkTables ? tableCount : 0) +
+                    (checkPictures ? inlineShapeCount + floatingPictures.Count : 0) +
+                    (checkRevisions ? revisionCount : 0);
+                var completed = 0;
+
+                if (runFontPass)
+                {
+                    var styleFontCache = new Dictionary<string, StyleFontBaseline>(StringComparer.Ordinal);
+                    var headingStyles = checkPagination ? CaptureHeadingStyleNames(document) : null;
+                    var headingCandidates = checkPagination ? new List<HeadingParagraphCandidate>() : null;
+                    CaptureFontIssues(paragraphs, "Paragraph", string.Empty, issues, styleFontCache, headingStyles, headingCandidates, checkFormatting, ref completed, total, reportProgress, cancellationRequested);
+                    if (checkFormatting)
+                    {
+                        foreach (var textBox in textBoxes)
+                        {
+                            CaptureFontIssues(textBox.Paragraphs, "TextBox", textBox.Name, issues, styleFontCache, null, null, true, ref completed, total, reportProgress, cancellationRequested);
+                        }
+                    }
+
+                    if (checkPagination)
+                    {
+                        allInlineShapes = content.InlineShapes;
+                        var allInlineShapeCount = allInlineShapes.Count;
+                        for (var index = 1; index <= allInlineShapeCount; index++)
+                        {
+                            ThrowIfCancellationRequested(cancellationRequested);
+                            Word.InlineShape inlineShape = null;
+                            Word.Range inlineRange = null;
+                            try
+                            {
+                                inlineShape = allInlineShapes[index];
+                                inlineRange = inlineShape.Range;
+                                visualAnchorPositions.Add(inlineRange.Start);
+                            }
+                            catch (COMException)
+                            {
+                            }
+                            finally
+                            {
+                                ComRelease.Final(inlineRange);
+                                ComRelease.Final(inlineShape);
+                            }
+                        }
+
+                        // HasPositionBetween expects ascending positions.
+                        visualAnchorPositions.Sort();
+                        CaptureHeadingPaginationIssues(paragraphs, headingCandidates, visualAnchorPositions, issues, completed, total, reportProgress, cancellationRequested);
+                    }
+                }
+
+                if (checkPagination)
+                {
+                    // The end-of-document checks run only when the window reaches the end of the
+                    // main story, since a trailing break or blank run is judged against that end.
+                    CapturePaginationAnomalies(scope, windowEnd >= contentEnd, issues, cancellationRequested);
+                }
+
+                if (checkTables)
+                {
+                    CaptureTableOverflowIssues(tables, issues, warnings, ref completed, total, reportProgress, cancellationRequested);
+                }
+
+                if (checkPictures)
+                {
+                    CaptureInlinePictureIssues(document, contentEnd, inlineShapes, issues, ref completed, total, reportProgress, cancellationRequested);
+                    foreach (var picture in floatingPictures)
+                    {
+                        ThrowIfCancellationRequested(cancellationRequested);
+                        try
+                        {
+                            if (issues.Count < MaximumIssues)
+                            {
+                                CaptureFloatingPictureLayoutIssue(picture.Shape, picture.Anchor, picture.Number, issues);
+                            }
+                        }
+                        catch (COMException)
+                        {
+                        }
+                        finally
+                        {
+                            completed++;
+                            if (reportProgress != null)
+                            {
+                                reportProgress(completed, total);
+                            }
+                        }
+                    }
+                }
+
+                if (checkRevisions)
+                {
+                    CaptureRevisions(revisions, issues, ref completed, total, reportProgress, cancellationRequested);
+                }
+
+                if (checkCleanup)
+                {
+                    var excludedRanges = CaptureGeneratedContentRanges(document);
+                    CaptureSpecialCharacterIssues(paragraphs, "Paragraph", string.Empty, issues, excludedRanges, ref completed, total, reportProgress, cancellationRequested);
+                    foreach (var textBox in textBoxes)
+                    {
+                        CaptureSpecialCharacterIssues(textBox.Paragraphs, "TextBox", textBox.Name, issues, excludedRanges, ref completed, total, reportProgress, cancellationRequested);
+                    }
+                }
+
+                var status = InspectionRunStatus.Completed;
+                if (issues.Count >= MaximumIssues)
+                {
+                    status = InspectionRunStatus.Partial;
+                    warnings.Add("发现的问题已达 " + MaximumIssues.ToString() + " 项上限，其余内容未列出；请处理后重新检查");
+                }
+
+                var pageCount = 0;
+                try
+                {
+                    pageCount = scope.ComputeStatistics(Word.WdStatistic.wdStatisticPages);
+                }
+                catch (COMException)
+                {
+                }
+
+                stopwatch.Stop();
+                return new InspectionSession(
+                    identity,
+                    fingerprint,
+                    startedAt,
+                    status,
+                    issues,
+                    System.Linq.Enumerable.Distinct(warnings),
+                    new InspectionStatistics(pageCount, paragraphCount, tableCount, inlineShapeCount, floatingObjectCount, revisionCount, stopwatch.Elapsed));
+            }
+            finally
+            {
+                foreach (var textBox in textBoxes)
+                {
+                    textBox.Release();
+                }
+
+                foreach (var picture in floatingPictures)
+                {
+                    picture.Release();
+                }
+
+                ComRelease.Final(shapes);
+                ComRelease.Final(allInlineShapes);
+                ComRelease.Final(revisions);
+                ComRelease.Final(inlineShapes);
+                ComRelease.Final(tables);
+                ComRelease.Final(paragraphs);
+                ComRelease.Final(scope);
+                ComRelease.Final(content);
+            }
+        }
+
+        /// <summary>
+        /// Hashes the main story's text, the name and text of each floating shape, and the counts
+        /// of characters, paragraphs, tables, inline shapes, floating shapes and revisions. Any
+        /// edit that can move a stored offset changes one of them, so a session whose fingerprint
+        /// no longer matches is stale. The scan stores this same value.
+        /// </summary>
+        internal string CaptureFingerprint(Word.Document document)
+        {
+            if (document == null)
+            {
+                throw new System.ArgumentNullException("document");
+            }
+
+            Word.Range content = null;
+            Word.Paragraphs paragraphs = null;
+            Word.Tables tables = null;
+            Word.InlineShapes inlineShapes = null;
+            Word.Shapes shapes = null;
+            Word.Revisions revisions = null;
+            try
+            {
+                content = document.Content;
+                var parts = new List<string> { content.Text };
+                shapes = document.Shapes;
+                var shapeCount = shapes.Count;
+                for (var index = 1; index <= shapeCount; index++)
+                {
+                    Word.Shape shape = null;
+                    Word.TextFrame textFrame = null;
+                    Word.Range textRange = null;
+                    try
+                    {
+                        shape = shapes[index];
+                        parts.Add(shape.Name);
+                        textFrame = shape.TextFrame;
+                        if (textFrame.HasText != 0)
+                        {
+                            textRange = textFrame.TextRange;
+                            parts.Add(textRange.Text);
+                        }
+                    }
+                    catch (COMException)
+                    {
+                        // A shape with no text frame contributes its name only.
+                    }
+                    finally
+                    {
+                        ComRelease.Final(textRange);
+                        ComRelease.Final(textFrame);
+                        ComRelease.Final(shape);
+                    }
+                }
+
+                paragraphs = content.Paragraphs;
+                tables = content.Tables;
+                inlineShapes = content.InlineShapes;
+                revisions = content.Revisions;
+                return DocumentFingerprint.Create(parts, content.End, paragraphs.Count, tables.Count, inlineShapes.Count, shapeCount, revisions.Count);
+            }
+            finally
+            {
+                ComRelease.Final(revisions);
+                ComRelease.Final(shapes);
+                ComRelease.Final(inlineShapes);
+                ComRelease.Final(tables);
+                ComRelease.Final(paragraphs);
+                ComRelease.Final(content);
+            }
+        }
+
+        /// <summary>
+        /// Resolves a text box location to a range in the text frame story: the text box must
+        /// still carry the recorded name and hold the recorded span, else the location is stale.
+        /// The caller owns the returned range.
+        /// </summary>
+        internal static Word.Range FindTextBoxRange(Word.Document document, DocumentLocation location)
+        {
+            Word.Shapes shapes = null;
+            try
+            {
+                shapes = document.Shapes;
+                var shapeCount = shapes.Count;
+                for (var index = 1; index <= shapeCount; index++)
+                {
+                    Word.Shape shape = null;
+                    Word.TextFrame textFrame = null;
+                    Word.Range textRange = null;
+                    try
+                    {
+                        shape = shapes[index];
+                        if (!string.Equals(shape.Name, location.ObjectName, StringComparison.Ordinal))
+                        {
+                            continue;
+                        }
+
+                        textFrame = shape.TextFrame;
+                        if (textFrame.HasText == 0)
+                        {
+                            continue;
+                        }
+
+                        textRange = textFrame.TextRange;
+                        if ((int)textRange.StoryType != location.StoryType || location.Start < textRange.Start || location.End > textRange.End)
+                        {
+                            continue;
+                        }
+
+                        var range = textRange.Duplicate;
+                        range.SetRange(location.Start, location.End);
+                        return range;
+                    }
+                    catch (COMException)
+                    {
+                    }
+                    finally
+                    {
+                        ComRelease.Final(textRange);
+                        ComRelease.Final(textFrame);
+                        ComRelease.Final(shape);
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(shapes);
+            }
+
+            throw new System.InvalidOperationException("未找到该文本框，或文本框内容已经变化，请重新检查文档。");
+        }
+
+        /// <summary>
+        /// The localized names of the built-in Heading 1–9 styles, which mark heading paragraphs
+        /// for the heading-orphan check. A style the document cannot return is left out.
+        /// </summary>
+        private static ISet<string> CaptureHeadingStyleNames(Word.Document document)
+        {
+            var names = new HashSet<string>(StringComparer.Ordinal);
+            Word.Styles styles = null;
+            try
+            {
+                styles = document.Styles;
+                foreach (var headingStyle in HeadingStyles)
+                {
+                    Word.Style style = null;
+                    try
+                    {
+                        object builtIn = headingStyle;
+                        style = styles[builtIn];
+                        names.Add(style.NameLocal);
+                    }
+                    catch (COMException)
+                    {
+                    }
+                    finally
+                    {
+                        ComRelease.Final(style);
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(styles);
+            }
+
+            return names;
+        }
+
+        /// <summary>
         /// Builds a key for the document. A saved document uses its full path. An unsaved one has
         /// an empty Path, so it falls back to "unsaved:" plus its window name.
         /// </summary>
@@ -90,7 +552,7 @@ namespace PrideDor.WordAddIn.Health
                         HealthCategory.Revision,
                         "待处理" + revisionType + "修订",
                         description,
-                        HealthRiskLevel.Medium,
+                        HealthRiskLevel.Definite,
                         new DocumentLocation((int)range.StoryType, range.Start, range.End, "Revision", string.Empty, CreateSnippet(range.Text)),
                         false,
                         false));
@@ -478,10 +940,10 @@ namespace PrideDor.WordAddIn.Health
                     issues.Add(new HealthIssue(
                         issueId,
                         "format.font-style-deviation",
-                        HealthCategory.Format,
+                        HealthCategory.Formatting,
                         "字体偏离样式",
                         "该段落字体与“" + styleName + "”样式不一致：" + string.Join("；", differences) + "。差异可能是有意设置，请确认后再统一。",
-                        HealthRiskLevel.Review,
+                        HealthRiskLevel.Suspected,
                         new DocumentLocation((int)range.StoryType, range.Start, Math.Max(range.Start, range.End - 1), objectKind, objectName, CreateSnippet(text)),
                         true,
                         false));
@@ -636,7 +1098,7 @@ namespace PrideDor.WordAddIn.Health
                         HealthCategory.Pagination,
                         "标题孤立在页尾",
                         "“" + CreateSnippet(headingText) + "”落在第 " + headingPage.ToString() + " 页页尾，首段正文从第 " + nextPage.ToString() + " 页开始。可使用 Word 的“与下段同页”属性修复。",
-                        HealthRiskLevel.Medium,
+                        HealthRiskLevel.Definite,
                         new DocumentLocation((int)headingRange.StoryType, headingRange.Start, Math.Max(headingRange.Start, headingRange.End - 1), "Paragraph", candidate.StyleName, CreateSnippet(headingText)),
                         true,
                         false));
@@ -688,7 +1150,7 @@ namespace PrideDor.WordAddIn.Health
                 var anomaly = anomalies[index];
                 // Only trailing page breaks are reported. Other anomaly kinds returned by the
                 // policy are not used here.
-                if (anomaly.Kind == PageBreakAnomalyKind.TrailingPageBreak && includeDocumentEndChecks)
+                if (anomaly.Kind == PageBreakAnomalyKind.Trailing && includeDocumentEndChecks)
                 {
                     var absoluteIndex = content.Start + anomaly.Index;
                     issues.Add(new HealthIssue(
@@ -697,7 +1159,7 @@ namespace PrideDor.WordAddIn.Health
                         HealthCategory.Pagination,
                         "空白尾页",
                         "文档正文末尾存在手动分页符，分页符之后没有可见内容，会额外产生空白尾页。",
-                        HealthRiskLevel.Medium,
+                        HealthRiskLevel.Definite,
                         new DocumentLocation((int)content.StoryType, absoluteIndex, absoluteIndex + 1, "Paragraph", string.Empty, "手动分页符"),
                         true,
                         false));
@@ -732,7 +1194,7 @@ namespace PrideDor.WordAddIn.Health
                     HealthCategory.Pagination,
                     "文末多余空段",
                     "正文末尾连续存在 " + trailingBlankCount.ToString() + " 个空段，可能形成空白尾页或无意义留白。修复仅删除这些文末空段。",
-                    HealthRiskLevel.Medium,
+                    HealthRiskLevel.Definite,
                     new DocumentLocation((int)content.StoryType, absoluteStart, absoluteEnd, "Paragraph", string.Empty, "文末空段 × " + trailingBlankCount.ToString()),
                     true,
                     false));
@@ -892,7 +1354,7 @@ namespace PrideDor.WordAddIn.Health
                         "表格超出边界",
                         "表格疑似超出" + side + "正文边界。当前为" + orientation + "分节，可用宽度约 " + PointsToCentimeters(availableWidth) + " cm，表格宽度约 " + PointsToCentimeters(tableWidth) + " cm。" +
                         (hasComplexLayout ? "该表格含合并、嵌套结构或复杂页面布局，仅提供定位，不自动调整。" : "可使用 Word 的“根据窗口调整表格”进行修复。"),
-                        hasComplexLayout ? HealthRiskLevel.Review : HealthRiskLevel.Medium,
+                        hasComplexLayout ? HealthRiskLevel.Suspected : HealthRiskLevel.Definite,
                         new DocumentLocation((int)tableRange.StoryType, tableRange.Start, Math.Max(tableRange.Start, tableRange.End - 1), "Table", tableNumber.ToString(), CreateSnippet(tableRange.Text)),
                         !hasComplexLayout,
                         false));
@@ -986,7 +1448,7 @@ namespace PrideDor.WordAddIn.Health
                         HealthCategory.Table,
                         "表头未重复",
                         "表格从第 " + firstPage.ToString() + " 页延续至第 " + lastPage.ToString() + " 页，第一行未设置重复标题行。请先确认第一行确实是表头，再执行修复。",
-                        HealthRiskLevel.Review,
+                        HealthRiskLevel.Suspected,
                         new DocumentLocation((int)tableRange.StoryType, tableRange.Start, Math.Max(tableRange.Start, tableRange.End - 1), "Table", tableNumber.ToString(), CreateSnippet(tableRange.Text)),
                         isStandaloneTable,
                         false));
@@ -1024,7 +1486,7 @@ namespace PrideDor.WordAddIn.Health
                                 "表格行跨页",
                                 "第 " + tableNumber.ToString() + " 张表格的第 " + rowIndex.ToString() + " 行显示在第 " + currentRowFirstPage.ToString() + "～" + currentRowLastPage.ToString() + " 页。" +
                                 (canPreventRowSplit ? "如需保持该行完整，可确认后禁止该行跨页；可能增加上一页留白。" : "该行可能超过一页、已禁止跨页或处于复杂布局，请人工检查。"),
-                                HealthRiskLevel.Review,
+                                HealthRiskLevel.Suspected,
                                 RowLocation(rowRange, tableNumber, rowIndex),
                                 canPreventRowSplit,
                                 false));
@@ -1043,7 +1505,7 @@ namespace PrideDor.WordAddIn.Health
                                 HealthCategory.Table,
                                 "固定行高可能截断",
                                 "第 " + tableNumber.ToString() + " 张表格的第 " + rowIndex.ToString() + " 行使用固定行高，文字或嵌入式图片的估算高度超过可用高度。请定位核对，可使用“恢复自动行高”调整；此项不会自动修改行高。",
-                                HealthRiskLevel.Review,
+                                HealthRiskLevel.Suspected,
                                 RowLocation(rowRange, tableNumber, rowIndex),
                                 false,
                                 false));
@@ -1307,7 +1769,7 @@ namespace PrideDor.WordAddIn.Health
                         "图片与图注分离",
                         "第 " + pictureStartPage.ToString() + " 页的嵌入式图片与第 " + captionPage.ToString() + " 页的图注“" + CreateSnippet(captionText) + "”分离。" +
                         (keepWithNext ? "图片段落已启用“与下段同页”，该结构仅提供定位，请人工确认表格行或分页设置。" : "可为图片段落启用“与下段同页”进行修复。"),
-                        keepWithNext ? HealthRiskLevel.Review : HealthRiskLevel.Medium,
+                        keepWithNext ? HealthRiskLevel.Suspected : HealthRiskLevel.Definite,
                         new DocumentLocation((int)pictureParagraphRange.StoryType, pictureParagraphRange.Start, Math.Max(pictureParagraphRange.Start, pictureParagraphRange.End - 1), "PictureCaption", index.ToString(), CreateSnippet(captionText)),
                         !keepWithNext,
                         false));
@@ -1361,7 +1823,7 @@ namespace PrideDor.WordAddIn.Health
                     HealthCategory.Picture,
                     "图片超出边界",
                     "第 " + pictureNumber.ToString() + " 张嵌入式图片尺寸约为 " + PointsToCentimeters(pictureWidth) + " × " + PointsToCentimeters(pictureHeight) + " cm，" + areaDescription + "可用范围约为 " + PointsToCentimeters(availableWidth) + " × " + PointsToCentimeters(availableHeight) + " cm。可按当前比例缩小至可用区域内。",
-                    HealthRiskLevel.Medium,
+                    HealthRiskLevel.Definite,
                     new DocumentLocation((int)pictureRange.StoryType, pictureRange.Start, Math.Max(pictureRange.Start, pictureRange.End), "InlinePicture", pictureNumber.ToString(), "第 " + pictureNumber.ToString() + " 张嵌入式图片"),
                     true,
                     false));
@@ -1387,7 +1849,7 @@ namespace PrideDor.WordAddIn.Health
                 HealthCategory.Picture,
                 "图片可能变形",
                 "第 " + pictureNumber.ToString() + " 张嵌入式图片的横向缩放约为 " + scaleWidth.ToString("0.#") + "%、纵向缩放约为 " + scaleHeight.ToString("0.#") + "%；两者差异较大。该变化可能是有意设计，仅定位供人工确认。",
-                HealthRiskLevel.Review,
+                HealthRiskLevel.Suspected,
                 new DocumentLocation((int)pictureRange.StoryType, pictureRange.Start, Math.Max(pictureRange.Start, pictureRange.End), "InlinePicture", pictureNumber.ToString(), "第 " + pictureNumber.ToString() + " 张嵌入式图片"),
                 false,
                 false));
@@ -1457,7 +1919,7 @@ namespace PrideDor.WordAddIn.Health
                 HealthCategory.Picture,
                 "浮动图片可能越界",
                 "浮动图片“" + pictureName + "”的尺寸或位置可能超出当前分节正文边界。浮动图片可能使用对齐、环绕或特殊锚点，本期仅定位，不自动改变其位置和环绕方式。",
-                HealthRiskLevel.Review,
+                HealthRiskLevel.Suspected,
                 new DocumentLocation((int)anchor.StoryType, anchor.Start, Math.Max(anchor.Start, anchor.End), "FloatingPicture", pictureName, "浮动图片 " + pictureName),
                 false,
                 false));
@@ -1662,6 +2124,46 @@ namespace PrideDor.WordAddIn.Health
         {
             var value = (text ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ').Replace('\a', ' ').Trim();
             return value.Length <= 40 ? value : value.Substring(0, 40) + "…";
+        }
+
+        private static readonly Word.WdBuiltinStyle[] HeadingStyles =
+        {
+            Word.WdBuiltinStyle.wdStyleHeading1, Word.WdBuiltinStyle.wdStyleHeading2, Word.WdBuiltinStyle.wdStyleHeading3,
+            Word.WdBuiltinStyle.wdStyleHeading4, Word.WdBuiltinStyle.wdStyleHeading5, Word.WdBuiltinStyle.wdStyleHeading6,
+            Word.WdBuiltinStyle.wdStyleHeading7, Word.WdBuiltinStyle.wdStyleHeading8, Word.WdBuiltinStyle.wdStyleHeading9
+        };
+
+        /// <summary>
+        /// A floating shape read once per scan with its anchor and, for a text box, its text range
+        /// and paragraphs; Release frees them all.
+        /// </summary>
+        private sealed class ScannedShape
+        {
+            internal ScannedShape(Word.Shape shape, Word.Range anchor, Word.Range textRange, Word.Paragraphs paragraphs, int number)
+            {
+                Shape = shape;
+                Anchor = anchor;
+                TextRange = textRange;
+                Paragraphs = paragraphs;
+                Number = number;
+                // Text box issues record this name, and locate and repair find the text box by it.
+                Name = shape.Name ?? string.Empty;
+            }
+
+            internal Word.Shape Shape { get; }
+            internal Word.Range Anchor { get; }
+            internal Word.Range TextRange { get; }
+            internal Word.Paragraphs Paragraphs { get; }
+            internal int Number { get; }
+            internal string Name { get; }
+
+            internal void Release()
+            {
+                ComRelease.Final(Paragraphs);
+                ComRelease.Final(TextRange);
+                ComRelease.Final(Anchor);
+                ComRelease.Final(Shape);
+            }
         }
 
         private sealed class PageMetrics

@@ -181,37 +181,37 @@ namespace PrideDor.WordAddIn.Ribbon
 
         public void OnTableRemoveEmpty(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.RemoveEmptyRows, "清除表格空行");
+            ExecuteTableTool(TableToolAction.RemoveEmptyParagraphs, "清除表格空行");
         }
 
         public void OnTableRepeatHeader(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.RepeatHeaderRows, "跨页重复标题行");
+            ExecuteTableTool(TableToolAction.RepeatHeader, "跨页重复标题行");
         }
 
         public void OnTablePreventRowSplit(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.PreventRowsFromBreaking, "禁止表格行跨页");
+            ExecuteTableTool(TableToolAction.PreventRowSplit, "禁止表格行跨页");
         }
 
         public void OnTableAllowRowSplit(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.AllowRowsToBreak, "允许表格行跨页");
+            ExecuteTableTool(TableToolAction.AllowRowSplit, "允许表格行跨页");
         }
 
         public void OnTableCenter(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.CenterContents, "内容居中");
+            ExecuteTableTool(TableToolAction.Center, "内容居中");
         }
 
         public void OnTableAlignLeft(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.LeftAlignContents, "内容左对齐");
+            ExecuteTableTool(TableToolAction.AlignLeft, "内容左对齐");
         }
 
         public void OnTableTranspose(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.TransposeRowsAndColumns, "行列置换");
+            ExecuteTableTool(TableToolAction.Transpose, "行列置换");
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace PrideDor.WordAddIn.Ribbon
         {
             ExecuteSafely(item => item.ExecuteTableTool("表格格式统一", new TableToolOptions
             {
-                Action = TableToolAction.MatchFormatToSelection,
+                Action = TableToolAction.UnifyFormat,
                 CopyBordersAndShading = true,
                 CopyFont = true,
                 CopyAlignment = true,
@@ -232,12 +232,12 @@ namespace PrideDor.WordAddIn.Ribbon
 
         public void OnTableLockWidth(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.LockColumnWidths, "锁定宽度");
+            ExecuteTableTool(TableToolAction.LockWidth, "锁定宽度");
         }
 
         public void OnTableUnlockWidth(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.UnlockColumnWidths, "恢复自动列宽");
+            ExecuteTableTool(TableToolAction.UnlockWidth, "恢复自动列宽");
         }
 
         public void OnTableLockHeight(IRibbonControl control)
@@ -247,7 +247,7 @@ namespace PrideDor.WordAddIn.Ribbon
 
         public void OnTableUnlockHeight(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.UnlockRowHeights, "恢复自动行高");
+            ExecuteTableTool(TableToolAction.UnlockHeight, "恢复自动行高");
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace PrideDor.WordAddIn.Ribbon
         {
             ExecuteSafely(item => item.ExecuteTableTool("表格智能对齐（1 行）", new TableToolOptions
             {
-                Action = TableToolAction.SmartAlignContents,
+                Action = TableToolAction.SmartAlign,
                 CenterLineThreshold = 1,
             }));
         }
@@ -267,7 +267,7 @@ namespace PrideDor.WordAddIn.Ribbon
         {
             ExecuteSafely(item => item.ExecuteTableTool("表格智能对齐（2 行）", new TableToolOptions
             {
-                Action = TableToolAction.SmartAlignContents,
+                Action = TableToolAction.SmartAlign,
                 CenterLineThreshold = 2,
             }));
         }
@@ -276,7 +276,7 @@ namespace PrideDor.WordAddIn.Ribbon
         {
             ExecuteSafely(item => item.ExecuteTableTool("表格智能对齐（3 行）", new TableToolOptions
             {
-                Action = TableToolAction.SmartAlignContents,
+                Action = TableToolAction.SmartAlign,
                 CenterLineThreshold = 3,
             }));
         }
@@ -306,12 +306,12 @@ namespace PrideDor.WordAddIn.Ribbon
 
         public void OnTableFitContents(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.AutoFitContents, "根据内容调整表格宽度");
+            ExecuteTableTool(TableToolAction.FitContents, "根据内容调整表格宽度");
         }
 
         public void OnTableFitWindow(IRibbonControl control)
         {
-            ExecuteTableTool(TableToolAction.AutoFitWindow, "根据窗口调整表格宽度");
+            ExecuteTableTool(TableToolAction.FitWindow, "根据窗口调整表格宽度");
         }
 
         public void OnPictureResize(IRibbonControl control)
@@ -438,12 +438,12 @@ namespace PrideDor.WordAddIn.Ribbon
 
         public void OnZhToEn(IRibbonControl control)
         {
-            ExecuteSafely(item => item.ConvertPunctuation(PunctuationDirection.ChineseToEnglish));
+            ExecuteSafely(item => item.ConvertPunctuation(PunctuationDirection.ZhToEn));
         }
 
         public void OnEnToZh(IRibbonControl control)
         {
-            ExecuteSafely(item => item.ConvertPunctuation(PunctuationDirection.EnglishToChinese));
+            ExecuteSafely(item => item.ConvertPunctuation(PunctuationDirection.EnToZh));
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace PrideDor.WordAddIn.Services
             Microsoft.Office.Interop.Word.Range sourceRoot = null;
             try
             {
-                if (settings.Scope == DocumentFontScope.CurrentSelection)
+                if (settings.Scope == DocumentFontScope.Selection)
                 {
                     if (selectionRange == null || selectionRange.Start >= selectionRange.End)
                     {
@@ -46,7 +46,7 @@ namespace PrideDor.WordAddIn.Services
                 // scope rewrites table text too.
                 plans.Add(BuildPlan(rootRange, settings, settings.Scope == DocumentFontScope.MainBody, result, reportProgress, cancellationRequested));
 
-                if (settings.Scope != DocumentFontScope.CurrentSelection && settings.IncludeTextBoxes)
+                if (settings.Scope != DocumentFontScope.Selection && settings.IncludeTextBoxes)
                 {
                     AddTextBoxPlans(document, settings, plans, result, reportProgress, cancellationRequested);
                 }
@@ -150,6 +150,41 @@ namespace PrideDor.WordAddIn.Services
         }
 
         /// <summary>
+        /// Adds one plan per floating shape that holds text, built by the same paragraph rules as
+        /// the body (tables skipped in the main-body scope, headings kept when asked). A shape
+        /// with no readable text frame is not a text box and is passed over.
+        /// </summary>
+        private static void AddTextBoxPlans(Microsoft.Office.Interop.Word.Document document, DocumentFontSettings settings, List<FontRangePlan> plans, DocumentFontResult result, Action<int, int, string> reportProgress, Func<bool> cancellationRequested)
+        {
+            Microsoft.Office.Interop.Word.Shapes shapes = null;
+            try
+            {
+                shapes = document.Shapes;
+                int count = shapes.Count;
+                for (int index = 1; index <= count; index++)
+                {
+                    ThrowIfCancelled(cancellationRequested);
+                    Microsoft.Office.Interop.Word.Shape shape = null;
+                    Microsoft.Office.Interop.Word.TextFrame frame = null;
+                    Microsoft.Office.Interop.Word.Range textRange = null;
+                    try
+                    {
+                        shape = shapes[index];
+                        frame = shape.TextFrame;
+                        if (frame.HasText == 0) { continue; }
+                        textRange = frame.TextRange;
+                    }
+                    catch (COMException) { continue; }
+                    finally { ComRelease.Final(frame); ComRelease.Final(shape); }
+                    // BuildPlan owns the text range from here, as it owns the body root.
+                    plans.Add(BuildPlan(textRange, settings, settings.Scope == DocumentFontScope.MainBody, result, reportProgress, cancellationRequested));
+                    result.ProcessedTextBoxes++;
+                }
+            }
+            finally { ComRelease.Final(shapes); }
+        }
+
+        /// <summary>
         /// Any field or equation in the paragraph excludes the whole paragraph, and a COM failure
         /// is treated as protected.
         /// </summary>
@@ -200,6 +235,34 @@ namespace PrideDor.WordAddIn.Services
             internal int Start { get; set; }
             internal int End { get; set; }
         }
+    }
+
+    /// <summary>
+    /// What the font dialog collects: the scope, the Chinese (far-east) and Western font names,
+    /// whether headings keep their fonts and whether text boxes are included.
+    /// </summary>
+    internal sealed class DocumentFontSettings
+    {
+        internal DocumentFontScope Scope { get; set; }
+        internal string ChineseFontName { get; set; }
+        internal string WesternFontName { get; set; }
+        internal bool PreserveHeadingFonts { get; set; }
+        internal bool IncludeTextBoxes { get; set; }
+    }
+
+    /// <summary>
+    /// Counts from one run: paragraphs planned and their characters, font writes made, text boxes
+    /// included, and paragraphs skipped as headings, table text or protected content.
+    /// </summary>
+    internal sealed class DocumentFontResult
+    {
+        internal int ProcessedParagraphs { get; set; }
+        internal int CoveredCharacters { get; set; }
+        internal int ChangedRanges { get; set; }
+        internal int ProcessedTextBoxes { get; set; }
+        internal int SkippedHeadings { get; set; }
+        internal int SkippedTables { get; set; }
+        internal int SkippedProtectedContent { get; set; }
     }
 
     internal static class ComRelease

@@ -56,7 +56,7 @@ namespace PrideDor.WordAddIn.Services
         /// <summary>
         /// Collects picture entries from the inline and floating collections and returns them in
         /// document order. A selection is used only when it lies in the main text story; otherwise
-        /// hasSelection stays false, and a SelectedParagraphs scope then matches no inline picture.
+        /// hasSelection stays false, and a Selection scope then matches no inline picture.
         /// </summary>
         internal List<PictureToolEntry> Capture(
             WordDocument document,
@@ -835,7 +835,7 @@ namespace PrideDor.WordAddIn.Services
                             continue;
                         }
 
-                        if (scope == PictureScope.SelectedParagraphs &&
+                        if (scope == PictureScope.Selection &&
                             (!hasSelection ||
                              !Matches(range.Start, range.End, selectionStart, selectionEnd)))
                         {
@@ -863,6 +863,123 @@ namespace PrideDor.WordAddIn.Services
         }
 
         /// <summary>
+        /// The floating counterpart of CaptureInlineShapes: picture shapes anchored in the main
+        /// story, matched against the selection by their anchor range.
+        /// </summary>
+        private static void CaptureFloatingShapes(
+            WordDocument document,
+            PictureScope scope,
+            bool hasSelection,
+            int selectionStart,
+            int selectionEnd,
+            List<PictureToolEntry> entries)
+        {
+            Microsoft.Office.Interop.Word.Shapes shapes = null;
+            try
+            {
+                shapes = document.Shapes;
+                int count = shapes.Count;
+                for (int index = 1; index <= count; index++)
+                {
+                    Microsoft.Office.Interop.Word.Shape shape = null;
+                    WordRange anchor = null;
+                    try
+                    {
+                        shape = shapes[index];
+                        if (!IsPicture(shape.Type))
+                        {
+                            continue;
+                        }
+
+                        anchor = shape.Anchor;
+                        if (anchor.StoryType != Microsoft.Office.Interop.Word.WdStoryType.wdMainTextStory)
+                        {
+                            continue;
+                        }
+
+                        if (scope == PictureScope.Selection &&
+                            (!hasSelection ||
+                             !Matches(anchor.Start, anchor.End, selectionStart, selectionEnd)))
+                        {
+                            continue;
+                        }
+
+                        entries.Add(new PictureToolEntry(shape, anchor.Start));
+                        // Ownership passes to the entry, so the finally block must not release
+                        // this shape.
+                        shape = null;
+                    }
+                    finally
+                    {
+                        ComRelease.Final(anchor);
+                        ComRelease.Final(shape);
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(shapes);
+            }
+        }
+
+        /// <summary>
+        /// Counts the main story's inline and floating pictures by the rules the capture passes
+        /// use; nothing is selected yet.
+        /// </summary>
+        private static PictureSelectionResult CountPictures(WordDocument document)
+        {
+            var result = new PictureSelectionResult();
+            List<PictureToolEntry> entries = new List<PictureToolEntry>();
+            try
+            {
+                CaptureInlineShapes(document, PictureScope.Document, false, 0, 0, entries);
+                result.InlineCount = entries.Count;
+                CaptureFloatingShapes(document, PictureScope.Document, false, 0, 0, entries);
+                result.FloatingCount = entries.Count - result.InlineCount;
+                return result;
+            }
+            finally
+            {
+                foreach (PictureToolEntry entry in entries)
+                {
+                    entry.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Builds one native selection of the main story's floating pictures: the first picture
+        /// replaces the selection and each later one is added to it.
+        /// </summary>
+        private static void SelectAllFloatingPictures(
+            WordDocument document,
+            int total,
+            Action<int, int> progress)
+        {
+            List<PictureToolEntry> entries = new List<PictureToolEntry>();
+            try
+            {
+                CaptureFloatingShapes(document, PictureScope.Document, false, 0, 0, entries);
+                for (int index = 0; index < entries.Count; index++)
+                {
+                    object replace = index == 0;
+                    entries[index].Shape.Select(replace);
+                    if (progress != null)
+                    {
+                        progress(index + 1, total);
+                    }
+                }
+            }
+            finally
+            {
+                foreach (PictureToolEntry entry in entries)
+                {
+                    entry.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
         /// A collapsed selection matches a picture whose range contains the caret, including at
         /// either edge. A real selection matches any picture that overlaps it; a picture that only
         /// touches an edge does not match.
@@ -880,6 +997,12 @@ namespace PrideDor.WordAddIn.Services
         {
             return type == Microsoft.Office.Interop.Word.WdInlineShapeType.wdInlineShapePicture ||
                    type == Microsoft.Office.Interop.Word.WdInlineShapeType.wdInlineShapeLinkedPicture;
+        }
+
+        private static bool IsPicture(Microsoft.Office.Core.MsoShapeType type)
+        {
+            return type == Microsoft.Office.Core.MsoShapeType.msoPicture ||
+                   type == Microsoft.Office.Core.MsoShapeType.msoLinkedPicture;
         }
 
         private static Microsoft.Office.Interop.Word.WdColor ToWordColor(Color color)

@@ -854,6 +854,111 @@ namespace PrideDor.WordAddIn.Services
             return result.AsReadOnly();
         }
 
+        /// <summary>
+        /// The Normal style's font size, which the inserted body text takes.
+        /// </summary>
+        private static float CaptureBodyFontSize(Microsoft.Office.Interop.Word.Document document)
+        {
+            Microsoft.Office.Interop.Word.Styles styles = null;
+            Microsoft.Office.Interop.Word.Style normalStyle = null;
+            Microsoft.Office.Interop.Word.Font font = null;
+            try
+            {
+                styles = document.Styles;
+                object normal = Microsoft.Office.Interop.Word.WdBuiltinStyle.wdStyleNormal;
+                normalStyle = styles[normal];
+                font = normalStyle.Font;
+                return font.Size;
+            }
+            finally
+            {
+                ComRelease.Final(font);
+                ComRelease.Final(normalStyle);
+                ComRelease.Final(styles);
+            }
+        }
+
+        /// <summary>
+        /// Paragraph formatting of the body picture nearest the insertion point, preferring the
+        /// pictures before it (see GetFormattingSampleDistance); null when the target has none.
+        /// Pictures in tables follow their table and are no sample.
+        /// </summary>
+        private static TargetImageFormattingProfile CaptureNearestImageFormatting(
+            Microsoft.Office.Interop.Word.Document document,
+            int insertionPosition)
+        {
+            Microsoft.Office.Interop.Word.InlineShapes inlineShapes = null;
+            Microsoft.Office.Interop.Word.InlineShape inlineShape = null;
+            Microsoft.Office.Interop.Word.Range shapeRange = null;
+            Microsoft.Office.Interop.Word.Range nearestRange = null;
+            try
+            {
+                inlineShapes = document.InlineShapes;
+                var count = inlineShapes.Count;
+                var nearestDistance = long.MaxValue;
+                var nearestStart = 0;
+                var nearestEnd = 0;
+                for (var index = 1; index <= count; index++)
+                {
+                    try
+                    {
+                        inlineShape = inlineShapes[index];
+                        if (!IsPictureShape(inlineShape.Type))
+                        {
+                            continue;
+                        }
+
+                        shapeRange = inlineShape.Range;
+                        if (shapeRange.get_Information(
+                                Microsoft.Office.Interop.Word.WdInformation.wdWithInTable))
+                        {
+                            continue;
+                        }
+
+                        var distance = GetFormattingSampleDistance(shapeRange.Start, shapeRange.End, insertionPosition);
+                        if (distance < nearestDistance)
+                        {
+                            nearestDistance = distance;
+                            nearestStart = shapeRange.Start;
+                            nearestEnd = shapeRange.End;
+                        }
+                    }
+                    finally
+                    {
+                        ComRelease.Final(shapeRange);
+                        shapeRange = null;
+                        ComRelease.Final(inlineShape);
+                        inlineShape = null;
+                    }
+                }
+
+                if (nearestDistance == long.MaxValue)
+                {
+                    return null;
+                }
+
+                nearestRange = document.Range(nearestStart, nearestEnd);
+                return CaptureImageParagraphFormatting(nearestRange);
+            }
+            catch (COMException)
+            {
+                return null;
+            }
+            finally
+            {
+                ComRelease.Final(nearestRange);
+                ComRelease.Final(shapeRange);
+                ComRelease.Final(inlineShape);
+                ComRelease.Final(inlineShapes);
+            }
+        }
+
+        private static bool IsPictureShape(Microsoft.Office.Interop.Word.WdInlineShapeType type)
+        {
+            return type == Microsoft.Office.Interop.Word.WdInlineShapeType.wdInlineShapePicture ||
+                   type == Microsoft.Office.Interop.Word.WdInlineShapeType.wdInlineShapeLinkedPicture;
+        }
+
         private static TargetImageFormattingProfile CaptureImageParagraphFormatting(Microsoft.Office.Interop.Word.Range imageRange)
         {
             Microsoft.Office.Interop.Word.Paragraphs paragraphs = null;
@@ -951,6 +1056,77 @@ namespace PrideDor.WordAddIn.Services
                 document,
                 insertedRange,
                 targetFormatting?.Image);
+        }
+
+        /// <summary>
+        /// The parts of the inserted range that the body formatting leaves alone: its tables and
+        /// the paragraphs holding inline pictures, which the table and picture formatting handle.
+        /// Clipped to the range, sorted and merged.
+        /// </summary>
+        private static IReadOnlyList<FormattingInterval> ReadProtectedFormattingIntervals(
+            Microsoft.Office.Interop.Word.Document document,
+            Microsoft.Office.Interop.Word.Range insertedRange)
+        {
+            var intervals = new List<FormattingInterval>();
+            var minimum = insertedRange.Start;
+            var maximum = insertedRange.End;
+            Microsoft.Office.Interop.Word.Tables tables = null;
+            Microsoft.Office.Interop.Word.Table table = null;
+            Microsoft.Office.Interop.Word.Range tableRange = null;
+            Microsoft.Office.Interop.Word.InlineShapes inlineShapes = null;
+            Microsoft.Office.Interop.Word.InlineShape inlineShape = null;
+            Microsoft.Office.Interop.Word.Range shapeRange = null;
+            try
+            {
+                tables = insertedRange.Tables;
+                var tableCount = tables.Count;
+                for (var index = 1; index <= tableCount; index++)
+                {
+                    try
+                    {
+                        table = tables[index];
+                        tableRange = table.Range;
+                        AddFormattingInterval(intervals, tableRange.Start, tableRange.End, minimum, maximum);
+                    }
+                    finally
+                    {
+                        ComRelease.Final(tableRange);
+                        tableRange = null;
+                        ComRelease.Final(table);
+                        table = null;
+                    }
+                }
+
+                inlineShapes = insertedRange.InlineShapes;
+                var shapeCount = inlineShapes.Count;
+                for (var index = 1; index <= shapeCount; index++)
+                {
+                    try
+                    {
+                        inlineShape = inlineShapes[index];
+                        shapeRange = inlineShape.Range;
+                        AddParagraphInterval(intervals, shapeRange, minimum, maximum);
+                    }
+                    finally
+                    {
+                        ComRelease.Final(shapeRange);
+                        shapeRange = null;
+                        ComRelease.Final(inlineShape);
+                        inlineShape = null;
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(shapeRange);
+                ComRelease.Final(inlineShape);
+                ComRelease.Final(inlineShapes);
+                ComRelease.Final(tableRange);
+                ComRelease.Final(table);
+                ComRelease.Final(tables);
+            }
+
+            return MergeFormattingIntervals(intervals).AsReadOnly();
         }
 
         private static void AddParagraphInterval(
@@ -1693,6 +1869,58 @@ namespace PrideDor.WordAddIn.Services
             }
         }
 
+        /// <summary>
+        /// Gives each inserted picture paragraph outside tables the target's picture paragraph
+        /// formatting (or centred Normal when the target has no picture). Only pictures are fitted
+        /// to the text width; charts and embedded objects keep their size.
+        /// </summary>
+        private static void ApplyInsertedImageFormatting(
+            Microsoft.Office.Interop.Word.Document document,
+            Microsoft.Office.Interop.Word.Range insertedRange,
+            TargetImageFormattingProfile profile)
+        {
+            var formattedParagraphs = new HashSet<int>();
+            Microsoft.Office.Interop.Word.InlineShapes inlineShapes = null;
+            Microsoft.Office.Interop.Word.InlineShape inlineShape = null;
+            Microsoft.Office.Interop.Word.Range shapeRange = null;
+            try
+            {
+                inlineShapes = insertedRange.InlineShapes;
+                var count = inlineShapes.Count;
+                for (var index = 1; index <= count; index++)
+                {
+                    try
+                    {
+                        inlineShape = inlineShapes[index];
+                        shapeRange = inlineShape.Range;
+                        FormatImageParagraph(
+                            document,
+                            shapeRange,
+                            profile,
+                            formattedParagraphs,
+                            IsPictureShape(inlineShape.Type));
+                    }
+                    catch (COMException)
+                    {
+                        // One picture paragraph Word cannot format does not stop the others.
+                    }
+                    finally
+                    {
+                        ComRelease.Final(shapeRange);
+                        shapeRange = null;
+                        ComRelease.Final(inlineShape);
+                        inlineShape = null;
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(shapeRange);
+                ComRelease.Final(inlineShape);
+                ComRelease.Final(inlineShapes);
+            }
+        }
+
         private static void FormatImageParagraph(
             Microsoft.Office.Interop.Word.Document document,
             Microsoft.Office.Interop.Word.Range imageRange,
@@ -2364,6 +2592,118 @@ namespace PrideDor.WordAddIn.Services
                 ComRelease.Final(paragraphRange);
                 ComRelease.Final(documentRange);
             }
+        }
+
+        /// <summary>
+        /// The local names of the document's styles, taken before the paste so that the styles it
+        /// brings in can be told apart.
+        /// </summary>
+        private static HashSet<string> ReadStyleNames(Microsoft.Office.Interop.Word.Document document)
+        {
+            var names = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+            Microsoft.Office.Interop.Word.Styles styles = null;
+            Microsoft.Office.Interop.Word.Style style = null;
+            try
+            {
+                styles = document.Styles;
+                var count = styles.Count;
+                for (var index = 1; index <= count; index++)
+                {
+                    try
+                    {
+                        object styleIndex = index;
+                        style = styles[styleIndex];
+                        var name = style.NameLocal;
+                        if (!string.IsNullOrWhiteSpace(name))
+                        {
+                            names.Add(name);
+                        }
+                    }
+                    finally
+                    {
+                        ComRelease.Final(style);
+                        style = null;
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(style);
+                ComRelease.Final(styles);
+            }
+
+            return names;
+        }
+
+        /// <summary>
+        /// Deletes the custom styles the paste brought in, after moving their uses in the inserted
+        /// range to Normal, and returns how many went. Built-in styles stay, and so does a style
+        /// Word refuses to delete.
+        /// </summary>
+        private static int RemoveNewForeignStyles(
+            Microsoft.Office.Interop.Word.Document document,
+            ISet<string> preInsertionStyleNames,
+            Microsoft.Office.Interop.Word.Range insertedRange)
+        {
+            var foreignNames = new List<string>();
+            var removed = 0;
+            Microsoft.Office.Interop.Word.Styles styles = null;
+            Microsoft.Office.Interop.Word.Style style = null;
+            try
+            {
+                styles = document.Styles;
+                var count = styles.Count;
+                for (var index = 1; index <= count; index++)
+                {
+                    try
+                    {
+                        object styleIndex = index;
+                        style = styles[styleIndex];
+                        var name = style.NameLocal;
+                        if (!string.IsNullOrWhiteSpace(name) &&
+                            !style.BuiltIn &&
+                            !preInsertionStyleNames.Contains(name))
+                        {
+                            foreignNames.Add(name);
+                        }
+                    }
+                    finally
+                    {
+                        ComRelease.Final(style);
+                        style = null;
+                    }
+                }
+
+                // Deleted by name after the walk: deleting a linked style can take its partner
+                // with it, which would shift the indexes of a walk still under way.
+                for (var index = 0; index < foreignNames.Count; index++)
+                {
+                    try
+                    {
+                        object styleName = foreignNames[index];
+                        style = styles[styleName];
+                        TryReplaceForeignStyleUses(insertedRange, style);
+                        style.Delete();
+                        removed++;
+                    }
+                    catch (COMException)
+                    {
+                        // Already gone with its linked partner, or not deletable: kept as is.
+                    }
+                    finally
+                    {
+                        ComRelease.Final(style);
+                        style = null;
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(style);
+                ComRelease.Final(styles);
+            }
+
+            return removed;
         }
 
         private static bool TryReplaceForeignStyleUses(

@@ -393,6 +393,28 @@ internal sealed class TableToolsService
         finally { ComRelease.Final(floating); ComRelease.Final(inline); }
     }
 
+    /// <summary>
+    /// Null when the table can take the action, else the reason it is skipped. Transposing needs
+    /// a rectangular grid. Unifying format takes the template's first cell as the pattern for
+    /// every cell, so the template and each target must be a uniform grid too. The other actions
+    /// work cell by cell on any table.
+    /// </summary>
+    internal string GetSkipReason(Word.Table table, TableToolOptions options)
+    {
+        if (options is null) throw new ArgumentNullException(nameof(options));
+        if (table is null) return "表格已不存在";
+        switch (options.Action)
+        {
+            case TableToolAction.Transpose:
+                return CheckRectangular(table);
+            case TableToolAction.UnifyFormat:
+                try { return table.Uniform ? null : "含合并或拆分单元格"; }
+                catch (COMException) { return "无法安全读取行列结构"; }
+            default:
+                return null;
+        }
+    }
+
     private static string CheckRectangular(Word.Table table)
     {
         Word.Rows rows = null;
@@ -467,25 +489,25 @@ internal sealed class TableToolsService
             case TableToolAction.RemoveEmptyParagraphs:
                 ForEachCell(table, (cell, range) => RemoveEmptyParagraphs(range, checkpoint, changed), checkpoint);
                 break;
-            case TableToolAction.RepeatFirstRow:
+            case TableToolAction.RepeatHeader:
                 RepeatFirstHeader(table, changed);
                 break;
-            case TableToolAction.AllowBreak:
-            case TableToolAction.DenyBreak:
+            case TableToolAction.AllowRowSplit:
+            case TableToolAction.PreventRowSplit:
                 Word.Rows paginationRows = null;
                 try
                 {
                     paginationRows = table.Rows;
                     // AllowBreakAcrossPages uses the Word integers −1 for true and 0 for false.
-                    var allow = options.Action == TableToolAction.AllowBreak ? -1 : 0;
+                    var allow = options.Action == TableToolAction.AllowRowSplit ? -1 : 0;
                     Set(() => paginationRows.AllowBreakAcrossPages, value => paginationRows.AllowBreakAcrossPages = value, allow, changed);
                 }
                 finally { ComRelease.Final(paginationRows); }
                 break;
-            case TableToolAction.NormalizeParagraph:
-            case TableToolAction.ForceCenter:
+            case TableToolAction.AlignLeft:
+            case TableToolAction.Center:
             case TableToolAction.SmartAlign:
-            case TableToolAction.ResetIndent:
+            case TableToolAction.ClearIndents:
                 ForEachCell(table, (cell, range) =>
                 {
                     // 智能对齐跳过含图片的单元格。
@@ -494,13 +516,13 @@ internal sealed class TableToolsService
                     try
                     {
                         paragraph = range.ParagraphFormat;
-                        // Indents are cleared before alignment. The ResetIndent action stops right
+                        // Indents are cleared before alignment. The ClearIndents action stops right
                         // after this step and leaves alignment untouched.
-                        if (options.ClearIndents || options.Action == TableToolAction.ResetIndent)
+                        if (options.ClearIndents || options.Action == TableToolAction.ClearIndents)
                             ResetIndents(paragraph, changed);
-                        if (options.Action == TableToolAction.ResetIndent) return;
+                        if (options.Action == TableToolAction.ClearIndents) return;
 
-                        var center = options.Action == TableToolAction.ForceCenter;
+                        var center = options.Action == TableToolAction.Center;
                         if (options.Action == TableToolAction.SmartAlign)
                         {
                             Word.Range textRange = null;
@@ -528,7 +550,7 @@ internal sealed class TableToolsService
                     finally { ComRelease.Final(paragraph); }
                 }, checkpoint);
                 break;
-            case TableToolAction.StandardizeText:
+            case TableToolAction.SetFont:
                 ForEachCell(table, (cell, range) =>
                 {
                     Word.Font font = null;
@@ -547,10 +569,10 @@ internal sealed class TableToolsService
             case TableToolAction.FullGrid:
                 SetFullGrid(table, changed);
                 break;
-            case TableToolAction.DisableAutoFit:
+            case TableToolAction.LockWidth:
                 Set(() => table.AllowAutoFit, value => table.AllowAutoFit = value, false, changed);
                 break;
-            case TableToolAction.EnableAutoFit:
+            case TableToolAction.UnlockWidth:
                 Set(() => table.AllowAutoFit, value => table.AllowAutoFit = value, true, changed);
                 break;
             case TableToolAction.FitWindow:
@@ -559,17 +581,17 @@ internal sealed class TableToolsService
                 table.AutoFitBehavior(Word.WdAutoFitBehavior.wdAutoFitWindow);
                 changed?.Invoke();
                 break;
-            case TableToolAction.FitContent:
+            case TableToolAction.FitContents:
                 table.AutoFitBehavior(Word.WdAutoFitBehavior.wdAutoFitContent);
                 changed?.Invoke();
                 break;
-            case TableToolAction.FixedHeight:
-            case TableToolAction.AutoHeight:
+            case TableToolAction.LockHeight:
+            case TableToolAction.UnlockHeight:
                 Word.Rows heightRows = null;
                 try
                 {
                     heightRows = table.Rows;
-                    if (options.Action == TableToolAction.FixedHeight)
+                    if (options.Action == TableToolAction.LockHeight)
                     {
                         // Centimetres are converted to points at 72 points per 2.54 cm, so 1 cm is
                         // about 28.35 pt.
@@ -591,7 +613,7 @@ internal sealed class TableToolsService
                 }
                 finally { ComRelease.Final(heightRows); }
                 break;
-            case TableToolAction.ApplyTemplate:
+            case TableToolAction.UnifyFormat:
                 if (template is null) throw new InvalidOperationException("未读取格式模板。");
                 template.Apply(table, options, checkpoint, changed);
                 break;

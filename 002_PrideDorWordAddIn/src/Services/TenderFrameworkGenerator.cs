@@ -80,7 +80,7 @@ namespace PrideDor.WordAddIn.Services
         /// </summary>
         private IReadOnlyList<StyleDefinition> ReadStyleDefinitions(TenderFrameworkStyleChoice choice, Word.Document currentDocument)
         {
-            if (choice == null || choice.Mode == TenderFrameworkStyleMode.Standard)
+            if (choice == null || choice.Mode == TenderFrameworkStyleMode.Default)
             {
                 return null;
             }

@@ -484,6 +484,81 @@ namespace PrideDor.WordAddIn.Services
         }
 
         /// <summary>
+        /// Shows the source document and selects the candidate's span, so the user can check it
+        /// against the original. A source opened hidden gets its window shown.
+        /// </summary>
+        internal void Locate(TenderFrameworkCandidate candidate)
+        {
+            EnsureOpen();
+            if (candidate == null)
+            {
+                throw new ArgumentNullException("candidate");
+            }
+
+            Word.Window window = null;
+            Word.Range range = null;
+            try
+            {
+                window = document.ActiveWindow;
+                window.Visible = true;
+                document.Activate();
+                range = document.Range(candidate.SourceStart, candidate.SourceEnd);
+                range.Select();
+                window.ScrollIntoView(range, true);
+            }
+            finally
+            {
+                ComRelease.Final(range);
+                ComRelease.Final(window);
+            }
+        }
+
+        /// <summary>
+        /// Uses the source when the user already has that file open, without taking ownership, so
+        /// Dispose leaves it open. Otherwise opens it hidden and read-only, with alerts off so no
+        /// prompt can stop the open; the previous alert level is restored in every case.
+        /// </summary>
+        private void OpenSource()
+        {
+            Word.Documents documents = null;
+            var previousAlerts = application.DisplayAlerts;
+            try
+            {
+                application.DisplayAlerts = Word.WdAlertLevel.wdAlertsNone;
+                documents = application.Documents;
+                foreach (Word.Document openDocument in documents)
+                {
+                    if (document == null
+                        && string.Equals(openDocument.FullName, sourcePath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        document = openDocument;
+                        continue;
+                    }
+
+                    ComRelease.Final(openDocument);
+                }
+
+                if (document == null)
+                {
+                    document = documents.Open(
+                        sourcePath,
+                        ConfirmConversions: false,
+                        ReadOnly: true,
+                        AddToRecentFiles: false,
+                        Visible: false,
+                        OpenAndRepair: false,
+                        NoEncodingDialog: true);
+                    ownsDocument = true;
+                }
+            }
+            finally
+            {
+                application.DisplayAlerts = previousAlerts;
+                ComRelease.Final(documents);
+            }
+        }
+
+        /// <summary>
         /// Safe to call more than once. A document this session opened is closed without saving. A
         /// document it did not open is only released, never closed.
         /// </summary>

@@ -32,6 +32,118 @@ namespace PrideDor.WordAddIn.Services
         }
 
         /// <summary>
+        /// Lists the document's styles that can be imported: the catalog built-ins (required), the
+        /// styles the package at path actually uses and the custom quick styles. Styles sharing a
+        /// name are merged, keeping the preferred one in the place of the first.
+        /// </summary>
+        internal IReadOnlyList<ImportableWordStyle> Read(Microsoft.Office.Interop.Word.Document document, string path)
+        {
+            if (document == null) { throw new ArgumentNullException("document"); }
+
+            IReadOnlyDictionary<string, string> requiredNames = WordStyleApplier.CreateStyleNameMap(document);
+            // The package names styles by their XML names ("heading 1"); the catalog ones are
+            // turned into this document's local names so both spellings are found.
+            HashSet<string> usedNames = new OpenXmlStyleUsageReader().ReadUsedStyleNames(path);
+            foreach (KeyValuePair<string, string> required in requiredNames)
+            {
+                foreach (StyleMap map in StyleMap.All)
+                {
+                    if (map.Key == required.Value && usedNames.Contains(map.XmlName)) { usedNames.Add(required.Key); }
+                }
+            }
+
+            var result = new List<ImportableWordStyle>();
+            var indexByName = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
+            Styles styles = null;
+            try
+            {
+                styles = document.Styles;
+                int count = styles.Count;
+                for (int index = 1; index <= count; index++)
+                {
+                    Style style = null;
+                    try
+                    {
+                        object styleIndex = index;
+                        style = styles[styleIndex];
+                        string name = style.NameLocal;
+                        if (string.IsNullOrWhiteSpace(name)) { continue; }
+                        name = name.Trim();
+                        bool builtIn = style.BuiltIn;
+                        bool quickStyle = style.QuickStyle;
+                        bool inUse = usedNames.Contains(name);
+                        if (!ShouldIncludeStyle(requiredNames.ContainsKey(name), inUse, builtIn, quickStyle)) { continue; }
+
+                        WdStyleType type = style.Type;
+                        var candidate = new ImportableWordStyle
+                        {
+                            Name = name,
+                            TypeName = GetTypeName(type),
+                            BuiltIn = builtIn,
+                            InUse = inUse,
+                            QuickStyle = quickStyle,
+                            Visible = style.Visibility && !style.Hidden,
+                            Priority = style.Priority
+                        };
+                        ReadFont(style, type, candidate);
+
+                        int existing;
+                        if (!indexByName.TryGetValue(name, out existing))
+                        {
+                            indexByName.Add(name, result.Count);
+                            result.Add(candidate);
+                        }
+                        else if (IsPreferred(candidate, result[existing]))
+                        {
+                            result[existing] = candidate;
+                        }
+                    }
+                    catch (System.Runtime.InteropServices.COMException)
+                    {
+                        // A style Word cannot describe is not offered for import.
+                    }
+                    finally
+                    {
+                        ComRelease.Final(style);
+                    }
+                }
+            }
+            finally
+            {
+                ComRelease.Final(styles);
+            }
+
+            return result.AsReadOnly();
+        }
+
+        /// <summary>
+        /// The font is shown for paragraph, character and linked styles only; table and list styles
+        /// are listed without one.
+        /// </summary>
+        private static void ReadFont(Style style, WdStyleType type, ImportableWordStyle target)
+        {
+            if (type == WdStyleType.wdStyleTypeTable || type == WdStyleType.wdStyleTypeList) { return; }
+
+            Microsoft.Office.Interop.Word.Font font = null;
+            try
+            {
+                font = style.Font;
+                target.FontName = string.IsNullOrWhiteSpace(font.NameFarEast) ? font.Name : font.NameFarEast;
+                target.FontSize = font.Size;
+                // Word reports True as -1; a mixed value (9999999) counts as off here.
+                int bold = font.Bold, italic = font.Italic;
+                target.Bold = bold == -1 || bold == 1;
+                target.Italic = italic == -1 || italic == 1;
+                int color = (int)font.Color;
+                target.Color = color == 9999999 || color == (int)WdColor.wdColorAutomatic ? Color.Empty : ColorTranslator.FromOle(color);
+            }
+            finally
+            {
+                ComRelease.Final(font);
+            }
+        }
+
+        /// <summary>
         /// Built-in styles are listed only when required or actually used; custom styles also
         /// qualify when marked as quick styles.
         /// </summary>

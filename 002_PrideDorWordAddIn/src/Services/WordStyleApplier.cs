@@ -136,6 +136,230 @@ internal sealed partial class WordStyleApplier
     }
 
     /// <summary>
+    /// Writes every definition onto its built-in style in this document; nothing is copied from a
+    /// file and nothing is promoted. A bad set throws before any style is touched.
+    /// </summary>
+    internal void ApplyDefinitions(
+        Word.Document document,
+        IReadOnlyList<StyleDefinition> definitions)
+    {
+        if (document is null)
+        {
+            throw new ArgumentNullException(nameof(document));
+        }
+
+        ValidateDefinitions(definitions);
+        ApplySelectedBuiltInDefinitions(
+            document,
+            definitions,
+            new HashSet<string>(GetDefinitionNames(definitions), StringComparer.CurrentCultureIgnoreCase));
+    }
+
+    /// <summary>
+    /// Writes the definitions whose display name is selected onto the document's built-in styles
+    /// of their keys; the others are left as they are.
+    /// </summary>
+    private static void ApplySelectedBuiltInDefinitions(
+        Word.Document document,
+        IReadOnlyList<StyleDefinition> definitions,
+        ISet<string> selectedStyleNames)
+    {
+        Word.Styles? styles = null;
+        try
+        {
+            styles = document.Styles;
+            for (var index = 0; index < definitions.Count; index++)
+            {
+                var definition = definitions[index];
+                if (!selectedStyleNames.Contains(NormalizeStyleName(definition.DisplayName)))
+                {
+                    continue;
+                }
+
+                Word.Style? style = null;
+                Word.Font? font = null;
+                Word.ParagraphFormat? paragraph = null;
+                try
+                {
+                    object builtIn = StyleMap.GetBuiltIn(definition.Key);
+                    style = styles[builtIn];
+                    ApplyDefinition(style, definition, out font, out paragraph);
+                }
+                finally
+                {
+                    ComRelease.Final(paragraph);
+                    ComRelease.Final(font);
+                    ComRelease.Final(style);
+                }
+            }
+        }
+        finally
+        {
+            ComRelease.Final(styles);
+        }
+    }
+
+    /// <summary>
+    /// Puts the selected styles in the gallery: catalog styles take their fixed slots, the others
+    /// follow in selection order. Returns the names promoted; a name the document does not hold
+    /// is left out.
+    /// </summary>
+    private static IReadOnlyList<string> PromoteBuiltInStyles(
+        Word.Document document,
+        IReadOnlyList<StyleDefinition> definitions,
+        IReadOnlyList<string> selectedStyleNames)
+    {
+        var keysByName = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+        for (var index = 0; index < definitions.Count; index++)
+        {
+            keysByName[NormalizeStyleName(definitions[index].DisplayName)] = definitions[index].Key;
+        }
+
+        var promoted = new List<string>(selectedStyleNames.Count);
+        var seen = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+        var additionalIndex = 0;
+        Word.Styles? styles = null;
+        try
+        {
+            styles = document.Styles;
+            for (var index = 0; index < selectedStyleNames.Count; index++)
+            {
+                var name = NormalizeStyleName(selectedStyleNames[index]);
+                if (name.Length == 0 || !seen.Add(name))
+                {
+                    continue;
+                }
+
+                Word.Style? style = null;
+                try
+                {
+                    var isCatalogStyle = keysByName.TryGetValue(name, out var key);
+                    object styleIndex = isCatalogStyle ? StyleMap.GetBuiltIn(key!) : name;
+                    style = styles[styleIndex];
+                    PromoteStyleToGallery(
+                        style,
+                        isCatalogStyle ? GetGalleryPriority(key!) : GetAdditionalGalleryPriority(additionalIndex++));
+                    promoted.Add(name);
+                }
+                catch (COMException)
+                {
+                    // The style is not in the document (its copy did not arrive): not reported.
+                }
+                finally
+                {
+                    ComRelease.Final(style);
+                }
+            }
+        }
+        finally
+        {
+            ComRelease.Final(styles);
+        }
+
+        return promoted.AsReadOnly();
+    }
+
+    /// <summary>
+    /// Counts the named styles that show in Home → Styles; names the document does not hold and
+    /// repeats are not counted.
+    /// </summary>
+    internal int CountStylesAvailableInHomeGallery(
+        Word.Document document,
+        IReadOnlyList<string> styleNames)
+    {
+        if (document is null)
+        {
+            throw new ArgumentNullException(nameof(document));
+        }
+
+        if (styleNames is null)
+        {
+            throw new ArgumentNullException(nameof(styleNames));
+        }
+
+        var count = 0;
+        var seen = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+        Word.Styles? styles = null;
+        try
+        {
+            styles = document.Styles;
+            for (var index = 0; index < styleNames.Count; index++)
+            {
+                var name = NormalizeStyleName(styleNames[index]);
+                if (name.Length == 0 || !seen.Add(name))
+                {
+                    continue;
+                }
+
+                Word.Style? style = null;
+                try
+                {
+                    object styleIndex = name;
+                    style = styles[styleIndex];
+                    if (IsStyleAvailableInHomeGallery(style))
+                    {
+                        count++;
+                    }
+                }
+                catch (COMException)
+                {
+                }
+                finally
+                {
+                    ComRelease.Final(style);
+                }
+            }
+        }
+        finally
+        {
+            ComRelease.Final(styles);
+        }
+
+        return count;
+    }
+
+    /// <summary>
+    /// Maps the local name of each catalog built-in style in this document (e.g. "标题 1" in a
+    /// Chinese Word) to its catalog key; a style the document lacks is left out.
+    /// </summary>
+    internal static IReadOnlyDictionary<string, string> CreateStyleNameMap(Word.Document document)
+    {
+        var mapping = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+        Word.Styles? styles = null;
+        try
+        {
+            styles = document.Styles;
+            for (var index = 0; index < StyleMap.All.Count; index++)
+            {
+                Word.Style? style = null;
+                try
+                {
+                    object builtIn = StyleMap.All[index].BuiltIn;
+                    style = styles[builtIn];
+                    var name = NormalizeStyleName(style.NameLocal);
+                    if (name.Length > 0)
+                    {
+                        mapping[name] = StyleMap.All[index].Key;
+                    }
+                }
+                catch (COMException)
+                {
+                }
+                finally
+                {
+                    ComRelease.Final(style);
+                }
+            }
+        }
+        finally
+        {
+            ComRelease.Final(styles);
+        }
+
+        return mapping;
+    }
+
+    /// <summary>
     /// Maps each definition's display name to the style name used in the file's XML; definitions
     /// whose key has no StyleMap entry are left out.
     /// </summary>

@@ -1,0 +1,29 @@
+// Stand-in for Office core (Microsoft.Office.Core, office.dll): the ribbon interfaces the add-in
+// implements or receives, and COMAddIn (only aliased by the add-in). The Mso enums are in Enums.cs.
+namespace Microsoft.Office.Core
+{
+    /// <summary>Implemented by the add-in's ribbon; the host asks it for the ribbon XML.</summary>
+    public interface IRibbonExtensibility
+    {
+        string GetCustomUI(string RibbonID);
+    }
+
+    /// <summary>Passed by the host to a ribbon callback: the control that was used.</summary>
+    public interface IRibbonControl
+    {
+        string Id { get; }
+        string Tag { get; }
+        object Context { get; }
+    }
+
+    /// <summary>Passed by the host to the ribbon's onLoad callback.</summary>
+    public interface IRibbonUI
+    {
+        void Invalidate();
+        void InvalidateControl(string ControlID);
+    }
+
+    public class COMAddIn
+    {
+    }
+}

@@ -1,0 +1,56 @@
+// Stand-in for Word's object model (skeleton of types; members live in the other files).
+namespace Microsoft.Office.Interop.Word
+{
+    public partial class Application { }
+    public partial class Bookmark { }
+    public partial class Bookmarks { }
+    public partial class Border { }
+    public partial class Borders { }
+    public partial class Cell { }
+    public partial class Cells { }
+    public partial class ColorFormat { }
+    public partial class Column { }
+    public partial class Columns { }
+    public partial class Comments { }
+    public partial class ContentControls { }
+    public partial class Document { }
+    public partial class Documents { }
+    public partial class Editor { }
+    public partial class Editors { }
+    public partial class Field { }
+    public partial class Fields { }
+    public partial class Find { }
+    public partial class Font { }
+    public partial class InlineShape { }
+    public partial class InlineShapes { }
+    public partial class LineFormat { }
+    public partial class ListFormat { }
+    public partial class OMaths { }
+    public partial class PageSetup { }
+    public partial class Paragraph { }
+    public partial class ParagraphFormat { }
+    public partial class Paragraphs { }
+    public partial class PictureFormat { }
+    public partial class Range { }
+    public partial class Revision { }
+    public partial class Revisions { }
+    public partial class Row { }
+    public partial class Rows { }
+    public partial class Section { }
+    public partial class Sections { }
+    public partial class Selection { }
+    public partial class Settings { }
+    public partial class Shading { }
+    public partial class Shape { }
+    public partial class ShapeRange { }
+    public partial class Style { }
+    public partial class Table { }
+    public partial class TableOfContents { }
+    public partial class Tables { }
+    public partial class TablesOfContents { }
+    public partial class TextColumn { }
+    public partial class TextColumns { }
+    public partial class UndoRecord { }
+    public partial class Window { }
+    public partial class XMLMap { }
+}
