@@ -54,4 +54,19 @@ public class StartTests
         Assert.Contains("超级剪贴板", session.Dialogs.Messages[0]);
         Assert.Equal("Word小黑盒 " + typeof(PrideDorRibbon).Assembly.GetName().Version.ToString(3), session.Dialogs.Messages[1].Split('\r')[0]);
     }
+
+    [Fact]
+    public void AClickWhileAnotherCommandHoldsTheGateAsksToWait()
+    {
+        using var session = new AddInSession();
+        var document = session.NewDocument("第一段", "", "第二段");
+        Assert.True(AddInContext.Operations.TryEnter("文档体检", out var lease));
+        using (lease)
+        {
+            session.Click("OnBlankLines");
+        }
+
+        Assert.Equal(new[] { "Word小黑盒正在执行“文档体检”，请稍候。" }, session.Dialogs.Messages);
+        Assert.Equal(new[] { "第一段", "", "第二段" }, AddInSession.Paragraphs(document));
+    }
 }
