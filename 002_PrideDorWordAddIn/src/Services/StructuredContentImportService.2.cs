@@ -2558,29 +2558,34 @@ namespace PrideDor.WordAddIn.Services
 
                 paragraph = paragraphs[1];
                 paragraphRange = paragraph.Range;
-                if (string.IsNullOrWhiteSpace(TrimParagraphMarks(paragraphRange.Text)) ||
-                    requestedPosition <= paragraphRange.Start)
+                if (string.IsNullOrWhiteSpace(TrimParagraphMarks(paragraphRange.Text)))
                 {
+                    return paragraphRange.Start;
+                }
+
+                // The source is copied without its final paragraph mark, so its last paragraph
+                // takes the mark of the paragraph at the returned position. That paragraph is
+                // always a new empty one, or the last source paragraph would run into its text.
+                if (requestedPosition <= paragraphRange.Start)
+                {
+                    testRange = document.Range(paragraphRange.Start, paragraphRange.Start);
+                    testRange.InsertAfter("\r");
+                    documentChanged = true;
                     return paragraphRange.Start;
                 }
 
                 var visibleTextEnd = Math.Max(paragraphRange.Start, paragraphRange.End - 1);
                 if (requestedPosition >= visibleTextEnd)
                 {
-                    if (paragraphRange.End >= documentEnd)
-                    {
-                        testRange = document.Range(visibleTextEnd, visibleTextEnd);
-                        testRange.InsertAfter("\r");
-                        documentChanged = true;
-                        return visibleTextEnd + 1;
-                    }
-
-                    return paragraphRange.End;
+                    testRange = document.Range(visibleTextEnd, visibleTextEnd);
+                    testRange.InsertAfter("\r");
+                    documentChanged = true;
+                    return visibleTextEnd + 1;
                 }
 
                 testRange = document.Range(requestedPosition, requestedPosition);
                 documentChanged = true;
-                testRange.InsertAfter("\r");
+                testRange.InsertAfter("\r\r");
                 return requestedPosition + 1;
             }
             finally
