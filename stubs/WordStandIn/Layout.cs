@@ -2,8 +2,9 @@
 // the text's width (font size; wide CJK characters a full em, others half) against the text
 // width; a line is about 1.2 × the font size times the line spacing, plus space before/after;
 // a page holds the page height less the margins; '\f' and "page break before" start a page,
-// "keep with next"/"keep lines together" move a paragraph down; a table row is placed whole;
-// an inline picture makes its line as tall as itself. Range.Information, ComputeStatistics,
+// "keep with next"/"keep lines together" move a paragraph down; a table row that may break across
+// pages carries on at the top of the next page from its first line that does not fit, one that
+// may not is placed whole; an inline picture makes its line as tall as itself. Range.Information, ComputeStatistics,
 // GoTo, Repaginate and EnhMetaFileBits answer from this estimate.
 using System;
 using System.Collections.Generic;
@@ -146,7 +147,7 @@ namespace Microsoft.Office.Interop.Word
             public bool IsRow;
             public readonly List<MLine> Lines = new List<MLine>();
             public float Before, After, Height;
-            public bool PageBreakBefore, KeepWithNext, KeepTogether, BreakAfter;
+            public bool PageBreakBefore, KeepWithNext, KeepTogether, BreakAfter, AllowBreak;
         }
 
         public LayoutEngine(DocModel model)
@@ -167,6 +168,10 @@ namespace Microsoft.Office.Interop.Word
                 else { items.AddRange(MeasureTable((TableBlock)block, columnWidth)); }
             }
             Place(items);
+            // Split rows place their lines out of story order; LineAt looks them up by start.
+            var ordered = result.Lines.OrderBy(l => l.Start).ToList();
+            result.Lines.Clear();
+            result.Lines.AddRange(ordered);
             result.PageCount = result.Lines.Count == 0 ? 1 : result.Lines.Max(l => l.Page);
             return result;
         }
@@ -196,6 +201,11 @@ namespace Microsoft.Office.Interop.Word
             {
                 var item = items[k];
                 if (pendingBreak) { NextPage(); pendingBreak = false; }
+                if (item.IsRow && item.AllowBreak && y + item.Height > bodyHeight)
+                {
+                    PlaceSplitRow(item);
+                    continue;
+                }
                 if (item.IsRow)
                 {
                     if (y + item.Height > bodyHeight && y > 0f) { NextColumn(); }
@@ -229,6 +239,29 @@ namespace Microsoft.Office.Interop.Word
                 y += item.After;
                 if (item.BreakAfter) { pendingBreak = true; }
             }
+        }
+
+        /// <summary>
+        /// A row that does not fit: the lines that fit stay, the rest carry on at the top of the
+        /// next column or page, as often as needed; the end-of-row mark goes with the last part.
+        /// </summary>
+        private void PlaceSplitRow(Item item)
+        {
+            var rest = item.Lines.Where(l => !l.RowMark).OrderBy(l => l.Top).ToList();
+            float shift = 0f;
+            while (true)
+            {
+                float space = bodyHeight - y;
+                var fits = rest.Where(l => l.Top - shift + l.Height <= space).ToList();
+                if (fits.Count == rest.Count || (y <= 0f && fits.Count == 0)) { break; }
+                foreach (var line in fits) { Add(line, y + line.Top - shift); }
+                rest = rest.Except(fits).ToList();
+                if (fits.Count > 0) { shift = rest.Min(l => l.Top); }
+                NextColumn();
+            }
+            foreach (var line in rest) { Add(line, y + line.Top - shift); }
+            foreach (var mark in item.Lines.Where(l => l.RowMark)) { Add(mark, y); }
+            y += item.Height - shift;
         }
 
         private void Add(MLine line, float top)
@@ -383,7 +416,7 @@ namespace Microsoft.Office.Interop.Word
             var table = block.Table;
             foreach (var row in block.Rows)
             {
-                var item = new Item { IsRow = true };
+                var item = new Item { IsRow = true, AllowBreak = row.Row.AllowBreakAcrossPages };
                 float content = 0f;
                 float x = table.LeftIndent;
                 foreach (var cell in row.Cells)

@@ -293,9 +293,10 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
             return;
         }
 
-        // Index 0 is the "重点问题" filter. The page category turns on page, table and image checks
-        // together and shows all categories.
-        resultFilter.SelectedIndex = 0;
+        // Index 0 is the "重点问题" filter, index 1 "全部待处理": cleanup findings are all notices,
+        // which the first hides. The page category turns on page, table and image checks together
+        // and shows all categories.
+        resultFilter.SelectedIndex = category == HealthCategory.Cleanup ? 1 : 0;
         if (category == HealthCategory.Pagination)
         {
             foreach (var item in scanCategoryChecks)

@@ -772,7 +772,7 @@ namespace PrideDor.WordAddIn.Health
                         workingRange.End,
                         candidate.Location.ObjectKind,
                         candidate.Location.ObjectName,
-                        CreateSnippet(workingRange.Text));
+                        candidate.Location.TextFingerprint);
                     // The exclusion test uses the resolved location. A hit inside a table of
                     // contents or index is skipped, but it has still advanced the search cursor.
                     if (HealthRangePolicy.IsExcluded(actualLocation, excludedRanges))
@@ -1004,6 +1004,7 @@ namespace PrideDor.WordAddIn.Health
                 Word.Range headingRange = null;
                 Word.Paragraph nextParagraph = null;
                 Word.Range nextParagraphRange = null;
+                Word.Range nextStartRange = null;
                 Word.Range headingEndMarkerRange = null;
                 Word.ParagraphFormat headingFormat = null;
                 Word.Sections sections = null;
@@ -1049,7 +1050,10 @@ namespace PrideDor.WordAddIn.Health
                     }
 
                     var headingPage = (int)headingRange.Information[Word.WdInformation.wdActiveEndAdjustedPageNumber];
-                    var nextPage = (int)nextParagraphRange.Information[Word.WdInformation.wdActiveEndAdjustedPageNumber];
+                    // Read at the next paragraph's first character: the page where it starts.
+                    nextStartRange = nextParagraphRange.Duplicate;
+                    nextStartRange.SetRange(nextParagraphRange.Start, nextParagraphRange.Start);
+                    var nextPage = (int)nextStartRange.Information[Word.WdInformation.wdActiveEndAdjustedPageNumber];
                     var nextParagraphInTable = (bool)nextParagraphRange.Information[Word.WdInformation.wdWithInTable];
                     // Manual page or section breaks in either paragraph, or page-break-before on
                     // the next one, mark the page change as deliberate. The policy receives this
@@ -1113,6 +1117,7 @@ namespace PrideDor.WordAddIn.Health
                     ComRelease.Final(sections);
                     ComRelease.Final(headingFormat);
                     ComRelease.Final(headingEndMarkerRange);
+                    ComRelease.Final(nextStartRange);
                     ComRelease.Final(nextParagraphRange);
                     ComRelease.Final(nextParagraph);
                     ComRelease.Final(headingRange);
