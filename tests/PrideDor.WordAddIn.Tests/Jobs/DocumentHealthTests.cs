@@ -58,7 +58,8 @@ public class DocumentHealthTests
             Assert.Equal((issue.Location.Start, issue.Location.End), (session.Word.Selection.Start, session.Word.Selection.End));
         }
 
-        // Repairs one by one, each rescanning; the rescan no longer lists what was fixed.
+        // Repairs one by one (the spaces through 修复同类), each rescanning; the rescan no longer
+        // lists what was fixed.
         string[] fixable =
         {
             "format.font-style-deviation", "cleanup.consecutive-spaces", "cleanup.nonbreaking-space", "cleanup.ideographic-space",
@@ -69,7 +70,7 @@ public class DocumentHealthTests
         {
             Select(control, rule);
             session.Dialogs.AnswerMessage(DialogResult.Yes);
-            Press(control, "修复选中项");
+            Press(control, rule == "cleanup.consecutive-spaces" ? "修复同类" : "修复选中项");
             Assert.DoesNotContain(Issues(control), issue => issue.RuleId == rule);
         }
         Assert.Equal(new[] { "cleanup.tab" }, Issues(control).Select(i => i.RuleId));
