@@ -4,8 +4,9 @@
 // a page holds the page height less the margins; '\f' and "page break before" start a page,
 // "keep with next"/"keep lines together" move a paragraph down; a table row that may break across
 // pages carries on at the top of the next page from its first line that does not fit, one that
-// may not is placed whole; an inline picture makes its line as tall as itself. Range.Information, ComputeStatistics,
-// GoTo, Repaginate and EnhMetaFileBits answer from this estimate.
+// may not is placed whole; an inline picture makes its line as tall as itself.
+// Range.Information, ComputeStatistics, GoTo, Repaginate and EnhMetaFileBits answer from this
+// estimate.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
