@@ -36,6 +36,7 @@ namespace WordHost
             Text = "Word";
             Width = 1280;
             Height = 860;
+            WindowState = FormWindowState.Maximized;
 
             view.Dock = DockStyle.Fill;
             view.ReadOnly = true;
