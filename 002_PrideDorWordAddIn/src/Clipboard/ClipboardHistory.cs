@@ -190,7 +190,7 @@ namespace PrideDor.WordAddIn.Clipboard
                 lastSeen = Read();
                 lastSeen?.Dispose();
             }
-            catch (ExternalException)
+            catch (Exception)
             {
             }
 
@@ -199,7 +199,8 @@ namespace PrideDor.WordAddIn.Clipboard
 
         /// <summary>
         /// Reads the clipboard once. Content already seen, or equal to the newest entry, is not
-        /// added again. When another program holds the clipboard open, the next tick tries again.
+        /// added again. When the clipboard can't be read (another program holds it open, or its
+        /// content can't be converted), the next tick tries again.
         /// </summary>
         internal void Capture()
         {
@@ -213,7 +214,7 @@ namespace PrideDor.WordAddIn.Clipboard
             {
                 current = Read();
             }
-            catch (ExternalException)
+            catch (Exception)
             {
                 return;
             }
