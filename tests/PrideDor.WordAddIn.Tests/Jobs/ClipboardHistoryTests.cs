@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using PrideDor.WordAddIn.Clipboard;
 using PrideDor.WordAddIn.Tests.Harness;
 using Xunit;
 using SystemClipboard = System.Windows.Forms.Clipboard;
@@ -14,7 +13,7 @@ public class ClipboardHistoryTests
     /// <summary>
     /// Puts each text on the system clipboard as another program would and lets the add-in's
     /// 500 ms recording timer see it. Mono's clipboard hands text and RTF back within the process;
-    /// a picture put there is not handed back, so pictures are left to the run in the host.
+    /// a picture is not handed back (nor one copied in another program), so none is recorded here.
     /// </summary>
     private static void Copy(params string[] texts)
     {
