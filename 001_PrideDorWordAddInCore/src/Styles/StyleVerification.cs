@@ -10,6 +10,11 @@ namespace PrideDor.WordAddIn.Core.Styles
     /// </summary>
     public static class StyleVerificationBuilder
     {
+        private static readonly string[] GalleryProperties =
+        {
+            nameof(StyleDefinition.QuickStyle), nameof(StyleDefinition.Priority), nameof(StyleDefinition.Visibility)
+        };
+
         public static StyleApplyVerificationResult Build(
             IReadOnlyList<StyleDefinition> expectedStyles,
             IReadOnlyList<StyleDefinition> actualStyles)
@@ -33,10 +38,13 @@ namespace PrideDor.WordAddIn.Core.Styles
                     continue;
                 }
 
+                // Gallery placement is set by the import's own gallery step after the definitions
+                // are written, so it is not held against the reference.
                 items[index] = new StyleVerificationItem(
                     key,
                     true,
-                    StyleComparison.GetChangedProperties(expectedByKey[key], actual));
+                    StyleComparison.GetChangedProperties(expectedByKey[key], actual)
+                        .Where(name => !GalleryProperties.Contains(name)).ToArray());
             }
 
             return new StyleApplyVerificationResult(items);

@@ -96,16 +96,8 @@ internal sealed class WordReferenceStyleWorkflowPort : IReferenceStyleWorkflowPo
         return styles;
     }
 
-    /// <summary>
-    /// Always returns zero for every catalog key; no paragraphs are scanned here.
-    /// </summary>
     public IReadOnlyDictionary<string, int> CountAffectedParagraphs()
-    {
-        var counts = new Dictionary<string, int>(StringComparer.Ordinal);
-        for (var index = 0; index < Core.Styles.StyleCatalog.Keys.Count; index++)
-            counts.Add(Core.Styles.StyleCatalog.Keys[index], 0);
-        return counts;
-    }
+        => applier.CountAffectedParagraphs(targetDocument);
 
     public ReferenceStyleAction Confirm(IReadOnlyList<StyleConflictPreview> preview)
     {
