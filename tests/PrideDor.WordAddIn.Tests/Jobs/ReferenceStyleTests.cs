@@ -103,14 +103,16 @@ public class ReferenceStyleTests : IDisposable
         session.Click("OnReferenceFormat");
         string metadata = Assert.Single(Directory.GetFiles(PresetFolder, "*.preset.xml"));
 
+        string listed = null;
         session.Dialogs.Answer<StylePresetForm>(form =>
         {
-            Assert.Equal("reference", Find<ListView>(form, list => true).Items[0].Text);
+            listed = Find<ListView>(form, list => true).Items[0].Text;
             Find<TextBox>(form, box => !box.Multiline).Text = "投标样式";
             Press(form, "重命名");
             DialogAnswerer.Close(form, DialogResult.Cancel);
         });
         session.Click("OnStylePresets");
+        Assert.Equal("reference", listed);
         Assert.Contains("name=\"投标样式\"", File.ReadAllText(metadata));
 
         var second = MakeTarget(session, "second.docx");
@@ -141,7 +143,7 @@ public class ReferenceStyleTests : IDisposable
     public void AWrongFileTypeIsRefused()
     {
         using var session = new AddInSession();
-        var document = MakeTarget(session, "target.docx");
+        MakeTarget(session, "target.docx");
         string notes = Path.Combine(session.Folder, "notes.txt");
         File.WriteAllText(notes, "标题");
 
@@ -165,7 +167,7 @@ public class ReferenceStyleTests : IDisposable
 
         Assert.Equal(0, session.Dialogs.Pending);
         Assert.Empty(session.Dialogs.Messages);
-        Assert.Equal(22f, document.Styles[Word.WdBuiltinStyle.wdStyleHeading1].Font.Size);
+        Assert.Equal(10.5f, document.Styles[Word.WdBuiltinStyle.wdStyleNormal].Font.Size);
         Assert.Throws<System.Runtime.InteropServices.COMException>(() => document.Styles["参考条款"]);
         Assert.Equal(new[] { "reference.docx", "target.docx" }, Directory.GetFiles(session.Folder).Select(Path.GetFileName).OrderBy(n => n));
         Assert.False(Directory.Exists(PresetFolder));
