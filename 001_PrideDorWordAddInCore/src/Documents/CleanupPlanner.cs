@@ -27,7 +27,7 @@ namespace PrideDor.WordAddIn.Core.Documents
                 if (slice.IsExcluded) continue;
                 string replacement = SpaceRules.Remove(slice.Text, keepLeadingIndent);
                 if (!string.Equals(replacement, slice.Text, StringComparison.Ordinal))
-                    edits.Add(new TextEdit(slice.Start, slice.End, replacement));
+                    edits.Add(ParagraphEdit(slice, replacement));
             }
             return edits.AsReadOnly();
         }
@@ -84,7 +84,7 @@ namespace PrideDor.WordAddIn.Core.Documents
                 if (slice.IsExcluded) continue;
                 string replacement = PunctuationRules.Convert(slice.Text, direction, ref context);
                 if (!string.Equals(replacement, slice.Text, StringComparison.Ordinal))
-                    edits.Add(new TextEdit(slice.Start, slice.End, replacement));
+                    edits.Add(ParagraphEdit(slice, replacement));
             }
             // Reversed after the forward pass so edits are applied from the end of the document
             // backwards.
@@ -203,6 +203,18 @@ namespace PrideDor.WordAddIn.Core.Documents
                 removed++;
             }
             return removed;
+        }
+
+        /// <summary>
+        /// Replaces a paragraph's text but leaves its mark in place: a replaced mark would take the
+        /// next paragraph's formatting, and the story's final mark cannot be replaced at all, so a
+        /// new one would add an empty paragraph.
+        /// </summary>
+        private static TextEdit ParagraphEdit(ParagraphSlice slice, string replacement)
+        {
+            if (slice.Text.EndsWith("\r", StringComparison.Ordinal) && replacement.EndsWith("\r", StringComparison.Ordinal))
+                return new TextEdit(slice.Start, slice.End - 1, replacement.Substring(0, replacement.Length - 1));
+            return new TextEdit(slice.Start, slice.End, replacement);
         }
 
         private static bool OverlapsExcluded(IReadOnlyList<TextSpan> excluded, int start, int end)

@@ -18,8 +18,10 @@ namespace PrideDor.WordAddIn.Core.Documents
             for (int index = 0; index < text.Length; index++)
             {
                 // Only carriage returns split paragraphs; each slice keeps its own mark at the
-                // end.
+                // end, and a cell or row end keeps its "\r\a" whole, so the text after a table
+                // starts a slice of its own.
                 if (text[index] != '\r') continue;
+                if (index + 1 < text.Length && text[index + 1] == '\a') index++;
                 int end = index + 1;
                 AddSlice(snapshot, slices, sliceStart, end, ref excludedIndex);
                 sliceStart = end;
