@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 need=()
 command -v mono >/dev/null || need+=(mono-devel)
 [ -e /usr/lib/mono/4.5/System.Windows.Forms.dll ] || [ -e /usr/lib/mono/gac/System.Windows.Forms ] || need+=(libmono-system-windows-forms4.0-cil)
-ls /usr/lib/libgdiplus.so* /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
+compgen -G "/usr/lib/libgdiplus.so*" >/dev/null || compgen -G "/usr/lib/*/libgdiplus.so*" >/dev/null || need+=(libgdiplus)
 command -v xvfb-run >/dev/null || need+=(xvfb)
 command -v xauth >/dev/null || need+=(xauth)
 if [ ${#need[@]} -gt 0 ]; then

@@ -1230,7 +1230,7 @@ namespace PrideDor.WordAddIn.Commands
                         // Going backward, the loop keeps the last table that ends before the
                         // caret, which is the nearest preceding one. It does not stop early,
                         // because later tables may also qualify.
-                        if (direction < 0 && tableRange.End < anchor)
+                        if (direction < 0 && tableRange.End <= anchor)
                         {
                             index = checkedIndex;
                         }
