@@ -247,9 +247,10 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>
         /// Copies the characters of [start, end) with their formatting for insertion elsewhere:
-        /// whole table rows come with fresh table, row and cell models; characters of rows only
-        /// partly in the span come as plain text (their cell marks become paragraph marks, or go
-        /// when they end the span); pictures and paragraph formats are copied.
+        /// whole table rows come with fresh table, row and cell models (a span that crosses a table's
+        /// edge takes the rows it reaches whole); characters of rows only partly in a span within one
+        /// table come as plain text (their cell marks become paragraph marks, or go when they end the
+        /// span); pictures and paragraph formats are copied.
         /// </summary>
         public List<Ch> CopyChars(int start, int end)
         {
@@ -274,6 +275,9 @@ namespace Microsoft.Office.Interop.Word
             }
             start = Math.Max(0, start);
             end = Math.Min(end, Length);
+            // A span that runs into a table from outside it takes the rows it reaches whole, as in Word.
+            if (end > start && Chars[end - 1].Row != null && Chars[start].Table != Chars[end - 1].Table) { end = RowSpanAt(end - 1).End; }
+            if (end > start && Chars[start].Row != null && Chars[start].Table != Chars[end - 1].Table) { start = RowSpanAt(start).Start; }
             var rowSpans = new Dictionary<RowModel, (int Start, int End)>();
             for (int i = start; i < end; i++)
             {
