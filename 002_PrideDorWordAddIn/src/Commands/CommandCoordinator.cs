@@ -2214,10 +2214,12 @@ namespace PrideDor.WordAddIn.Commands
                 int index = direction >= 0 ? 0 : entries.Count - 1;
                 for (int checkedIndex = 0; checkedIndex < entries.Count; checkedIndex++)
                 {
-                    if (entries[checkedIndex].Position > anchor)
+                    // Going forward, a picture at exactly the caret position (the selected one)
+                    // counts as before it; going backward it counts as after it, so the picture
+                    // before it is taken.
+                    if (direction >= 0 ? entries[checkedIndex].Position > anchor
+                        : entries[checkedIndex].Position >= anchor)
                     {
-                        // Going backward takes the picture before the first one past the caret. A
-                        // picture at exactly the caret position counts as before it.
                         index = direction >= 0 ? checkedIndex
                             : Math.Max(0, checkedIndex - 1);
                         break;
