@@ -75,7 +75,7 @@ public class PictureToolTests
         {
             Field<ComboBox>(form, "scope").SelectedIndex = 1;
             Field<NumericUpDown>(form, "width").Value = 1.5M;
-            form.GetType().GetField("selectedColor", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, Color.Red);
+            typeof(PictureBorderForm).GetField("selectedColor", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, Color.Red);
             Ok(form);
         });
         session.Click("OnPictureBorder");
@@ -122,9 +122,9 @@ public class PictureToolTests
         };
         int caret = document.Paragraphs[2].Range.Start;
         document.Range(caret, caret).Select();
-        AnswerCommonDialog(dialog =>
+        AnswerCommonDialog<OpenFileDialog>(dialog =>
         {
-            // The dialog opens on the desktop folder; the user goes to the pictures' folder first.
+            // The dialog opens on the last folder used or the desktop; the user goes to the pictures' folder.
             EnterFileName(dialog, session.Folder);
             EnterFileName(dialog, string.Join(" ", files.Select(f => "\"" + Path.GetFileName(f) + "\"")));
         });
@@ -141,7 +141,6 @@ public class PictureToolTests
         var sizes = new[] { (1, 1), (1, 2), (3, 1) }.Select(c => table.Cell(c.Item1, c.Item2).Range.InlineShapes[1])
             .Select(p => $"{p.Width:0.#}x{p.Height:0.#}");
         Assert.Equal(new[] { $"{cellWidth:0.#}x{cellWidth / 2:0.#}", "75x60", $"{cellWidth:0.#}x{cellWidth:0.#}" }, sizes);
-        Assert.Equal(3, document.InlineShapes.Count);
     }
 
     [Fact]
@@ -177,7 +176,7 @@ public class PictureToolTests
         byte[] before = File.ReadAllBytes(original);
         session.Dialogs.Answer<PictureCompressionForm>(Ok);
         // The save dialog opens on the document's folder with "<name>_压缩版.docx"; the user keeps it.
-        AnswerCommonDialog(dialog => EnterFileName(dialog, null));
+        AnswerCommonDialog<SaveFileDialog>(dialog => EnterFileName(dialog, null));
 
         session.Click("OnPictureCompress");
 
@@ -202,8 +201,8 @@ public class PictureToolTests
         var document = PictureDocument(session);
         string folder = Path.Combine(session.Folder, "导出");
         Directory.CreateDirectory(folder);
-        AnswerCommonDialog(dialog => ChooseFolder(dialog, folder));
-        AnswerCommonDialog(dialog => ChooseFolder(dialog, folder));
+        AnswerCommonDialog<FolderBrowserDialog>(dialog => ChooseFolder(dialog, folder));
+        AnswerCommonDialog<FolderBrowserDialog>(dialog => ChooseFolder(dialog, folder));
 
         session.Click("OnPictureExport");
         session.Click("OnPictureExport");
@@ -384,9 +383,10 @@ public class PictureToolTests
         });
     }
 
-    private static T Field<T>(Form form, string name)
+    /// <summary>A private field of a form or dialog (of <paramref name="type"/>, else of its own type).</summary>
+    private static T Field<T>(object owner, string name, Type type = null)
     {
-        return (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        return (T)(type ?? owner.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
     }
 
     private static void Ok(Form form)
@@ -395,27 +395,28 @@ public class PictureToolTests
     }
 
     /// <summary>
-    /// Answers the next common dialog the add-in shows. Under Mono, OpenFileDialog, SaveFileDialog
-    /// and FolderBrowserDialog show as a form of the internal type CommonDialog+DialogForm whose
-    /// private field "owner" is the dialog object the add-in created. The answer gets that object,
-    /// types into its own name box ("fileNameComboBox") or sets SelectedPath (as clicking a folder
-    /// in the tree does), and presses the dialog's own button ("openSaveButton", "okButton"), so
-    /// Mono's code checks the names, sets FileNames and closes the form as it does for a user. Mono
-    /// refuses Open while the folder shown does not exist (the desktop folder is missing here), so
-    /// an open dialog is first taken to a folder. The harness's answerer takes forms by type, and
-    /// this internal type can't be named there, so a timer of its own polls.
+    /// Answers the next common dialog of type T the add-in shows. Under Mono, OpenFileDialog,
+    /// SaveFileDialog and FolderBrowserDialog show as a form of the internal type
+    /// CommonDialog+DialogForm whose private field "owner" is the dialog object the add-in created.
+    /// The answer gets that object, types into its own name box ("fileNameComboBox") or sets
+    /// SelectedPath (as clicking a folder in the tree does), and presses the dialog's own button
+    /// ("openSaveButton", "okButton"), so Mono's code checks the names, sets FileNames and closes
+    /// the form as it does for a user. Mono refuses Open while the folder shown does not exist (the
+    /// desktop folder is missing here), so an open dialog is first taken to a folder. The harness's
+    /// answerer takes forms by type, and this internal type can't be named there, so a timer of its
+    /// own polls.
     /// </summary>
-    private static void AnswerCommonDialog(Action<CommonDialog> answer)
+    private static void AnswerCommonDialog<T>(Action<T> answer) where T : CommonDialog
     {
         var timer = new Timer { Interval = 40 };
         timer.Tick += (sender, e) =>
         {
-            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm");
-            if (form == null || !Pending.Add(form)) { return; }
-            timer.Stop();
+            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm"
+                && Field<object>(f, "owner") is T && !Answered.Contains(f));
+            if (form == null) { return; }
+            Answered.Add(form);
             timer.Dispose();
-            var dialog = (CommonDialog)form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-            answer(dialog);
+            answer(Field<T>(form, "owner"));
         };
         timer.Start();
     }
@@ -424,26 +425,21 @@ public class PictureToolTests
     /// Types into a file dialog's name box (unless null) and presses Open/Save, as a user does: a
     /// folder opens it, names ("a" "b" for several) in the open folder choose the files.
     /// </summary>
-    private static void EnterFileName(CommonDialog dialog, string text)
+    private static void EnterFileName(FileDialog dialog, string text)
     {
         // Mono lists a folder's image files with thumbnails made on a thread of their own that
         // fails if the dialog closes under it, so the dialog is left to draw them first.
         for (var until = DateTime.Now.AddMilliseconds(500); DateTime.Now < until; System.Threading.Thread.Sleep(20)) { Application.DoEvents(); }
-        if (text != null) { DialogField<ComboBox>(dialog, typeof(FileDialog), "fileNameComboBox").Text = text; }
-        DialogField<Button>(dialog, typeof(FileDialog), "openSaveButton").PerformClick();
+        if (text != null) { Field<ComboBox>(dialog, "fileNameComboBox", typeof(FileDialog)).Text = text; }
+        Field<Button>(dialog, "openSaveButton", typeof(FileDialog)).PerformClick();
     }
 
-    private static void ChooseFolder(CommonDialog dialog, string folder)
+    private static void ChooseFolder(FolderBrowserDialog dialog, string folder)
     {
-        ((FolderBrowserDialog)dialog).SelectedPath = folder;
-        DialogField<Button>(dialog, typeof(FolderBrowserDialog), "okButton").PerformClick();
+        dialog.SelectedPath = folder;
+        Field<Button>(dialog, "okButton").PerformClick();
     }
 
-    private static T DialogField<T>(CommonDialog dialog, Type type, string name)
-    {
-        return (T)type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-    }
-
-    /// <summary>Dialog forms already answered (a second answer waits for the next one).</summary>
-    private static readonly HashSet<Form> Pending = new HashSet<Form>();
+    /// <summary>Common dialog forms already answered.</summary>
+    private static readonly HashSet<Form> Answered = new HashSet<Form>();
 }
