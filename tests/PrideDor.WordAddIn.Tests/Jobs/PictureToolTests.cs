@@ -122,12 +122,7 @@ public class PictureToolTests
         };
         int caret = document.Paragraphs[2].Range.Start;
         document.Range(caret, caret).Select();
-        AnswerCommonDialog<OpenFileDialog>(dialog =>
-        {
-            // The dialog opens on the last folder used or the desktop; the user goes to the pictures' folder.
-            EnterFileName(dialog, session.Folder);
-            EnterFileName(dialog, string.Join(" ", files.Select(f => "\"" + Path.GetFileName(f) + "\"")));
-        });
+        session.Dialogs.AnswerCommonDialog(files);
         session.Dialogs.Answer<PictureArrangeForm>(Ok);
 
         session.Click("OnPictureInsert");
@@ -176,7 +171,7 @@ public class PictureToolTests
         byte[] before = File.ReadAllBytes(original);
         session.Dialogs.Answer<PictureCompressionForm>(Ok);
         // The save dialog opens on the document's folder with "<name>_压缩版.docx"; the user keeps it.
-        AnswerCommonDialog<SaveFileDialog>(dialog => EnterFileName(dialog, null));
+        session.Dialogs.AnswerCommonDialog();
 
         session.Click("OnPictureCompress");
 
@@ -201,8 +196,8 @@ public class PictureToolTests
         var document = PictureDocument(session);
         string folder = Path.Combine(session.Folder, "导出");
         Directory.CreateDirectory(folder);
-        AnswerCommonDialog<FolderBrowserDialog>(dialog => ChooseFolder(dialog, folder));
-        AnswerCommonDialog<FolderBrowserDialog>(dialog => ChooseFolder(dialog, folder));
+        session.Dialogs.AnswerCommonDialog(folder);
+        session.Dialogs.AnswerCommonDialog(folder);
 
         session.Click("OnPictureExport");
         session.Click("OnPictureExport");
@@ -393,53 +388,4 @@ public class PictureToolTests
     {
         ((Button)form.AcceptButton).PerformClick();
     }
-
-    /// <summary>
-    /// Answers the next common dialog of type T the add-in shows. Under Mono, OpenFileDialog,
-    /// SaveFileDialog and FolderBrowserDialog show as a form of the internal type
-    /// CommonDialog+DialogForm whose private field "owner" is the dialog object the add-in created.
-    /// The answer gets that object, types into its own name box ("fileNameComboBox") or sets
-    /// SelectedPath (as clicking a folder in the tree does), and presses the dialog's own button
-    /// ("openSaveButton", "okButton"), so Mono's code checks the names, sets FileNames and closes
-    /// the form as it does for a user. Mono refuses Open while the folder shown does not exist (the
-    /// desktop folder is missing here), so an open dialog is first taken to a folder. The harness's
-    /// answerer takes forms by type, and this internal type can't be named there, so a timer of its
-    /// own polls.
-    /// </summary>
-    private static void AnswerCommonDialog<T>(Action<T> answer) where T : CommonDialog
-    {
-        var timer = new Timer { Interval = 40 };
-        timer.Tick += (sender, e) =>
-        {
-            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm"
-                && Field<object>(f, "owner") is T && !Answered.Contains(f));
-            if (form == null) { return; }
-            Answered.Add(form);
-            timer.Dispose();
-            answer(Field<T>(form, "owner"));
-        };
-        timer.Start();
-    }
-
-    /// <summary>
-    /// Types into a file dialog's name box (unless null) and presses Open/Save, as a user does: a
-    /// folder opens it, names ("a" "b" for several) in the open folder choose the files.
-    /// </summary>
-    private static void EnterFileName(FileDialog dialog, string text)
-    {
-        // Mono lists a folder's image files with thumbnails made on a thread of their own that
-        // fails if the dialog closes under it, so the dialog is left to draw them first.
-        for (var until = DateTime.Now.AddMilliseconds(500); DateTime.Now < until; System.Threading.Thread.Sleep(20)) { Application.DoEvents(); }
-        if (text != null) { Field<ComboBox>(dialog, "fileNameComboBox", typeof(FileDialog)).Text = text; }
-        Field<Button>(dialog, "openSaveButton", typeof(FileDialog)).PerformClick();
-    }
-
-    private static void ChooseFolder(FolderBrowserDialog dialog, string folder)
-    {
-        dialog.SelectedPath = folder;
-        Field<Button>(dialog, "okButton").PerformClick();
-    }
-
-    /// <summary>Common dialog forms already answered.</summary>
-    private static readonly HashSet<Form> Answered = new HashSet<Form>();
 }

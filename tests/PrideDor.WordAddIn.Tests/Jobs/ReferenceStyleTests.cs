@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using PrideDor.WordAddIn.Dialogs;
 using PrideDor.WordAddIn.Tests.Harness;
+using static PrideDor.WordAddIn.Tests.Harness.DialogAnswerer;
 using Xunit;
 using Word = Microsoft.Office.Interop.Word;
 
@@ -42,7 +43,7 @@ public class ReferenceStyleTests : IDisposable
         string[] text = AddInSession.Paragraphs(document);
 
         string[] affected = null;
-        AnswerFile(session, reference);
+        session.Dialogs.AnswerCommonDialog(reference);
         session.Dialogs.Answer<StylePreviewForm>(form =>
         {
             var conflicts = Find<ListView>(form, list => !list.CheckBoxes);
@@ -75,7 +76,7 @@ public class ReferenceStyleTests : IDisposable
         heading.ParagraphFormat.SpaceBefore = 40f;
         document.Save();
 
-        AnswerFile(session, reference);
+        session.Dialogs.AnswerCommonDialog(reference);
         session.Dialogs.Answer<StylePreviewForm>(form => Press(form, "应用到文档"));
         session.Click("OnReferenceFormat");
 
@@ -98,7 +99,7 @@ public class ReferenceStyleTests : IDisposable
         using var session = new AddInSession();
         string reference = MakeReference(session);
         MakeTarget(session, "first.docx");
-        AnswerFile(session, reference);
+        session.Dialogs.AnswerCommonDialog(reference);
         session.Dialogs.Answer<StylePreviewForm>(form => Press(form, "导入到样式库"));
         session.Click("OnReferenceFormat");
         string metadata = Assert.Single(Directory.GetFiles(PresetFolder, "*.preset.xml"));
@@ -147,7 +148,7 @@ public class ReferenceStyleTests : IDisposable
         string notes = Path.Combine(session.Folder, "notes.txt");
         File.WriteAllText(notes, "标题");
 
-        AnswerFile(session, notes);
+        session.Dialogs.AnswerCommonDialog(notes);
         session.Click("OnReferenceFormat");
 
         Assert.Equal("请选择扩展名为 .docx 或 .dotx 的参考文件。", Assert.Single(session.Dialogs.Messages).Trim());
@@ -161,7 +162,7 @@ public class ReferenceStyleTests : IDisposable
         string reference = MakeReference(session);
         var document = MakeTarget(session, "target.docx");
 
-        AnswerFile(session, reference);
+        session.Dialogs.AnswerCommonDialog(reference);
         session.Dialogs.Answer<StylePreviewForm>(form => Press(form, "取消"));
         session.Click("OnReferenceFormat");
 
@@ -181,7 +182,7 @@ public class ReferenceStyleTests : IDisposable
         string reference = MakeReference(session);
         var document = session.NewDocument("总则", "这是正文。");
 
-        AnswerFile(session, reference);
+        session.Dialogs.AnswerCommonDialog(reference);
         session.Dialogs.Answer<StylePreviewForm>(form => Press(form, "导入到样式库"));
         session.Click("OnReferenceFormat");
 
@@ -193,43 +194,9 @@ public class ReferenceStyleTests : IDisposable
 
     // --- helpers ---
 
-    /// <summary>
-    /// Answers the add-in's OpenFileDialog. Under Mono a common dialog shows as a
-    /// System.Windows.Forms.CommonDialog+DialogForm (a private type, so it is queued as a plain
-    /// Form and must be the first form the command shows); its "owner" field is the FileDialog,
-    /// whose fileNameComboBox takes the typed name and whose openSaveButton is the Open button.
-    /// Typing a full path and pressing Open runs the dialog's own checks and sets FileName. The
-    /// dialog starts in the folder it remembers in ~/.mono/mwf_config (or the desktop), and Open
-    /// refuses with a message box when that folder is gone, so the file's folder is opened first.
-    /// </summary>
-    private static void AnswerFile(AddInSession session, string path)
-    {
-        session.Dialogs.Answer<Form>(form =>
-        {
-            var dialog = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-            var name = (ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-            var open = (Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-            name.Text = Path.GetDirectoryName(path);
-            open.PerformClick();
-            name.Text = path;
-            open.PerformClick();
-        });
-    }
-
     private static void Press(Form form, string text)
     {
         Find<Button>(form, b => b.Text == text).PerformClick();
-    }
-
-    private static T Find<T>(Control parent, Func<T, bool> match) where T : Control
-    {
-        foreach (Control control in parent.Controls)
-        {
-            if (control is T typed && match(typed)) { return typed; }
-            var inner = Find(control, match);
-            if (inner != null) { return inner; }
-        }
-        return null;
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using PrideDor.WordAddIn.Dialogs;
 using PrideDor.WordAddIn.Tests.Harness;
+using static PrideDor.WordAddIn.Tests.Harness.DialogAnswerer;
 using Xunit;
 using Word = Microsoft.Office.Interop.Word;
 
@@ -30,7 +31,7 @@ public class SmartInsertTests
         session.Word.Selection.SetRange(caret, caret);
 
         // B is picked first, A twice (dropped as a duplicate); the preview puts A first again.
-        AnswerFileDialog(session, b, a, a);
+        session.Dialogs.AnswerCommonDialog(b, a, a);
         int suggested = 0;
         session.Dialogs.Answer<SmartInsertPreviewForm>(form =>
         {
@@ -69,7 +70,7 @@ public class SmartInsertTests
         int caret = target.Paragraphs[3].Range.End - 1;
         session.Word.Selection.SetRange(caret, caret);
 
-        AnswerFileDialog(session, plain);
+        session.Dialogs.AnswerCommonDialog(plain);
         session.Dialogs.AnswerMessage(DialogResult.Yes);
         session.Dialogs.Answer<SmartInsertPreviewForm>(Confirm);
         session.Click("OnSmartInsert");
@@ -124,34 +125,6 @@ public class SmartInsertTests
         return document.Paragraphs.Cast<Word.Paragraph>()
             .Select(p => p.Range.Text.TrimEnd('\r', '\a') + "|" + ((Word.Style)p.Range.get_Style()).NameLocal)
             .ToArray();
-    }
-
-    /// <summary>
-    /// Answers the add-in's OpenFileDialog. Under Mono it shows as a plain Form of the internal type
-    /// CommonDialog+DialogForm whose `owner` field is the dialog object; the answer types the quoted
-    /// full paths into its file name box (FileDialog.fileNameComboBox) and presses its Open button
-    /// (FileDialog.openSaveButton), so the dialog's own code fills FileNames and closes with OK.
-    /// It is queued as an answer for any Form, so queue it when the file dialog is the next form.
-    /// </summary>
-    private static void AnswerFileDialog(AddInSession session, params string[] paths)
-    {
-        session.Dialogs.Answer<Form>(form =>
-        {
-            var owner = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form);
-            Assert.IsAssignableFrom<FileDialog>(owner);
-            FileDialogField<ComboBox>(owner, "fileNameComboBox").Text = string.Join(" ", paths.Select(p => "\"" + p + "\""));
-            FileDialogField<Button>(owner, "openSaveButton").PerformClick();
-        });
-    }
-
-    private static T FileDialogField<T>(object dialog, string name)
-    {
-        return (T)typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-    }
-
-    private static T Find<T>(Control parent, string text = null) where T : Control
-    {
-        return parent.Controls.Cast<Control>().OfType<T>().First(c => text == null || c.Text == text);
     }
 
     private static void Confirm(Form form)

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using PrideDor.WordAddIn.Dialogs;
 using PrideDor.WordAddIn.Tests.Harness;
+using static PrideDor.WordAddIn.Tests.Harness.DialogAnswerer;
 using Xunit;
 using Word = Microsoft.Office.Interop.Word;
 
@@ -18,7 +19,7 @@ public class TenderFrameworkTests
         using var session = new AddInSession();
         string source = Source(session, "某某项目招标文件.docx", false);
         session.NewDocument("当前文档");
-        AnswerFile(session, source);
+        session.Dialogs.AnswerCommonDialog(source);
         string candidate = null, located = null;
         string[] items = null;
         session.Dialogs.Answer<TenderFrameworkReviewForm>(form =>
@@ -31,7 +32,7 @@ public class TenderFrameworkTests
         });
         session.Dialogs.Answer<TenderFrameworkOptionsForm>(form =>
         {
-            AnswerFile(session, null);
+            session.Dialogs.AnswerCommonDialog(null);
             Find<Button>(form, "下一步：选择保存位置").PerformClick();
         });
         session.Click("OnTenderFramework");
@@ -67,7 +68,7 @@ public class TenderFrameworkTests
     {
         using var session = new AddInSession();
         string source = Source(session, "某某项目招标文件.docx", true);
-        AnswerFile(session, source);
+        session.Dialogs.AnswerCommonDialog(source);
         string[] lots = null;
         session.Dialogs.Answer<TenderPackageSelectionForm>(form =>
         {
@@ -78,7 +79,7 @@ public class TenderFrameworkTests
         session.Dialogs.Answer<TenderFrameworkReviewForm>(form => Find<Button>(form, "确认并继续").PerformClick());
         session.Dialogs.Answer<TenderFrameworkOptionsForm>(form =>
         {
-            AnswerFile(session, session.Folder);
+            session.Dialogs.AnswerCommonDialog(session.Folder);
             Find<Button>(form, "下一步：选择保存位置").PerformClick();
         });
         session.Click("OnTenderFramework");
@@ -102,7 +103,7 @@ public class TenderFrameworkTests
         var document = session.NewDocument("第一章 投标人须知", "一、总则", "投标人应当认真阅读本招标文件的全部内容。", "二、投标文件", "投标文件应按本须知要求编制。");
         string source = session.Save(document, "某某项目采购文件.docx");
         document.Close();
-        AnswerFile(session, source);
+        session.Dialogs.AnswerCommonDialog(source);
         session.Dialogs.AnswerMessage(DialogResult.Yes);
         session.Dialogs.Answer<TenderPageRangeForm>(form => Find<Button>(form, "确定").PerformClick());
         string candidate = null;
@@ -113,7 +114,7 @@ public class TenderFrameworkTests
         });
         session.Dialogs.Answer<TenderFrameworkOptionsForm>(form =>
         {
-            AnswerFile(session, null);
+            session.Dialogs.AnswerCommonDialog(null);
             Find<Button>(form, "下一步：选择保存位置").PerformClick();
         });
         session.Click("OnTenderFramework");
@@ -135,7 +136,7 @@ public class TenderFrameworkTests
         var document = session.NewDocument("招标文件", "第六章 投标文件格式");
         string source = session.Save(document, "短文件.docx");
         document.Close();
-        AnswerFile(session, source);
+        session.Dialogs.AnswerCommonDialog(source);
         session.Click("OnTenderFramework");
 
         Assert.Equal(0, session.Dialogs.Pending);
@@ -176,61 +177,6 @@ public class TenderFrameworkTests
         string path = session.Save(document, name);
         document.Close(Word.WdSaveOptions.wdDoNotSaveChanges);
         return path;
-    }
-
-    /// <summary>
-    /// Answers the next common dialog. Under Mono an OpenFileDialog, SaveFileDialog or
-    /// FolderBrowserDialog shows as a Form of the internal type CommonDialog+DialogForm whose `owner`
-    /// field is the dialog object. For a file dialog the answer types the path into its file name box
-    /// (FileDialog.fileNameComboBox; null keeps the name the add-in proposed) and presses its
-    /// Open/Save button (FileDialog.openSaveButton); for a folder dialog it sets the folder tree's
-    /// SelectedPath and presses OK; either way Mono's own code fills the result and closes the dialog.
-    /// A message box that Mono raises inside the answer can't be answered (the answering timer does
-    /// not tick again while its own tick runs), so the answer must leave no cause for one.
-    /// It is queued for any Form, so queue it only when the common dialog is the next form to show
-    /// (the add-in's progress form also shows between dialogs).
-    /// </summary>
-    private static void AnswerFile(AddInSession session, string path)
-    {
-        session.Dialogs.Answer<Form>(form =>
-        {
-            var owner = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form);
-            if (owner is FolderBrowserDialog)
-            {
-                object tree = Field(typeof(FolderBrowserDialog), owner, "folderBrowserTreeView");
-                tree.GetType().GetProperty("SelectedPath", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(tree, path);
-                ((Button)Field(typeof(FolderBrowserDialog), owner, "okButton")).PerformClick();
-                return;
-            }
-            Assert.IsAssignableFrom<FileDialog>(owner);
-            var name = (ComboBox)Field(typeof(FileDialog), owner, "fileNameComboBox");
-            var open = (Button)Field(typeof(FileDialog), owner, "openSaveButton");
-            if (owner is OpenFileDialog)
-            {
-                // Opens the folder first, as a user would: the dialog starts in the folder Mono last
-                // used (shared, maybe deleted), and Open refuses while that folder is missing.
-                name.Text = Path.GetDirectoryName(path);
-                open.PerformClick();
-            }
-            if (path != null) { name.Text = path; }
-            open.PerformClick();
-        });
-    }
-
-    private static object Field(Type type, object owner, string name)
-    {
-        return type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-    }
-
-    private static T Find<T>(Control parent, string text) where T : Control
-    {
-        foreach (Control control in parent.Controls)
-        {
-            if (control is T found && control.Text == text) { return found; }
-            var inner = Find<T>(control, text);
-            if (inner != null) { return inner; }
-        }
-        return null;
     }
 
     private static string[] Rows(Word.Document document)
