@@ -27,6 +27,7 @@ namespace WordHost
         private readonly HostRibbonUI ribbonUi = new HostRibbonUI();
         private bool redrawQueued;
         private bool updatingView;
+        private int drawnStart = -1, drawnLength = -1;
 
         internal HostWindow(Word.Application word, AddInBase addIn, object ribbon, string ribbonXml)
         {
@@ -88,13 +89,16 @@ namespace WordHost
                 var groups = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = true };
                 foreach (var group in tab.Elements(ns + "group"))
                 {
-                    var box = new GroupBox { Text = (string)group.Attribute("label"), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+                    var box = new GroupBox { Text = (string)group.Attribute("label") };
                     var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, MaximumSize = new Size(620, 0), WrapContents = true };
                     foreach (var element in group.Elements(ns + "button"))
                     {
                         buttons.Controls.Add(BuildButton(element, loadImage));
                     }
                     box.Controls.Add(buttons);
+                    // Mono's GroupBox does not grow to fit a docked panel, so the box takes the
+                    // panel's wrapped size plus its own frame.
+                    box.Size = buttons.GetPreferredSize(buttons.MaximumSize) + (box.Size - box.DisplayRectangle.Size);
                     groups.Controls.Add(box);
                 }
                 page.Controls.Add(groups);
@@ -182,6 +186,10 @@ namespace WordHost
         private void PushSelection()
         {
             if (updatingView || ActiveDocumentOrNull() == null) { return; }
+            // While the view shows the selection Redraw drew, Word's own selection stands: Mono's
+            // RichTextBox counts a line break twice in the length it is given, so the drawn span
+            // may run past Word's.
+            if (view.SelectionStart == drawnStart && view.SelectionLength == drawnLength) { return; }
             word.Selection.SetRange(view.SelectionStart, view.SelectionStart + view.SelectionLength);
         }
 
@@ -212,6 +220,8 @@ namespace WordHost
                     Text = document.Name + " - Word";
                     Word.Selection selection = word.Selection;
                     view.Select(Math.Min(selection.Start, text.Length), Math.Max(0, Math.Min(selection.End, text.Length) - selection.Start));
+                    drawnStart = view.SelectionStart;
+                    drawnLength = view.SelectionLength;
                 }
             }
             finally

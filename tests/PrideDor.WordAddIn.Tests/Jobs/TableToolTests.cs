@@ -261,6 +261,7 @@ public class TableToolTests
         Assert.StartsWith("将对当前选区中的 2 张表格执行行列置换", session.Dialogs.Messages[0]);
         Assert.Equal(new[] { new[] { "A", "D" }, new[] { "B", "E" }, new[] { "C", "F" } }, Texts(document.Tables[1]));
         Assert.Equal(new[] { new[] { "a", "c" }, new[] { "d", "e", "f" } }, Texts(document.Tables[2]));
+        // The body paragraphs are as before: the separator the transpose inserts is gone again.
         Assert.Equal(new[] { "前文", "中间", "后文" }, AddInSession.Paragraphs(document).Where(p => p.Length == 2).ToArray());
         Assert.Contains("表格 2：含合并或拆分单元格", session.Dialogs.Messages[1]);
         Assert.Contains("行列置换完成：处理 1 张，跳过 1 张。", session.Word.StatusBar);
@@ -340,19 +341,23 @@ public class TableToolTests
     /// <summary>
     /// Mono shows a CommonDialog inside a CommonDialog+DialogForm whose "owner" field is the
     /// FontDialog; choosing in its list boxes raises the same events as a user's click, and its
-    /// okButton closes the form with OK, so the add-in reads the font the dialog built.
+    /// okButton closes the form with OK, so the add-in reads the font the dialog built. The last
+    /// installed family is chosen; the answer gives its name.
     /// </summary>
-    private static void AnswerFontDialog(AddInSession session, string family, int size)
+    private static Func<string> AnswerFontDialog(AddInSession session, int size)
     {
+        string family = null;
         session.Dialogs.Answer<Form>(form =>
         {
             var dialog = (FontDialog)Field(form, "owner");
             var fonts = (ListBox)Field(dialog, "fontListBox");
-            fonts.SelectedIndex = fonts.FindStringExact(family);
+            fonts.SelectedIndex = fonts.Items.Count - 1;
+            family = fonts.GetItemText(fonts.SelectedItem);
             var sizes = (ListBox)Field(dialog, "fontsizeListBox");
             sizes.SelectedIndex = sizes.FindStringExact(size.ToString());
             ((Button)Field(dialog, "okButton")).PerformClick();
         });
+        return () => family;
     }
 
     private static object Field(object owner, string name)
@@ -371,12 +376,13 @@ public class TableToolTests
         using var session = new AddInSession();
         var document = TwoTables(session);
         CaretIn(document.Tables[1]);
-        AnswerFontDialog(session, "DejaVu Serif", 16);
+        var family = AnswerFontDialog(session, 16);
 
         session.Click("OnTableFont");
 
+        Assert.NotEqual(document.Tables[2].Range.Font.Name, family());
         Assert.All(CellRanges(document.Tables[1]), range =>
-            Assert.Equal(("DejaVu Serif", "DejaVu Serif", 16f), (range.Font.Name, range.Font.NameFarEast, range.Font.Size)));
+            Assert.Equal((family(), family(), 16f), (range.Font.Name, range.Font.NameFarEast, range.Font.Size)));
         Assert.NotEqual(16f, document.Tables[2].Range.Font.Size);
         Assert.Contains("表格内容字体调整完成：处理 1 张。", session.Word.StatusBar);
     }
