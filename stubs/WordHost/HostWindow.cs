@@ -127,7 +127,7 @@ namespace WordHost
             {
                 button.Image = Invoke(loadImage, imageId) as Image;
             }
-            var control = new HostRibbonControl((string)element.Attribute("id"), (string)element.Attribute("tag"));
+            var control = new HostRibbonControl();
             string onAction = (string)element.Attribute("onAction");
             button.Click += (sender, e) =>
             {
@@ -300,21 +300,10 @@ namespace WordHost
 
         private sealed class HostRibbonControl : IRibbonControl
         {
-            internal HostRibbonControl(string id, string tag)
-            {
-                Id = id;
-                Tag = tag;
-            }
-
-            public string Id { get; }
-            public string Tag { get; }
-            public object Context { get { return null; } }
         }
 
         private sealed class HostRibbonUI : IRibbonUI
         {
-            public void Invalidate() { }
-            public void InvalidateControl(string ControlID) { }
         }
     }
 }

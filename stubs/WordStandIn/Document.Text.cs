@@ -55,8 +55,6 @@ namespace Microsoft.Office.Interop.Word
         }
 
         public Fields Fields { get { return new Fields(this, null); } }
-        public Comments Comments { get { return new Comments(); } }
-        public Revisions Revisions { get { return new Revisions(); } }
         public Bookmarks Bookmarks { get { return new Bookmarks(this, null); } }
 
         internal static string EditorKey(object editorId)

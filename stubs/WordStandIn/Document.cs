@@ -12,7 +12,5 @@ namespace Microsoft.Office.Interop.Word
         {
             App = application;
         }
-
-        public Application Application { get { return App; } }
     }
 }

@@ -4,7 +4,6 @@
 // package fail to open as an unreadable file does.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -21,25 +20,6 @@ namespace Microsoft.Office.Interop.Word
         internal Documents(Application application) { app = application; }
 
         public int Count { get { return app.DocumentList.Count; } }
-
-        /// <summary>By 1-based position, or by name or full name.</summary>
-        public Document this[object Index]
-        {
-            get
-            {
-                var list = app.DocumentList;
-                if (Index is int position)
-                {
-                    if (position < 1 || position > list.Count) { throw new COMException("请求的集合成员不存在。"); }
-                    return list[position - 1];
-                }
-                string key = System.Convert.ToString(Index);
-                var found = list.FirstOrDefault(d => string.Equals(d.Name, key, StringComparison.OrdinalIgnoreCase))
-                    ?? app.FindOpenDocument(key);
-                if (found == null) { throw new COMException("请求的集合成员不存在。"); }
-                return found;
-            }
-        }
 
         public IEnumerator GetEnumerator() { return app.DocumentList.ToList().GetEnumerator(); }
 

@@ -24,7 +24,6 @@ namespace Microsoft.Office.Interop.Word
         public static readonly XNamespace Wps = "http://schemas.microsoft.com/office/word/2010/wordprocessingShape";
         public static readonly XNamespace MC = "http://schemas.openxmlformats.org/markup-compatibility/2006";
         public static readonly XNamespace V = "urn:schemas-microsoft-com:vml";
-        public static readonly XNamespace O = "urn:schemas-microsoft-com:office:office";
         public const string ImageRelationship = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image";
         public const string PictureUri = "http://schemas.openxmlformats.org/drawingml/2006/picture";
         public const string ShapeUri = "http://schemas.microsoft.com/office/word/2010/wordprocessingShape";
@@ -406,6 +405,7 @@ namespace Microsoft.Office.Interop.Word
             {
                 string numId = Val(numPr.Element(W + "numId"));
                 string ilvl = Val(numPr.Element(W + "ilvl")) ?? "0";
+                para.ListLevel = int.TryParse(ilvl, out int listLevel) ? Math.Max(0, Math.Min(8, listLevel)) : 0;
                 if (numId == null || numId == "0") { para.ListType = 0; }
                 else if (numberFormats.TryGetValue(numId + ":" + ilvl, out var format))
                 {
@@ -839,6 +839,10 @@ namespace Microsoft.Office.Interop.Word
                     table.LeftPadding = Twips(margins.Element(W + "left") ?? margins.Element(W + "start"), "w") ?? table.LeftPadding;
                     table.RightPadding = Twips(margins.Element(W + "right") ?? margins.Element(W + "end"), "w") ?? table.RightPadding;
                 }
+                var look = tblPr.Element(W + "tblLook");
+                if (look != null) { ReadTableLook(look, table); }
+                table.CellSpacing = Twips(tblPr.Element(W + "tblCellSpacing"), "w") ?? 0f;
+                table.Floating = tblPr.Element(W + "tblpPr");
             }
             var grid = tbl.Element(W + "tblGrid")?.Elements(W + "gridCol").Select(g => Twips(g, "w") ?? 0f).ToList() ?? new List<float>();
             foreach (var tr in Children(tbl, "tr"))
@@ -940,6 +944,23 @@ namespace Microsoft.Office.Interop.Word
         // ---- small helpers ----
 
         private static string Val(XElement element) { return (string)element?.Attribute(Ns.W + "val"); }
+
+        /// <summary>w:tblLook: its on/off attributes, else the older hexadecimal mask in w:val.</summary>
+        private static void ReadTableLook(XElement look, TableModel table)
+        {
+            int.TryParse((string)look.Attribute(W + "val"), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int mask);
+            bool Flag(string name, int bit)
+            {
+                string value = (string)look.Attribute(W + name);
+                return value != null ? OnOff(value, true) : (mask & bit) != 0;
+            }
+            table.LookHeadingRows = Flag("firstRow", 0x20);
+            table.LookLastRow = Flag("lastRow", 0x40);
+            table.LookFirstColumn = Flag("firstColumn", 0x80);
+            table.LookLastColumn = Flag("lastColumn", 0x100);
+            table.LookRowBands = !Flag("noHBand", 0x200);
+            table.LookColumnBands = !Flag("noVBand", 0x400);
+        }
 
         private static bool OnOffElement(XElement element)
         {

@@ -344,12 +344,12 @@ namespace Microsoft.Office.Interop.Word
             var nums = new List<XElement>();
             if (usesBullets)
             {
-                abstracts.Add(AbstractNum(maxAbstract + 1, "bullet", "\u2022"));
+                abstracts.Add(AbstractNum(maxAbstract + 1, "bullet", level => "\u2022"));
                 nums.Add(Num(bulletNumId, maxAbstract + 1));
             }
             if (usesNumbers)
             {
-                abstracts.Add(AbstractNum(maxAbstract + 2, "decimal", "%1."));
+                abstracts.Add(AbstractNum(maxAbstract + 2, "decimal", level => "%" + (level + 1) + "."));
                 nums.Add(Num(numberNumId, maxAbstract + 2));
             }
             var lastAbstract = root.Elements(W + "abstractNum").LastOrDefault() ?? root.Elements(W + "numPicBullet").LastOrDefault();
@@ -359,13 +359,15 @@ namespace Microsoft.Office.Interop.Word
             return root;
         }
 
-        private static XElement AbstractNum(int id, string format, string text)
+        /// <summary>A list definition with Word's nine levels (ListFormat levels are kept as w:ilvl).</summary>
+        private static XElement AbstractNum(int id, string format, Func<int, string> text)
         {
             return new XElement(W + "abstractNum", new XAttribute(W + "abstractNumId", id),
-                Val("multiLevelType", "singleLevel"),
-                new XElement(W + "lvl", new XAttribute(W + "ilvl", "0"),
-                    Val("start", "1"), Val("numFmt", format), Val("lvlText", text), Val("lvlJc", "left"),
-                    new XElement(W + "pPr", new XElement(W + "ind", new XAttribute(W + "left", "420"), new XAttribute(W + "hanging", "420")))));
+                Val("multiLevelType", "hybridMultilevel"),
+                Enumerable.Range(0, 9).Select(level => new XElement(W + "lvl", new XAttribute(W + "ilvl", level),
+                    Val("start", "1"), Val("numFmt", format), Val("lvlText", text(level)), Val("lvlJc", "left"),
+                    new XElement(W + "pPr", new XElement(W + "ind",
+                        new XAttribute(W + "left", (420 * (level + 1)).ToString(CultureInfo.InvariantCulture)), new XAttribute(W + "hanging", "420"))))));
         }
 
         private static XElement Num(int id, int abstractId)
@@ -555,7 +557,7 @@ namespace Microsoft.Office.Interop.Word
                 {
                     bool bullet = p.ListType == (int)WdListType.wdListBullet;
                     if (bullet) { usesBullets = true; } else { usesNumbers = true; }
-                    pPr.Add(new XElement(W + "numPr", Val("ilvl", "0"), Val("numId", (bullet ? bulletNumId : numberNumId).ToString(CultureInfo.InvariantCulture))));
+                    pPr.Add(new XElement(W + "numPr", Val("ilvl", p.ListLevel.ToString(CultureInfo.InvariantCulture)), Val("numId", (bullet ? bulletNumId : numberNumId).ToString(CultureInfo.InvariantCulture))));
                 }
                 var spacing = new XElement(W + "spacing");
                 if (p.SpaceBefore.HasValue) { spacing.Add(new XAttribute(W + "before", Twips(p.SpaceBefore.Value))); }
@@ -625,11 +627,13 @@ namespace Microsoft.Office.Interop.Word
             {
                 tblPr.Add(Val("tblStyle", idOf(table.Style)));
             }
+            if (table.Floating != null) { tblPr.Add(new XElement(table.Floating)); }
             tblPr.Add(PreferredWidth("tblW", table.PreferredWidthType, table.PreferredWidth));
             if (table.RowAlignment != WdRowAlignment.wdAlignRowLeft)
             {
                 tblPr.Add(Val("jc", table.RowAlignment == WdRowAlignment.wdAlignRowCenter ? "center" : "right"));
             }
+            if (table.CellSpacing > 0f) { tblPr.Add(Width("tblCellSpacing", table.CellSpacing, "dxa")); }
             if (table.LeftIndent != 0f) { tblPr.Add(Width("tblInd", table.LeftIndent, "dxa")); }
             if (table.Borders.Items.Count > 0) { tblPr.Add(Borders("tblBorders", table.Borders)); }
             var shading = Shading(table.Shading);
@@ -638,8 +642,12 @@ namespace Microsoft.Office.Interop.Word
             tblPr.Add(new XElement(W + "tblCellMar",
                 Width("top", table.TopPadding, "dxa"), Width("left", table.LeftPadding, "dxa"),
                 Width("bottom", table.BottomPadding, "dxa"), Width("right", table.RightPadding, "dxa")));
-            tblPr.Add(new XElement(W + "tblLook", new XAttribute(W + "val", "04A0"), new XAttribute(W + "firstRow", "1"), new XAttribute(W + "lastRow", "0"),
-                new XAttribute(W + "firstColumn", "1"), new XAttribute(W + "lastColumn", "0"), new XAttribute(W + "noHBand", "0"), new XAttribute(W + "noVBand", "1")));
+            int mask = (table.LookHeadingRows ? 0x20 : 0) | (table.LookLastRow ? 0x40 : 0) | (table.LookFirstColumn ? 0x80 : 0)
+                | (table.LookLastColumn ? 0x100 : 0) | (table.LookRowBands ? 0 : 0x200) | (table.LookColumnBands ? 0 : 0x400);
+            XAttribute Look(string name, bool on) { return new XAttribute(W + name, on ? "1" : "0"); }
+            tblPr.Add(new XElement(W + "tblLook", new XAttribute(W + "val", mask.ToString("X4", CultureInfo.InvariantCulture)),
+                Look("firstRow", table.LookHeadingRows), Look("lastRow", table.LookLastRow), Look("firstColumn", table.LookFirstColumn),
+                Look("lastColumn", table.LookLastColumn), Look("noHBand", !table.LookRowBands), Look("noVBand", !table.LookColumnBands)));
             tbl.Add(tblPr);
 
             var widest = block.Rows.OrderByDescending(r => r.Cells.Count).FirstOrDefault();

@@ -1,8 +1,8 @@
 // Stand-in for Word's and Office's enumerations: only the members the add-in names, with Word's values.
 namespace Microsoft.Office.Interop.Word
 {
-    public enum WdAlertLevel { wdAlertsNone = 0, wdAlertsMessageBox = -2, wdAlertsAll = -1 }
-    public enum WdAutoFitBehavior { wdAutoFitFixed = 0, wdAutoFitContent = 1, wdAutoFitWindow = 2 }
+    public enum WdAlertLevel { wdAlertsNone = 0, wdAlertsAll = -1 }
+    public enum WdAutoFitBehavior { wdAutoFitContent = 1, wdAutoFitWindow = 2 }
     public enum WdBorderType { wdBorderTop = -1, wdBorderLeft = -2, wdBorderBottom = -3, wdBorderRight = -4, wdBorderHorizontal = -5, wdBorderVertical = -6 }
     public enum WdBreakType { wdPageBreak = 7 }
     public enum WdBuiltinStyle
@@ -13,7 +13,7 @@ namespace Microsoft.Office.Interop.Word
     }
     public enum WdCellVerticalAlignment { wdCellAlignVerticalTop = 0, wdCellAlignVerticalCenter = 1, wdCellAlignVerticalBottom = 3 }
     public enum WdCollapseDirection { wdCollapseEnd = 0, wdCollapseStart = 1 }
-    public enum WdColor { wdColorAutomatic = -16777216, wdColorBlack = 0 }
+    public enum WdColor { wdColorAutomatic = -16777216 }
     public enum WdEditorType { wdEditorEveryone = -1 }
     public enum WdFieldType { wdFieldIndex = 8, wdFieldTOC = 13, wdFieldTOA = 73 }
     public enum WdFindWrap { wdFindStop = 0, wdFindContinue = 1 }
@@ -24,7 +24,7 @@ namespace Microsoft.Office.Interop.Word
         wdActiveEndAdjustedPageNumber = 1, wdActiveEndPageNumber = 3, wdNumberOfPagesInDocument = 4,
         wdVerticalPositionRelativeToPage = 6, wdWithInTable = 12
     }
-    public enum WdInlineShapeType { wdInlineShapeEmbeddedOLEObject = 1, wdInlineShapeLinkedOLEObject = 2, wdInlineShapePicture = 3, wdInlineShapeLinkedPicture = 4 }
+    public enum WdInlineShapeType { wdInlineShapePicture = 3, wdInlineShapeLinkedPicture = 4 }
     public enum WdLineStyle { wdLineStyleNone = 0, wdLineStyleSingle = 1 }
     public enum WdLineWidth
     {
@@ -49,23 +49,23 @@ namespace Microsoft.Office.Interop.Word
     public enum WdRowAlignment { wdAlignRowLeft = 0, wdAlignRowCenter = 1, wdAlignRowRight = 2 }
     public enum WdRowHeightRule { wdRowHeightAuto = 0, wdRowHeightAtLeast = 1, wdRowHeightExactly = 2 }
     public enum WdRulerStyle { wdAdjustNone = 0 }
-    public enum WdSaveFormat { wdFormatDocument = 0, wdFormatXMLDocument = 12 }
+    public enum WdSaveFormat { wdFormatXMLDocument = 12 }
     public enum WdSaveOptions { wdDoNotSaveChanges = 0, wdSaveChanges = -1 }
     public enum WdSelectionType { wdNoSelection = 0, wdSelectionIP = 1, wdSelectionNormal = 2, wdSelectionInlineShape = 7, wdSelectionShape = 8 }
-    public enum WdStatistic { wdStatisticWords = 0, wdStatisticLines = 1, wdStatisticPages = 2, wdStatisticCharacters = 3, wdStatisticParagraphs = 4 }
+    public enum WdStatistic { wdStatisticLines = 1, wdStatisticPages = 2 }
     public enum WdStoryType { wdMainTextStory = 1, wdTextFrameStory = 5 }
     public enum WdStyleType { wdStyleTypeParagraph = 1, wdStyleTypeCharacter = 2, wdStyleTypeTable = 3, wdStyleTypeList = 4, wdStyleTypeLinked = 6 }
     public enum WdTextureIndex { wdTextureNone = 0 }
     public enum WdUnderline { wdUnderlineNone = 0, wdUnderlineSingle = 1 }
     public enum WdWrapType { wdWrapSquare = 0, wdWrapInline = 7 }
-    public enum WdOutlineLevel { wdOutlineLevel1 = 1, wdOutlineLevelBodyText = 10 }
+    public enum WdOutlineLevel { wdOutlineLevel1 = 1 }
     public enum WdLineSpacing { wdLineSpaceSingle = 0, wdLineSpace1pt5 = 1, wdLineSpaceDouble = 2, wdLineSpaceAtLeast = 3, wdLineSpaceExactly = 4, wdLineSpaceMultiple = 5 }
 }
 
 namespace Microsoft.Office.Core
 {
     public enum MsoTriState { msoTrue = -1, msoFalse = 0 }
-    public enum MsoShapeType { msoPicture = 13, msoLinkedPicture = 11, msoTextBox = 17 }
-    public enum MsoPictureColorType { msoPictureAutomatic = 1, msoPictureGrayscale = 2 }
-    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionRight = 2 }
+    public enum MsoShapeType { msoPicture = 13, msoLinkedPicture = 11 }
+    public enum MsoPictureColorType { msoPictureGrayscale = 2 }
+    public enum MsoCTPDockPosition { msoCTPDockPositionRight = 2 }
 }

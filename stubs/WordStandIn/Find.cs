@@ -24,8 +24,6 @@ namespace Microsoft.Office.Interop.Word
 
         public void set_Style(ref object Style) { style = Style; }
 
-        public void set_Style(object Style) { style = Style; }
-
         private static bool Given(object value) { return !Range.IsMissing(value); }
 
         /// <summary>

@@ -18,15 +18,13 @@ using System.Text;
 
 namespace Microsoft.Office.Interop.Word
 {
-    /// <summary>One laid-out line: where it starts in the story, its page, column and place on the page body.</summary>
+    /// <summary>One laid-out line: where it starts in the story, its page and place on the page body.</summary>
     internal sealed class LineBox
     {
         public int Start;
         public int Page;
-        public int Column;
         public float Top;
         public float Left;
-        public float Height;
         /// <summary>The end-of-row mark of a table row (not a text line).</summary>
         public bool RowMark;
     }
@@ -269,8 +267,7 @@ namespace Microsoft.Office.Interop.Word
         {
             result.Lines.Add(new LineBox
             {
-                Start = line.Start, Page = page, Column = column, Top = top, Left = ColumnLeft + line.Left,
-                Height = line.Height, RowMark = line.RowMark
+                Start = line.Start, Page = page, Top = top, Left = ColumnLeft + line.Left, RowMark = line.RowMark
             });
         }
 
@@ -513,14 +510,14 @@ namespace Microsoft.Office.Interop.Word
             }
         }
 
-        /// <summary>Word's counts over the range: lines and pages from the page estimate, words, characters, paragraphs.</summary>
+        /// <summary>Word's line and page counts over the range, from the page estimate.</summary>
         public int ComputeStatistics(WdStatistic Statistic)
         {
             var model = Doc.Model;
             int start = Start, end = End;
-            switch ((int)Statistic)
+            switch (Statistic)
             {
-                case (int)WdStatistic.wdStatisticLines:
+                case WdStatistic.wdStatisticLines:
                 {
                     if (end <= start) { return 0; }
                     int count = 0;
@@ -534,63 +531,11 @@ namespace Microsoft.Office.Interop.Word
                     if (!startCounted && first != null && !first.RowMark && first.Start < start) { count++; }
                     return count;
                 }
-                case (int)WdStatistic.wdStatisticPages:
+                case WdStatistic.wdStatisticPages:
                     return model.PageOf(ActiveEnd) - model.PageOf(start) + 1;
-                case (int)WdStatistic.wdStatisticWords:
-                    return CountWords(model, start, end);
-                case (int)WdStatistic.wdStatisticCharacters:
-                    return CountChars(model, start, end, false);
-                case 5:
-                    return CountChars(model, start, end, true);
-                case (int)WdStatistic.wdStatisticParagraphs:
-                {
-                    int paragraphs = 0;
-                    foreach (var paragraph in model.Paragraphs(start, end))
-                    {
-                        for (int i = paragraph.Start; i < paragraph.End; i++)
-                        {
-                            char c = model.Chars[i].C;
-                            if (c > ' ' || c == '\u0001') { paragraphs++; break; }
-                        }
-                    }
-                    return paragraphs;
-                }
-                case 6:
-                {
-                    int wide = 0;
-                    for (int i = start; i < end; i++) { char c = model.Chars[i].C; if (c >= 0x2E80 && !char.IsLowSurrogate(c)) { wide++; } }
-                    return wide;
-                }
                 default:
                     throw new COMException("参数无效: " + Statistic);
             }
-        }
-
-        private static int CountWords(DocModel model, int start, int end)
-        {
-            int words = 0;
-            bool inWord = false;
-            for (int i = start; i < end; i++)
-            {
-                char c = model.Chars[i].C;
-                if (c >= 0x2E80 && !char.IsLowSurrogate(c)) { words++; inWord = false; }
-                else if (char.IsLetterOrDigit(c) || c == '\'' || c == '-' || c == '_') { if (!inWord) { words++; inWord = true; } }
-                else if (char.IsWhiteSpace(c) || c < ' ') { inWord = false; }
-            }
-            return words;
-        }
-
-        private static int CountChars(DocModel model, int start, int end, bool withSpaces)
-        {
-            int count = 0;
-            for (int i = start; i < end; i++)
-            {
-                char c = model.Chars[i].C;
-                if (c < ' ' || char.IsLowSurrogate(c)) { continue; }
-                if (!withSpaces && char.IsWhiteSpace(c)) { continue; }
-                count++;
-            }
-            return count;
         }
 
         public Range GoTo(ref object What, ref object Which, ref object Count, ref object Name)

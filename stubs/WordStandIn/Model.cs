@@ -36,6 +36,8 @@ namespace Microsoft.Office.Interop.Word
         public bool? KeepWithNext, KeepTogether, PageBreakBefore, WidowControl;
         public int? OutlineLevel;
         public int ListType;
+        /// <summary>The list level, 0-based as w:ilvl (ListFormat.ListLevelNumber is one more).</summary>
+        public int ListLevel;
 
         public ParaFormat Clone() { return (ParaFormat)MemberwiseClone(); }
     }
@@ -104,6 +106,12 @@ namespace Microsoft.Office.Interop.Word
         public WdRowAlignment RowAlignment = WdRowAlignment.wdAlignRowLeft;
         public float LeftIndent;
         public float TopPadding, BottomPadding, LeftPadding = 5.4f, RightPadding = 5.4f;
+        /// <summary>The style options of w:tblLook (the defaults are those of a new Word table).</summary>
+        public bool LookHeadingRows = true, LookLastRow, LookFirstColumn = true, LookLastColumn, LookRowBands = true, LookColumnBands;
+        /// <summary>Spacing between cells in points (w:tblCellSpacing).</summary>
+        public float CellSpacing;
+        /// <summary>A floating table's position (its w:tblpPr as read); null for a table in the text.</summary>
+        public System.Xml.Linq.XElement Floating;
         public int Nesting = 1;
 
         public TableModel CloneShallow()
@@ -335,7 +343,6 @@ namespace Microsoft.Office.Interop.Word
 
         public void StartCustomRecord() { inCustomRecord = true; customRecordHasSnapshot = false; }
         public void EndCustomRecord() { inCustomRecord = false; customRecordHasSnapshot = false; }
-        public bool IsInCustomRecord { get { return inCustomRecord; } }
 
         /// <summary>Puts the document back as it was before the last <paramref name="times"/> groups.</summary>
         public bool Undo(int times)
@@ -357,8 +364,6 @@ namespace Microsoft.Office.Interop.Word
             Changed?.Invoke();
             return true;
         }
-
-        public int UndoCount { get { return undoStack.Count; } }
 
         /// <summary>Inserts characters at a story position and moves held ranges and anchors after it.</summary>
         public void Insert(int position, IList<Ch> chars)
@@ -436,22 +441,6 @@ namespace Microsoft.Office.Interop.Word
 
         private bool IsCellEndAt(int index) { return index < Length && Chars[index].C == '\a'; }
 
-        /// <summary>Paragraph ranges [start, end) that overlap [start, end) (a collapsed range gives its own paragraph).</summary>
-        public List<(int Start, int End)> Paragraphs(int start, int end)
-        {
-            var list = new List<(int, int)>();
-            if (Length == 0) { return list; }
-            int p = ParagraphStart(Math.Min(start, Length - 1));
-            while (p < Length)
-            {
-                int markEnd = ParagraphEnd(p) + 1;
-                list.Add((p, markEnd));
-                p = markEnd;
-                if (p >= end) { break; }
-            }
-            return list;
-        }
-
         /// <summary>The paragraph mark (the '\r') of the paragraph holding <paramref name="position"/>.</summary>
         public Ch ParagraphMark(int position)
         {
@@ -493,20 +482,6 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>The effective run value of a character (direct, character style, paragraph style, default).</summary>
-        public T CharValue<T>(int position, Func<CharFormat, T> read, T fallback) where T : class
-        {
-            var ch = Chars[position];
-            var direct = read(ch.F);
-            if (direct != null) { return direct; }
-            if (ch.F.CharStyle != null)
-            {
-                var fromCharStyle = ResolveStyle(ch.F.CharStyle, s => read(s.Font), null);
-                if (fromCharStyle != null) { return fromCharStyle; }
-            }
-            var mark = ParagraphMark(position);
-            return ResolveStyle(mark?.P?.Style ?? "Normal", s => read(s.Font), fallback);
-        }
-
         public T? CharValue<T>(int position, Func<CharFormat, T?> read, T fallback) where T : struct
         {
             var ch = Chars[position];

@@ -8,19 +8,14 @@ namespace Microsoft.Office.Core
         string GetCustomUI(string RibbonID);
     }
 
-    /// <summary>Passed by the host to a ribbon callback: the control that was used.</summary>
+    /// <summary>Passed by the host to a ribbon callback: the control that was used (the add-in reads none of its members).</summary>
     public interface IRibbonControl
     {
-        string Id { get; }
-        string Tag { get; }
-        object Context { get; }
     }
 
-    /// <summary>Passed by the host to the ribbon's onLoad callback.</summary>
+    /// <summary>Passed by the host to the ribbon's onLoad callback (the add-in keeps it but calls none of its members).</summary>
     public interface IRibbonUI
     {
-        void Invalidate();
-        void InvalidateControl(string ControlID);
     }
 
     public class COMAddIn

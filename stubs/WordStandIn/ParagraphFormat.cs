@@ -200,7 +200,7 @@ namespace Microsoft.Office.Interop.Word
                 if (style != null) { style.Para = new ParaFormat { Style = style.Para.Style }; return; }
                 foreach (var mark in Marks())
                 {
-                    mark.P = new ParaFormat { Style = mark.P?.Style ?? "Normal", ListType = mark.P?.ListType ?? 0 };
+                    mark.P = new ParaFormat { Style = mark.P?.Style ?? "Normal", ListType = mark.P?.ListType ?? 0, ListLevel = mark.P?.ListLevel ?? 0 };
                 }
             }
         }

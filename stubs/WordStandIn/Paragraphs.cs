@@ -120,8 +120,15 @@ namespace Microsoft.Office.Interop.Word
             }
         }
 
-        /// <summary>The model keeps no list levels: a listed paragraph is at level 1.</summary>
-        public int ListLevelNumber { get { return 1; } }
+        /// <summary>The first paragraph's list level, 1-based.</summary>
+        public int ListLevelNumber
+        {
+            get
+            {
+                foreach (var mark in Marks) { return (mark.P?.ListLevel ?? 0) + 1; }
+                return 1;
+            }
+        }
 
         public void RemoveNumbers(object NumberType = null)
         {
@@ -132,6 +139,7 @@ namespace Microsoft.Office.Interop.Word
                     if (mark.P == null || mark.P.ListType == 0) { continue; }
                     mark.P = mark.P.Clone();
                     mark.P.ListType = 0;
+                    mark.P.ListLevel = 0;
                 }
             }
         }

@@ -413,16 +413,6 @@ namespace Microsoft.Office.Interop.Word
 
         public int Count { get { return items.Count; } }
 
-        public Shape this[object Index]
-        {
-            get
-            {
-                int index = Convert.ToInt32(Index);
-                if (index < 1 || index > items.Count) { throw new COMException("集合中所要求的成员不存在"); }
-                return new Shape(doc, items[index - 1]);
-            }
-        }
-
         public IEnumerator GetEnumerator()
         {
             foreach (var shape in items) { yield return new Shape(doc, shape); }
@@ -562,11 +552,6 @@ namespace Microsoft.Office.Interop.Word
         {
             bool replace = Replace == null || Replace == System.Type.Missing || Convert.ToBoolean(Replace);
             doc.App.Selection.SelectShape(doc, Model, replace);
-        }
-
-        public void Select(ref object Replace)
-        {
-            Select(Replace);
         }
     }
 

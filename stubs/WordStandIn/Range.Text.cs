@@ -100,8 +100,6 @@ namespace Microsoft.Office.Interop.Word
             if (end < start) { end = start; }
         }
 
-        public void Collapse(ref object Direction) { Collapse(Direction); }
-
         public void Collapse(object Direction = null)
         {
             bool toEnd = !IsMissing(Direction) && Convert.ToInt32(Direction) == (int)WdCollapseDirection.wdCollapseEnd;
@@ -230,8 +228,7 @@ namespace Microsoft.Office.Interop.Word
                 {
                     var mark = Model.MarkOf(paragraph);
                     if (mark == null) { continue; }
-                    int listType = mark.P != null ? mark.P.ListType : 0;
-                    mark.P = new ParaFormat { Style = style.Name, ListType = listType };
+                    mark.P = new ParaFormat { Style = style.Name, ListType = mark.P?.ListType ?? 0, ListLevel = mark.P?.ListLevel ?? 0 };
                 }
             }
         }

@@ -102,10 +102,10 @@ namespace Microsoft.Office.Interop.Word
             this.LeftIndent = LeftIndent;
         }
 
-        /// <summary>Tables of the stand-in are never floating, so text never wraps around them.</summary>
+        /// <summary>-1 when the rows' tables float (text wraps around them), 0 when they lie in the text.</summary>
         public int WrapAroundText
         {
-            get { return 0; }
+            get { return Common(Tables.Select(t => t.Floating != null ? -1 : 0), Undefined); }
         }
     }
 

@@ -1,6 +1,5 @@
 // Stand-in for Word's Selection: a span of the active document's main story (a tracked Range per
 // open document, as each Word window keeps its own), plus the floating shapes selected with Shape.Select.
-using System;
 using System.Collections.Generic;
 
 namespace Microsoft.Office.Interop.Word
@@ -53,8 +52,6 @@ namespace Microsoft.Office.Interop.Word
             get { return Span ?? throw Application.NoDocument(); }
         }
 
-        public Document Document { get { var doc = Required.Doc; return doc.StoryOwner ?? doc; } }
-
         public Range Range
         {
             get
@@ -80,14 +77,6 @@ namespace Microsoft.Office.Interop.Word
         {
             var span = Required;
             Set(span.Doc, Start, End);
-        }
-
-        public void Collapse(object Direction = null)
-        {
-            var span = Required;
-            bool toEnd = Direction != null && Convert.ToInt32(Direction) == (int)WdCollapseDirection.wdCollapseEnd;
-            int at = toEnd ? span.End : span.Start;
-            Set(span.Doc, at, at);
         }
 
         public WdStoryType StoryType
@@ -117,19 +106,6 @@ namespace Microsoft.Office.Interop.Word
             {
                 var span = Required;
                 return new InlineShapes(span.Doc, new Range(span.Doc, span.Start, span.End));
-            }
-        }
-
-        /// <summary>The selected floating shapes, or else the shapes anchored in the selected text.</summary>
-        public ShapeRange ShapeRange
-        {
-            get
-            {
-                var span = Required;
-                var model = span.Doc.Model;
-                SelectedShapes.RemoveAll(shape => !model.State.Shapes.Contains(shape));
-                if (SelectedShapes.Count > 0) { return new ShapeRange(span.Doc, new List<ShapeModel>(SelectedShapes)); }
-                return ShapeRange.Anchored(span.Doc, span.Start, span.End);
             }
         }
 

@@ -42,21 +42,12 @@ namespace Microsoft.Office.Interop.Word
         {
             int value = (int)style;
             if (value <= -2 && value >= -10) { return "Heading " + (-value - 1); }
-            if (value <= -20 && value >= -28) { return "TOC " + (-value - 19); }
-            switch (value)
+            switch (style)
             {
-                case -1: return "Normal";
-                case -32: return "Header";
-                case -33: return "Footer";
-                case -35: return "Caption";
-                case -63: return "Title";
-                case -66: return "Default Paragraph Font";
-                case -75: return "Subtitle";
-                case -106: return "Normal Table";
-                case -107: return "No List";
-                case -155: return "Table Grid";
-                case -160: return "Light Grid";
-                case -180: return "List Paragraph";
+                case WdBuiltinStyle.wdStyleNormal: return "Normal";
+                case WdBuiltinStyle.wdStyleTitle: return "Title";
+                case WdBuiltinStyle.wdStyleSubtitle: return "Subtitle";
+                case WdBuiltinStyle.wdStyleTableLightGrid: return "Light Grid";
             }
             return null;
         }
@@ -259,7 +250,6 @@ namespace Microsoft.Office.Interop.Word
         {
             if (style is Style s) { return s.NameLocal; }
             if (style is WdBuiltinStyle builtIn) { return BuiltinStyles.NameOf(builtIn) ?? string.Empty; }
-            if (style is int number && number < 0) { return BuiltinStyles.NameOf((WdBuiltinStyle)number) ?? string.Empty; }
             return style == null ? string.Empty : Convert.ToString(style);
         }
 

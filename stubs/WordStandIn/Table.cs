@@ -225,44 +225,44 @@ namespace Microsoft.Office.Interop.Word
 
         public bool ApplyStyleHeadingRows
         {
-            get { return M.TableLookOf(Model).HeadingRows; }
-            set { using (M.Change()) { M.TableLookOf(Model).HeadingRows = value; } }
+            get { return Model.LookHeadingRows; }
+            set { using (M.Change()) { Model.LookHeadingRows = value; } }
         }
 
         public bool ApplyStyleLastRow
         {
-            get { return M.TableLookOf(Model).LastRow; }
-            set { using (M.Change()) { M.TableLookOf(Model).LastRow = value; } }
+            get { return Model.LookLastRow; }
+            set { using (M.Change()) { Model.LookLastRow = value; } }
         }
 
         public bool ApplyStyleFirstColumn
         {
-            get { return M.TableLookOf(Model).FirstColumn; }
-            set { using (M.Change()) { M.TableLookOf(Model).FirstColumn = value; } }
+            get { return Model.LookFirstColumn; }
+            set { using (M.Change()) { Model.LookFirstColumn = value; } }
         }
 
         public bool ApplyStyleLastColumn
         {
-            get { return M.TableLookOf(Model).LastColumn; }
-            set { using (M.Change()) { M.TableLookOf(Model).LastColumn = value; } }
+            get { return Model.LookLastColumn; }
+            set { using (M.Change()) { Model.LookLastColumn = value; } }
         }
 
         public bool ApplyStyleRowBands
         {
-            get { return M.TableLookOf(Model).RowBands; }
-            set { using (M.Change()) { M.TableLookOf(Model).RowBands = value; } }
+            get { return Model.LookRowBands; }
+            set { using (M.Change()) { Model.LookRowBands = value; } }
         }
 
         public bool ApplyStyleColumnBands
         {
-            get { return M.TableLookOf(Model).ColumnBands; }
-            set { using (M.Change()) { M.TableLookOf(Model).ColumnBands = value; } }
+            get { return Model.LookColumnBands; }
+            set { using (M.Change()) { Model.LookColumnBands = value; } }
         }
 
         public float Spacing
         {
-            get { return M.TableLookOf(Model).Spacing; }
-            set { using (M.Change()) { M.TableLookOf(Model).Spacing = Math.Max(0f, value); } }
+            get { return Model.CellSpacing; }
+            set { using (M.Change()) { Model.CellSpacing = Math.Max(0f, value); } }
         }
 
         public bool AllowAutoFit

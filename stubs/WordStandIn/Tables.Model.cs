@@ -24,7 +24,6 @@ namespace Microsoft.Office.Interop.Word
     /// <summary>One table's rows and cells (1-based indexes as in Word) with their story spans.</summary>
     internal sealed class TableLayout
     {
-        public TableModel Table;
         public int Start, End;
         public readonly List<RowLayout> Rows = new List<RowLayout>();
 
@@ -46,13 +45,6 @@ namespace Microsoft.Office.Interop.Word
             }
             return null;
         }
-    }
-
-    /// <summary>Table settings TableModel has no field for (tblLook flags and cell spacing).</summary>
-    internal sealed class TableLook
-    {
-        public bool HeadingRows = true, LastRow, FirstColumn = true, LastColumn, RowBands = true, ColumnBands;
-        public float Spacing;
     }
 
     /// <summary>
@@ -97,7 +89,6 @@ namespace Microsoft.Office.Interop.Word
 
     internal sealed partial class DocModel
     {
-        private readonly Dictionary<TableModel, TableLook> tableLooks = new Dictionary<TableModel, TableLook>();
         private int tableVersion;
         private bool tableVersionHooked;
 
@@ -112,12 +103,6 @@ namespace Microsoft.Office.Interop.Word
         }
 
         internal bool InChange { get { return changeDepth > 0; } }
-
-        internal TableLook TableLookOf(TableModel table)
-        {
-            if (!tableLooks.TryGetValue(table, out var look)) { look = new TableLook(); tableLooks[table] = look; }
-            return look;
-        }
 
         internal static COMException MissingMember()
         {
@@ -177,7 +162,7 @@ namespace Microsoft.Office.Interop.Word
         {
             var span = TableSpanOf(table, hint);
             if (span.Start < 0) { return null; }
-            var layout = new TableLayout { Table = table, Start = span.Start, End = span.End };
+            var layout = new TableLayout { Start = span.Start, End = span.End };
             RowLayout row = null;
             CellLayout cell = null;
             // Characters between two of this table's own characters (a nested table) go to the later cell.

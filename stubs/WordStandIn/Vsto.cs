@@ -16,17 +16,15 @@ namespace Microsoft.Office.Tools
         private MsoCTPDockPosition dockPosition = MsoCTPDockPosition.msoCTPDockPositionRight;
         private int width = 300;
 
-        internal CustomTaskPane(CustomTaskPaneCollection collection, UserControl control, string title, object window)
+        internal CustomTaskPane(CustomTaskPaneCollection collection, UserControl control, string title)
         {
             owner = collection;
             Control = control;
             Title = title ?? string.Empty;
-            Window = window;
         }
 
         public UserControl Control { get; }
         public string Title { get; }
-        public object Window { get; }
 
         public event EventHandler VisibleChanged;
 
@@ -67,11 +65,11 @@ namespace Microsoft.Office.Tools
             Changed?.Invoke();
         }
 
-        /// <summary>A new pane starts hidden, as in VSTO.</summary>
+        /// <summary>A new pane starts hidden, as in VSTO. All panes dock in the host's one window, so the window is not kept.</summary>
         public CustomTaskPane Add(UserControl control, string title, object window)
         {
             if (control == null) { throw new ArgumentNullException(nameof(control)); }
-            var pane = new CustomTaskPane(this, control, title, window);
+            var pane = new CustomTaskPane(this, control, title);
             panes.Add(pane);
             RaiseChanged();
             return pane;
@@ -83,11 +81,6 @@ namespace Microsoft.Office.Tools
             RaiseChanged();
             return true;
         }
-
-        public int Count { get { return panes.Count; } }
-
-        /// <summary>0-based, as in VSTO.</summary>
-        public CustomTaskPane this[int index] { get { return panes[index]; } }
 
         public IEnumerator<CustomTaskPane> GetEnumerator() { return panes.GetEnumerator(); }
 

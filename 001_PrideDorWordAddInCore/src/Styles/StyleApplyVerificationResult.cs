@@ -36,8 +36,8 @@ namespace PrideDor.WordAddIn.Core.Styles
                 if (item.IsSuccess) successes++;
             }
             Items = Array.AsReadOnly(ordered);
-            // All succeeded gives Success, none gives Failed, anything between gives Partial; with
-            // an empty catalog zero of zero counts as Success.
+            // All succeeded gives Complete, none gives Failed, anything between gives Partial; with
+            // an empty catalog zero of zero counts as Complete.
             Status = successes == ordered.Length ? StyleApplyStatus.Complete : successes == 0 ? StyleApplyStatus.Failed : StyleApplyStatus.Partial;
         }
 

@@ -1227,8 +1227,8 @@ namespace PrideDor.WordAddIn.Commands
                             index = checkedIndex;
                             break;
                         }
-                        // Going backward, the loop keeps the last table that ends before the
-                        // caret, which is the nearest preceding one. It does not stop early,
+                        // Going backward, the loop keeps the last table that ends at or before
+                        // the caret, which is the nearest preceding one. It does not stop early,
                         // because later tables may also qualify.
                         if (direction < 0 && tableRange.End <= anchor)
                         {

@@ -33,7 +33,7 @@ namespace PrideDor.WordAddIn.Dialogs
             TableLayoutPanel layout = PictureFormLayout.Create(7);
             scope = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 250 };
             // The selection item is offered only when text is selected; the items follow
-            // DocumentFontScope, so Settings adds the missing first item back to the index.
+            // DocumentFontScope, so SelectedScope adds the missing first item back to the index.
             if (canUseSelection)
             {
                 scope.Items.Add("当前选区");
@@ -78,7 +78,7 @@ namespace PrideDor.WordAddIn.Dialogs
                     ChineseFontName = (chineseFont.Text ?? string.Empty).Trim(),
                     WesternFontName = (westernFont.Text ?? string.Empty).Trim(),
                     PreserveHeadingFonts = preserveHeadings.Checked,
-                    IncludeTextBoxes = includeTextBoxes.Checked && SelectedScope != DocumentFontScope.Selection
+                    IncludeTextBoxes = includeTextBoxes.Checked
                 };
             }
         }

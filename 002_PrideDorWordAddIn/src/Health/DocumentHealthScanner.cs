@@ -63,11 +63,6 @@ namespace PrideDor.WordAddIn.Health
                 throw new System.ArgumentNullException("selectedCategories");
             }
 
-            if (scanStart.HasValue != scanEnd.HasValue)
-            {
-                throw new System.ArgumentException("检查范围的起点和终点必须同时指定。");
-            }
-
             var startedAt = DateTime.UtcNow;
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             var identity = GetDocumentIdentity(document);

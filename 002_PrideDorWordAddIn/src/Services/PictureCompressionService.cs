@@ -95,10 +95,6 @@ namespace PrideDor.WordAddIn.Services
             {
                 throw new ArgumentNullException(nameof(settings));
             }
-            if (string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(outputPath), StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidOperationException("压缩副本不能覆盖源文件。");
-            }
 
             var result = new PictureCompressionResult { OutputPath = outputPath, BeforeBytes = new FileInfo(sourcePath).Length };
             var failures = new List<string>();
@@ -319,7 +315,7 @@ namespace PrideDor.WordAddIn.Services
         private static Dictionary<string, DisplaySize> ReadDisplaySizes(ZipArchive archive)
         {
             var sizes = new Dictionary<string, DisplaySize>(StringComparer.OrdinalIgnoreCase);
-            foreach (ZipArchiveEntry part in archive.Entries.ToList())
+            foreach (ZipArchiveEntry part in archive.Entries)
             {
                 if (!part.FullName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
                 {

@@ -402,7 +402,6 @@ internal sealed class TableToolsService
     internal string GetSkipReason(Word.Table table, TableToolOptions options)
     {
         if (options is null) throw new ArgumentNullException(nameof(options));
-        if (table is null) return "表格已不存在";
         switch (options.Action)
         {
             case TableToolAction.Transpose:

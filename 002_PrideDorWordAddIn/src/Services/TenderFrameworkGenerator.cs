@@ -75,7 +75,7 @@ namespace PrideDor.WordAddIn.Services
         }
 
         /// <summary>
-        /// Returns null for a null choice or Standard mode, meaning Word's default styles are kept.
+        /// Returns null for a null choice or Default mode, meaning Word's default styles are kept.
         /// The CurrentDocument, Preset and reference-file modes throw when their source is missing.
         /// </summary>
         private IReadOnlyList<StyleDefinition> ReadStyleDefinitions(TenderFrameworkStyleChoice choice, Word.Document currentDocument)

@@ -41,7 +41,7 @@ internal sealed class AddInSession : IDisposable
     public void Click(string callback)
     {
         var method = typeof(PrideDorRibbon).GetMethod(callback) ?? throw new ArgumentException(callback);
-        method.Invoke(Ribbon, new object[] { new Control(callback) });
+        method.Invoke(Ribbon, new object[] { new Control() });
         Application.DoEvents();
     }
 
@@ -82,9 +82,5 @@ internal sealed class AddInSession : IDisposable
 
     private sealed class Control : IRibbonControl
     {
-        public Control(string id) { Id = id; }
-        public string Id { get; }
-        public string Tag { get { return null; } }
-        public object Context { get { return null; } }
     }
 }
