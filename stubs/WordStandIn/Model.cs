@@ -249,35 +249,44 @@ namespace Microsoft.Office.Interop.Word
         public DocState Clone()
         {
             var copy = new DocState();
-            var tables = new Dictionary<TableModel, TableModel>();
-            var rows = new Dictionary<RowModel, RowModel>();
-            var cells = new Dictionary<CellModel, CellModel>();
-            TableModel MapTable(TableModel t)
-            {
-                if (!tables.TryGetValue(t, out var m)) { m = t.CloneShallow(); tables[t] = m; }
-                return m;
-            }
-            RowModel MapRow(RowModel r)
-            {
-                if (!rows.TryGetValue(r, out var m)) { m = r.CloneShallow(); m.Table = MapTable(r.Table); rows[r] = m; }
-                return m;
-            }
-            CellModel MapCell(CellModel c)
-            {
-                if (!cells.TryGetValue(c, out var m)) { m = c.CloneShallow(); m.Row = MapRow(c.Row); cells[c] = m; }
-                return m;
-            }
+            var map = new StructureCopy();
             foreach (var ch in Chars)
             {
                 var c = ch.Copy();
-                if (c.Cell != null) { c.Cell = MapCell(c.Cell); }
-                if (c.RowEnd != null) { c.RowEnd = MapRow(c.RowEnd); }
+                if (c.Cell != null) { c.Cell = map.Cell(c.Cell); }
+                if (c.RowEnd != null) { c.RowEnd = map.Row(c.RowEnd); }
                 if (c.Pic != null) { c.Pic = c.Pic.Clone(); }
                 copy.Chars.Add(c);
             }
             copy.Shapes = Shapes.Select(s => s.Clone()).ToList();
             copy.Styles = Styles.Select(s => s.Clone()).ToList();
             copy.PageSetup = PageSetup.Clone();
+            return copy;
+        }
+    }
+
+    /// <summary>Copies tables, rows and cells once each and links the copies to one another.</summary>
+    internal sealed class StructureCopy
+    {
+        private readonly Dictionary<TableModel, TableModel> tables = new Dictionary<TableModel, TableModel>();
+        private readonly Dictionary<RowModel, RowModel> rows = new Dictionary<RowModel, RowModel>();
+        private readonly Dictionary<CellModel, CellModel> cells = new Dictionary<CellModel, CellModel>();
+
+        public TableModel Table(TableModel table)
+        {
+            if (!tables.TryGetValue(table, out var copy)) { copy = table.CloneShallow(); tables[table] = copy; }
+            return copy;
+        }
+
+        public RowModel Row(RowModel row)
+        {
+            if (!rows.TryGetValue(row, out var copy)) { copy = row.CloneShallow(); copy.Table = Table(row.Table); rows[row] = copy; }
+            return copy;
+        }
+
+        public CellModel Cell(CellModel cell)
+        {
+            if (!cells.TryGetValue(cell, out var copy)) { copy = cell.CloneShallow(); copy.Row = Row(cell.Row); cells[cell] = copy; }
             return copy;
         }
     }

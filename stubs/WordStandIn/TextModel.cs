@@ -255,24 +255,7 @@ namespace Microsoft.Office.Interop.Word
         public List<Ch> CopyChars(int start, int end)
         {
             var result = new List<Ch>();
-            var tables = new Dictionary<TableModel, TableModel>();
-            var rows = new Dictionary<RowModel, RowModel>();
-            var cells = new Dictionary<CellModel, CellModel>();
-            TableModel MapTable(TableModel t)
-            {
-                if (!tables.TryGetValue(t, out var m)) { m = t.CloneShallow(); tables[t] = m; }
-                return m;
-            }
-            RowModel MapRow(RowModel r)
-            {
-                if (!rows.TryGetValue(r, out var m)) { m = r.CloneShallow(); m.Table = MapTable(r.Table); rows[r] = m; }
-                return m;
-            }
-            CellModel MapCell(CellModel c)
-            {
-                if (!cells.TryGetValue(c, out var m)) { m = c.CloneShallow(); m.Row = MapRow(c.Row); cells[c] = m; }
-                return m;
-            }
+            var map = new StructureCopy();
             start = Math.Max(0, start);
             end = Math.Min(end, Length);
             // A span that runs into a table from outside it takes the rows it reaches whole, as in Word.
@@ -292,8 +275,8 @@ namespace Microsoft.Office.Interop.Word
                     if (!rowSpans.TryGetValue(source.Row, out var row)) { row = RowSpanAt(i); rowSpans[source.Row] = row; }
                     if (row.Start >= start && row.End <= end)
                     {
-                        if (source.Cell != null) { ch.Cell = MapCell(source.Cell); }
-                        if (source.RowEnd != null) { ch.RowEnd = MapRow(source.RowEnd); }
+                        if (source.Cell != null) { ch.Cell = map.Cell(source.Cell); }
+                        if (source.RowEnd != null) { ch.RowEnd = map.Row(source.RowEnd); }
                     }
                     else if (IsStructureMark(i))
                     {
