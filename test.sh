@@ -9,10 +9,11 @@ command -v mono >/dev/null || need+=(mono-devel)
 compgen -G "/usr/lib/libgdiplus.so*" >/dev/null || compgen -G "/usr/lib/*/libgdiplus.so*" >/dev/null || need+=(libgdiplus)
 command -v xvfb-run >/dev/null || need+=(xvfb)
 command -v xauth >/dev/null || need+=(xauth)
+[ -e /usr/share/fonts/truetype/wqy/wqy-microhei.ttc ] || need+=(fonts-wqy-microhei)
 if [ ${#need[@]} -gt 0 ]; then
   SUDO=""; [ "$(id -u)" -eq 0 ] || SUDO=sudo
   $SUDO apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq mono-devel libmono-system-windows-forms4.0-cil libgdiplus xvfb xauth >/dev/null
+  DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq mono-devel libmono-system-windows-forms4.0-cil libgdiplus xvfb xauth fonts-wqy-microhei >/dev/null
 fi
 
 dotnet build PrideDor.sln -c Debug -nologo -v q

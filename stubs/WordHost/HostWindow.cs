@@ -35,8 +35,10 @@ namespace WordHost
             this.addIn = addIn;
             this.ribbon = ribbon;
             Text = "Word";
-            Width = 1280;
-            Height = 860;
+            // Without a window manager (plain Xvfb) maximising is not honoured, so the window
+            // first takes the screen's working area.
+            StartPosition = FormStartPosition.Manual;
+            Bounds = Screen.PrimaryScreen.WorkingArea;
             WindowState = FormWindowState.Maximized;
 
             view.Dock = DockStyle.Fill;

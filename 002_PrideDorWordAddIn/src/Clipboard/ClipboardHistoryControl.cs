@@ -146,6 +146,10 @@ internal sealed class ClipboardHistoryControl : System.Windows.Forms.UserControl
         {
             statusLabel.Text = "还没有记录。在 Word 或其他程序中复制文字、表格或图片后会出现在这里。";
         }
+        else if (statusLabel.Text.StartsWith("还没有记录", StringComparison.Ordinal))
+        {
+            statusLabel.Text = "选择一条记录，再点击上方按钮。";
+        }
 
         UpdateButtons();
     }

@@ -1023,7 +1023,9 @@ namespace PrideDor.WordAddIn.Health
 
                     // Finds the first following paragraph with visible text. The previous
                     // paragraph's objects are released before each reassignment, so only the last
-                    // one read is left for the finally block.
+                    // one read is left for the finally block. A manual break in a skipped blank
+                    // paragraph is remembered for the break check below.
+                    var skippedManualBreak = false;
                     for (var nextIndex = paragraphIndex + 1; nextIndex <= paragraphCount; nextIndex++)
                     {
                         ComRelease.Final(nextParagraphRange);
@@ -1035,6 +1037,8 @@ namespace PrideDor.WordAddIn.Health
                         {
                             break;
                         }
+
+                        skippedManualBreak |= ContainsManualPageOrSectionBreak(nextParagraphRange.Text);
                     }
 
                     // When only blank paragraphs follow, or none do, there is no body paragraph to
@@ -1050,10 +1054,10 @@ namespace PrideDor.WordAddIn.Health
                     nextStartRange.SetRange(nextParagraphRange.Start, nextParagraphRange.Start);
                     var nextPage = (int)nextStartRange.Information[Word.WdInformation.wdActiveEndAdjustedPageNumber];
                     var nextParagraphInTable = (bool)nextParagraphRange.Information[Word.WdInformation.wdWithInTable];
-                    // Manual page or section breaks in either paragraph, or page-break-before on
-                    // the next one, mark the page change as deliberate. The policy receives this
-                    // as a separate input.
-                    var hasManualBreakBackground = ContainsManualPageOrSectionBreak(headingRange.Text) ||
+                    // Manual page or section breaks in either paragraph or in a blank paragraph
+                    // between them, or page-break-before on the next one, mark the page change as
+                    // deliberate. The policy receives this as a separate input.
+                    var hasManualBreakBackground = skippedManualBreak || ContainsManualPageOrSectionBreak(headingRange.Text) ||
                         ContainsManualPageOrSectionBreak(nextParagraphRange.Text) ||
                         HasPageBreakBefore(nextParagraphRange);
                     // Checks for a picture or other visual anchor between the heading and the next

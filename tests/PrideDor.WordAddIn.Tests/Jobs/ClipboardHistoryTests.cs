@@ -83,16 +83,20 @@ public class ClipboardHistoryTests
         Assert.Equal(new[] { "甲乙", "丙" }, AddInSession.Paragraphs(document));
     }
 
+    /// <summary>The pane opened empty lists the first entry recorded and drops its empty notice.</summary>
     [Fact]
     public void WithNoEntrySelectedTheButtonsDoNothing()
     {
         using var session = new AddInSession();
         var document = session.NewDocument("甲乙");
+        var (list, buttons) = OpenPane(session);
+        var status = ((TableLayoutPanel)list.Parent).GetControlFromPosition(0, 3);
+        Assert.StartsWith("还没有记录", status.Text);
         Copy("记录");
         document.Range(1, 1).Select();
 
-        var (list, buttons) = OpenPane(session);
         Assert.Equal(new[] { "文本:记录" }, Rows(list));
+        Assert.Equal("选择一条记录，再点击上方按钮。", status.Text);
         list.Items[0].Selected = true;
         list.Items[0].Selected = false;
         Assert.All(buttons, b => Assert.False(b.Enabled));

@@ -132,6 +132,19 @@ public class DocumentHealthTests
     }
 
     [Fact]
+    public void HeadingBeforeAManualPageBreakIsNotAnOrphan()
+    {
+        using var session = new AddInSession();
+        var document = session.NewDocument(Enumerable.Repeat("填充正文。", FillerCount).Concat(new[] { "第一章 标题", "\f", "标题后的正文。" }).ToArray());
+        var heading = document.Paragraphs[FillerCount + 1].Range;
+        heading.set_Style("Heading 1");
+        heading.ParagraphFormat.KeepWithNext = 0;
+        var control = Open(session, "OnPaginationOptimize");
+        Press(control, "开始检查");
+        Assert.DoesNotContain(Issues(control), issue => issue.RuleId == "pagination.heading-orphan");
+    }
+
+    [Fact]
     public void ChangedDocumentIsRefusedAsStale()
     {
         using var session = new AddInSession();
