@@ -1,7 +1,8 @@
 // Stand-in for Word, the host program: its window. The ribbon is built from the add-in's customUI
 // XML; the document view shows the active document's story text with one character per story
 // position, so the caret and selection map straight onto Application.Selection; visible task
-// panes dock on the right; the status line shows Application.StatusBar.
+// panes dock on the right, the pane opened last in front, and the edge between the view and the
+// panes can be dragged to widen them; the status line shows Application.StatusBar.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -23,6 +24,7 @@ namespace WordHost
         private readonly object ribbon;
         private readonly RichTextBox view = new RichTextBox();
         private readonly Panel paneArea = new Panel();
+        private readonly Splitter paneEdge = new Splitter { Dock = DockStyle.Right, MinSize = 300, BackColor = SystemColors.ControlDark, Visible = false };
         private readonly ToolStripStatusLabel status = new ToolStripStatusLabel();
         private readonly HostRibbonUI ribbonUi = new HostRibbonUI();
         private bool redrawQueued;
@@ -51,11 +53,13 @@ namespace WordHost
 
             paneArea.Dock = DockStyle.Right;
             paneArea.Width = 0;
+            paneEdge.SplitterMoved += (sender, e) => ResizeVisiblePanes();
 
             var statusStrip = new StatusStrip();
             statusStrip.Items.Add(status);
 
             Controls.Add(view);
+            Controls.Add(paneEdge);
             Controls.Add(paneArea);
             Controls.Add(BuildRibbon(ribbonXml));
             Controls.Add(BuildMenu());
@@ -271,9 +275,21 @@ namespace WordHost
             {
                 pane.VisibleChanged -= OnPaneVisibleChanged;
                 pane.VisibleChanged += OnPaneVisibleChanged;
-                paneArea.Controls.Add(new PaneFrame(pane, () => { pane.Visible = false; LayoutPanes(); }));
+                var frame = new PaneFrame(pane, () => { pane.Visible = false; LayoutPanes(); });
+                paneArea.Controls.Add(frame);
+                frame.BringToFront();
             }
             paneArea.Width = visible.Count == 0 ? 0 : visible.Max(pane => Math.Max(pane.Width, 300));
+            paneEdge.Visible = visible.Count > 0;
+        }
+
+        /// <summary>The dragged edge sets the width of every shown pane, as resizing Word's pane sets its Width.</summary>
+        private void ResizeVisiblePanes()
+        {
+            foreach (CustomTaskPane pane in addIn.CustomTaskPanes.Cast<CustomTaskPane>().Where(pane => pane.Visible))
+            {
+                pane.Width = paneArea.Width;
+            }
         }
 
         private void OnPaneVisibleChanged(object sender, EventArgs e)
