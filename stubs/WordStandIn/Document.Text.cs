@@ -77,14 +77,6 @@ namespace Microsoft.Office.Interop.Word
             if (ranges.Count == 0) { return; }
             App.Selection.Set(this, ranges.Min(r => r.Start), ranges.Max(r => r.End));
         }
-
-        public void DeleteAllEditableRanges(ref object EditorID) { DeleteAllEditableRanges(EditorID); }
-
-        public void DeleteAllEditableRanges(object EditorID = null)
-        {
-            string key = EditorKey(EditorID);
-            EditableRanges.RemoveAll(item => item.Editor == key);
-        }
     }
 
     /// <summary>The document's stories: the stand-in holds only the main text story.</summary>

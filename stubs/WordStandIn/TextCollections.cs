@@ -82,13 +82,22 @@ namespace Microsoft.Office.Interop.Word
         {
             string key = Document.EditorKey(EditorID);
             if (!Keys.Contains(key)) { range.Doc.EditableRanges.Add((key, range.Duplicate)); }
-            return new Editor();
+            return new Editor(range, key);
         }
     }
 
     public partial class Editor
     {
-        internal Editor() { }
+        private readonly Range range;
+        private readonly string key;
+
+        internal Editor(Range range, string key) { this.range = range; this.key = key; }
+
+        /// <summary>Removes this editor's permission from the range it was added to; other ranges keep theirs.</summary>
+        public void Delete()
+        {
+            range.Doc.EditableRanges.RemoveAll(item => item.Editor == key && item.Range.Start == range.Start && item.Range.End == range.End);
+        }
     }
 
     /// <summary>The model has one section, whose page setup is the document's.</summary>

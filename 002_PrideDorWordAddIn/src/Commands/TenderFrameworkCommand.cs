@@ -260,7 +260,7 @@ namespace PrideDor.WordAddIn.Commands
                     string desired = Path.Combine(
                         folderDialog.SelectedPath,
                         SanitizeFileName(title) + ".docx");
-                    desired = MakeUniquePath(desired, sourcePath);
+                    desired = MakeUniquePath(desired, sourcePath, plans.Select(plan => plan.Path));
                     plans.Add(new OutputPlan(desired, title, package));
                 }
                 return plans.AsReadOnly();
@@ -337,10 +337,10 @@ namespace PrideDor.WordAddIn.Commands
         }
 
         /// <summary>
-        /// Appends _2, _3 and so on until the name is free and differs from the source; for example
-        /// a.docx becomes a_2.docx when it exists.
+        /// Appends _2, _3 and so on until the name is free, differs from the source and is not
+        /// planned for an earlier lot; for example a.docx becomes a_2.docx when it exists.
         /// </summary>
-        private static string MakeUniquePath(string desiredPath, string sourcePath)
+        private static string MakeUniquePath(string desiredPath, string sourcePath, IEnumerable<string> plannedPaths)
         {
             string directory = Path.GetDirectoryName(desiredPath);
             string name = Path.GetFileNameWithoutExtension(desiredPath);
@@ -349,7 +349,8 @@ namespace PrideDor.WordAddIn.Commands
             int number = 2;
             while (File.Exists(result) ||
                    string.Equals(Path.GetFullPath(result), Path.GetFullPath(sourcePath),
-                       StringComparison.OrdinalIgnoreCase))
+                       StringComparison.OrdinalIgnoreCase) ||
+                   plannedPaths.Contains(result, StringComparer.OrdinalIgnoreCase))
             {
                 result = Path.Combine(directory, name + "_" + number + extension);
                 number++;

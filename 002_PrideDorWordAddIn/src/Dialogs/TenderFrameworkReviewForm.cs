@@ -292,7 +292,8 @@ namespace PrideDor.WordAddIn.Dialogs
                 var root = new TreeNode(candidate.Title) { Checked = true };
                 outline.Nodes.Add(root);
                 // stack[k] holds the most recent node at depth k, with the root at depth 0. An
-                // item of level L is attached under stack[L-1].
+                // item of level L is attached under stack[L-1]; skipped levels are filled with
+                // the deepest open node, so an item deeper than its parent hangs under it.
                 var stack = new List<TreeNode> { root };
                 for (int i = 0; i < candidate.Items.Count; i++)
                 {
@@ -300,6 +301,7 @@ namespace PrideDor.WordAddIn.Dialogs
                     // Levels below 1 are treated as 1, so such items hang directly under the root.
                     int level = Math.Max(1, item.Level);
                     while (stack.Count > level) stack.RemoveAt(stack.Count - 1);
+                    while (stack.Count < level) stack.Add(stack[stack.Count - 1]);
                     var parent = stack.Count >= level ? stack[level - 1] : root;
                     var node = new TreeNode(item.Text + (item.HasMatchedFormat
                         ? "  [已匹配：第" + item.PageNumber + "页]"

@@ -138,10 +138,13 @@ namespace PrideDor.WordAddIn.Services
                         result.CoveredCharacters += end - start;
                     }
                     catch (COMException) { result.SkippedProtectedContent++; }
-                    finally { ComRelease.Final(paragraphRange); ComRelease.Final(paragraph); }
-                    // Progress is reported every 25 paragraphs and on the last one to limit
-                    // callback traffic on long documents.
-                    if (index == count || index % 25 == 0) { if (reportProgress != null) { reportProgress(index, Math.Max(count, 1), "正在分析可安全处理的文字"); } }
+                    finally
+                    {
+                        ComRelease.Final(paragraphRange); ComRelease.Final(paragraph);
+                        // Progress is reported every 25 paragraphs and on the last one to limit
+                        // callback traffic on long documents, also when that paragraph is skipped.
+                        if (index == count || index % 25 == 0) { if (reportProgress != null) { reportProgress(index, Math.Max(count, 1), "正在分析可安全处理的文字"); } }
+                    }
                 }
                 return plan;
             }

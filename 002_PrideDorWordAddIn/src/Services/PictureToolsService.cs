@@ -712,7 +712,8 @@ namespace PrideDor.WordAddIn.Services
             Microsoft.Office.Interop.Word.InlineShapes shapes = null;
             object editorType = Microsoft.Office.Interop.Word.WdEditorType.wdEditorEveryone;
             bool savedState = document.Saved;
-            bool addedTemporaryEditor = false;
+            List<Microsoft.Office.Interop.Word.Editor> addedTemporaryEditors =
+                new List<Microsoft.Office.Interop.Word.Editor>();
             int selected = 0;
 
             try
@@ -742,10 +743,11 @@ namespace PrideDor.WordAddIn.Services
                         int before = editors.Count;
                         temporary = editors.Add(ref editorType);
                         // Cleanup is needed only when Add actually created an editor; if the count
-                        // did not grow, nothing new was added.
+                        // did not grow, nothing new was added. An added editor is kept for cleanup.
                         if (editors.Count > before)
                         {
-                            addedTemporaryEditor = true;
+                            addedTemporaryEditors.Add(temporary);
+                            temporary = null;
                         }
                         selected += 1;
                         if (progress != null)
@@ -766,18 +768,23 @@ namespace PrideDor.WordAddIn.Services
             }
             finally
             {
-                if (addedTemporaryEditor)
+                foreach (Microsoft.Office.Interop.Word.Editor added in addedTemporaryEditors)
                 {
                     try
                     {
-                        // This removes every everyone-editor range, including any that existed
-                        // before, and a failure is only logged so the selection still stands.
-                        document.DeleteAllEditableRanges(ref editorType);
+                        // This removes only the everyone-editor ranges added above, so ranges that
+                        // existed before stay; a failure is only logged so the selection still
+                        // stands.
+                        added.Delete();
                     }
                     catch (Exception exception)
                     {
                         DiagnosticLog.Write(
                             "SelectAllPictures: temporary editor cleanup failed\r\n" + exception);
+                    }
+                    finally
+                    {
+                        ComRelease.Final(added);
                     }
                 }
 

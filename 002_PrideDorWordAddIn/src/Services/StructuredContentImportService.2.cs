@@ -242,14 +242,8 @@ namespace PrideDor.WordAddIn.Services
 
         private static bool HasUniformDirectRunProperty(XElement paragraph, XNamespace word, string propertyName)
         {
-            var paragraphProperty = ReadOpenXmlOnOff(
-                paragraph.Element(word + "pPr")?.Element(word + "rPr")?.Element(word + propertyName),
-                word);
-            if (paragraphProperty == true)
-            {
-                return true;
-            }
-
+            // The paragraph mark's own properties (pPr/rPr) format only the mark, not the text, so
+            // only the text runs are read.
             var textRuns = paragraph.Descendants(word + "r")
                 .Where(run => run.Descendants(word + "t").Any() ||
                               run.Elements(word + "tab").Any() ||

@@ -98,7 +98,7 @@ internal sealed class TableToolsService
         // The saved state is read before any editable range is touched, because the loop below
         // changes it.
         var savedState = document.Saved;
-        var temporaryRangeAdded = false;
+        var temporaryEditors = new List<Word.Editor>();
         // The total is counted up front so progress can report "current of total" while the loop
         // skips nested tables.
         var total = CountTopLevelTables(document);
@@ -122,8 +122,8 @@ internal sealed class TableToolsService
                     temporaryEditor = editors.Add(editor);
                     // The editable-range count is compared before and after the add because a
                     // table that already has an "everyone" range may not gain a new one. Cleanup
-                    // runs only when this method actually added a range.
-                    if (editors.Count > before) temporaryRangeAdded = true;
+                    // runs only for a range this method actually added, so its editor is kept.
+                    if (editors.Count > before) { temporaryEditors.Add(temporaryEditor); temporaryEditor = null; }
                     selected++;
                     progress?.Invoke(selected, total);
                 }
@@ -143,16 +143,16 @@ internal sealed class TableToolsService
         }
         finally
         {
-            if (temporaryRangeAdded)
+            foreach (var temporaryEditor in temporaryEditors)
             {
-                // Every "everyone" editable range in the document is deleted here, not only the
-                // ones added above. The selection made at line 126 stays in place after the
-                // permissions are gone.
-                try { document.DeleteAllEditableRanges(editor); }
+                // Only the ranges added above are deleted here; "everyone" ranges the document
+                // already had stay. The selection stays in place after the permissions are gone.
+                try { temporaryEditor.Delete(); }
                 catch (Exception ex)
                 {
                     DiagnosticLog.Write("SelectAllTables: temporary editor cleanup failed\r\n" + ex);
                 }
+                finally { ComRelease.Final(temporaryEditor); }
             }
             ComRelease.Final(tables);
             // Adding and deleting editable ranges marks the document dirty. Restoring Saved keeps

@@ -407,7 +407,7 @@ namespace PrideDor.WordAddIn.Services
             for (var index = 0; index < text.Length; index++)
             {
                 var ch = text[index];
-                if (ch != '\r' && ch != '\n' && ch != '\t' && ch != ' ') { return true; }
+                if (ch != '\r' && ch != '\n' && ch != '\t' && ch != ' ' && ch != '\a') { return true; }
             }
             return false;
         }

@@ -56,6 +56,8 @@ public class PictureToolTests
     {
         using var session = new AddInSession();
         var document = PictureDocument(session);
+        // "中间正文" already has an everyone-editable range of the user's own.
+        document.Range(10, 14).Editors.Add(Word.WdEditorType.wdEditorEveryone);
 
         session.Click("OnSelectAllPictures");
 
@@ -64,6 +66,9 @@ public class PictureToolTests
         Assert.Equal(new[] { 6, 16 }, new[] { selection.Start, selection.End });
         Assert.Equal(2, selection.InlineShapes.Count);
         Assert.True(document.Saved);
+        // Only the temporary ranges on the pictures are removed.
+        Assert.Equal(1, document.Range(10, 14).Editors.Count);
+        Assert.Equal(0, document.InlineShapes[1].Range.Editors.Count);
     }
 
     [Fact]

@@ -84,6 +84,28 @@ public class SmartInsertTests
     }
 
     [Fact]
+    public void ABoldParagraphMarkLeavesThePlainTextPlain()
+    {
+        using var session = new AddInSession();
+        string path = SaveSource(session, "C.docx", ("C总述", 1), ("C正文", 0));
+        var source = session.Word.Documents.Open(path);
+        int mark = source.Paragraphs[2].Range.End - 1;
+        source.Range(mark, mark + 1).Font.Bold = -1;
+        source.Save();
+        source.Close();
+        var target = Target(session);
+        int caret = target.Paragraphs[3].Range.End - 1;
+        session.Word.Selection.SetRange(caret, caret);
+
+        session.Dialogs.AnswerCommonDialog(path);
+        session.Dialogs.Answer<SmartInsertPreviewForm>(Confirm);
+        session.Click("OnSmartInsert");
+
+        var body = target.Paragraphs.Cast<Word.Paragraph>().Single(p => p.Range.Text == "C正文\r").Range;
+        Assert.Equal(0, target.Range(body.Start, body.End - 1).Font.Bold);
+    }
+
+    [Fact]
     public void SelectionIsRefusedAndNothingChanges()
     {
         using var session = new AddInSession();

@@ -58,6 +58,9 @@ public class TableToolTests
         using var session = new AddInSession();
         var document = TwoTables(session);
         Caret(document, 0);
+        // "中间" already has an everyone-editable range of the user's own.
+        var middle = document.Paragraphs.Cast<Word.Paragraph>().Single(p => p.Range.Text == "中间\r").Range;
+        middle.Editors.Add(Word.WdEditorType.wdEditorEveryone);
 
         session.Click("OnSelectAllTables");
 
@@ -66,6 +69,9 @@ public class TableToolTests
         Assert.Equal(document.Tables[2].Range.End, selection.End);
         Assert.StartsWith("已选中当前文档的 2 张正文表格", session.Word.StatusBar);
         Assert.Empty(session.Dialogs.Messages);
+        // Only the temporary ranges on the tables are removed.
+        Assert.Equal(1, middle.Editors.Count);
+        Assert.Equal(0, document.Tables[1].Range.Editors.Count);
     }
 
     [Theory]

@@ -97,6 +97,34 @@ public class TenderFrameworkTests
     }
 
     [Fact]
+    public void LotsWhoseTitlesComeOutAlikeGetFilesOfTheirOwn()
+    {
+        using var session = new AddInSession();
+        string source = Source(session, "某某项目招标文件.docx", true);
+        session.Dialogs.AnswerCommonDialog(source);
+        session.Dialogs.Answer<TenderPackageSelectionForm>(form =>
+        {
+            Find<Button>(form, "全选").PerformClick();
+            Find<Button>(form, "确认标包").PerformClick();
+        });
+        session.Dialogs.Answer<TenderFrameworkReviewForm>(form => Find<Button>(form, "确认并继续").PerformClick());
+        session.Dialogs.Answer<TenderFrameworkOptionsForm>(form =>
+        {
+            // The title names both lot codes, so neither lot adds its code.
+            Find<TextBox>(form, "某某项目响应文件").Text = "某某项目包一包二响应文件";
+            session.Dialogs.AnswerCommonDialog(session.Folder);
+            Find<Button>(form, "下一步：选择保存位置").PerformClick();
+        });
+        session.Click("OnTenderFramework");
+
+        Assert.Contains("文档数量：2", session.Dialogs.Messages.Single());
+        var first = new Word.Application().Documents.Open(Path.Combine(session.Folder, "某某项目包一包二响应文件.docx"));
+        var second = new Word.Application().Documents.Open(Path.Combine(session.Folder, "某某项目包一包二响应文件_2.docx"));
+        Assert.Equal("一包：办公设备|Subtitle", Rows(first)[1]);
+        Assert.Equal("二包：办公家具|Subtitle", Rows(second)[1]);
+    }
+
+    [Fact]
     public void WithNoFormatChapterTheUserGivesThePageRange()
     {
         using var session = new AddInSession();
