@@ -4,7 +4,7 @@
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 host="$here/stubs/WordHost/bin/Debug/net48/WordHost.exe"
-if [ ! -f "$host" ] || [ -n "$(find "$here/PrideDor.WordAddIn.Core" "$here/002_PrideDorWordAddIn" "$here/stubs" \
+if [ ! -f "$host" ] || [ -n "$(find "$here/PrideDor.WordAddIn.Core" "$here/PrideDor.WordAddIn" "$here/stubs" \
      \( -name '*.cs' -o -name '*.csproj' -o -name '*.xml' -o -name '*.png' \) -newer "$host" -not -path '*/obj/*' -not -path '*/bin/*' -print -quit)" ]; then
   dotnet build "$here/stubs/WordHost/WordHost.csproj" -nologo -v q >&2
 fi
