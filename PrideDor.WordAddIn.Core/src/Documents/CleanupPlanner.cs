@@ -75,14 +75,14 @@ namespace PrideDor.WordAddIn.Core.Documents
             // An empty-text call is made before counting, as in CountPunctuation.
             PunctuationRules.CountHits(string.Empty, direction);
             var edits = new List<TextEdit>();
-            // Context carries state from one paragraph to the next, so paragraphs must be
+            // The quote count carries state from one paragraph to the next, so paragraphs must be
             // converted in forward order.
-            int context = 0;
+            int quoteCount = 0;
             for (int index = 0; index < slices.Count; index++)
             {
                 ParagraphSlice slice = slices[index];
                 if (slice.IsExcluded) continue;
-                string replacement = PunctuationRules.Convert(slice.Text, direction, ref context);
+                string replacement = PunctuationRules.Convert(slice.Text, direction, ref quoteCount);
                 if (!string.Equals(replacement, slice.Text, StringComparison.Ordinal))
                     edits.Add(ParagraphEdit(slice, replacement));
             }
