@@ -988,8 +988,7 @@ namespace PrideDor.WordAddIn.Commands
                 // a different active document would land in the undo record of the wrong document.
                 System.Action checkpoint = () =>
                 {
-                    int count = checkpointCount;
-                    checkpointCount = count + 1;
+                    checkpointCount++;
                     if (checkpointCount % 16 == 0)
                     {
                         System.Windows.Forms.Application.DoEvents();
