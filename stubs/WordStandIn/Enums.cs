@@ -14,6 +14,7 @@ namespace Microsoft.Office.Interop.Word
     public enum WdCellVerticalAlignment { wdCellAlignVerticalTop = 0, wdCellAlignVerticalCenter = 1, wdCellAlignVerticalBottom = 3 }
     public enum WdCollapseDirection { wdCollapseEnd = 0, wdCollapseStart = 1 }
     public enum WdColor { wdColorAutomatic = -16777216 }
+    public enum WdConstants { wdUndefined = 9999999 }
     public enum WdEditorType { wdEditorEveryone = -1 }
     public enum WdFieldType { wdFieldIndex = 8, wdFieldTOC = 13, wdFieldTOA = 73 }
     public enum WdFindWrap { wdFindStop = 0, wdFindContinue = 1 }

@@ -815,7 +815,7 @@ namespace PrideDor.WordAddIn.Services
                     {
                         border = borders[borderTypes[index]];
                         var lineStyle = border.LineStyle;
-                        if (lineStyle == (Microsoft.Office.Interop.Word.WdLineStyle)9999999)
+                        if (lineStyle == (Microsoft.Office.Interop.Word.WdLineStyle)Microsoft.Office.Interop.Word.WdConstants.wdUndefined)
                         {
                             continue;
                         }
@@ -1642,7 +1642,7 @@ namespace PrideDor.WordAddIn.Services
                 5.5f,  // 七号
                 5f,    // 八号
             };
-            var current = bodyFontSize > 0f && (int)bodyFontSize != 9999999
+            var current = bodyFontSize > 0f && (int)bodyFontSize != (int)Microsoft.Office.Interop.Word.WdConstants.wdUndefined
                 ? bodyFontSize
                 : 12f;
             for (var index = 0; index < fontSizes.Length; index++)
@@ -1746,7 +1746,7 @@ namespace PrideDor.WordAddIn.Services
                         switch (border.LineStyle)
                         {
                             case Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleNone:
-                            case (Microsoft.Office.Interop.Word.WdLineStyle)9999999:
+                            case (Microsoft.Office.Interop.Word.WdLineStyle)Microsoft.Office.Interop.Word.WdConstants.wdUndefined:
                                 break;
                             default:
                                 return true;
@@ -1793,7 +1793,7 @@ namespace PrideDor.WordAddIn.Services
                     {
                         border = borders[borderTypes[index]];
                         var lineStyle = border.LineStyle;
-                        if ((int)lineStyle == 0 || lineStyle == (Microsoft.Office.Interop.Word.WdLineStyle)9999999)
+                        if ((int)lineStyle == 0 || lineStyle == (Microsoft.Office.Interop.Word.WdLineStyle)Microsoft.Office.Interop.Word.WdConstants.wdUndefined)
                         {
                             border.LineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleSingle;
                             border.LineWidth = Microsoft.Office.Interop.Word.WdLineWidth.wdLineWidth050pt;
