@@ -1793,7 +1793,7 @@ namespace PrideDor.WordAddIn.Services
                     {
                         border = borders[borderTypes[index]];
                         var lineStyle = border.LineStyle;
-                        if ((int)lineStyle == 0 || lineStyle == (Microsoft.Office.Interop.Word.WdLineStyle)Microsoft.Office.Interop.Word.WdConstants.wdUndefined)
+                        if (lineStyle == Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleNone || lineStyle == (Microsoft.Office.Interop.Word.WdLineStyle)Microsoft.Office.Interop.Word.WdConstants.wdUndefined)
                         {
                             border.LineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleSingle;
                             border.LineWidth = Microsoft.Office.Interop.Word.WdLineWidth.wdLineWidth050pt;
@@ -1839,7 +1839,7 @@ namespace PrideDor.WordAddIn.Services
                         var profile = profiles[index];
                         border = borders[profile.Type];
                         border.LineStyle = profile.LineStyle;
-                        if ((int)profile.LineStyle != 0)
+                        if (profile.LineStyle != Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleNone)
                         {
                             border.LineWidth = profile.LineWidth;
                             border.Color = profile.Color;
