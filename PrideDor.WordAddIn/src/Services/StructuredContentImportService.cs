@@ -177,7 +177,7 @@ namespace PrideDor.WordAddIn.Services
 
                     var headingLevel = outlineLevel.HasValue && outlineLevel.Value >= 1 && outlineLevel.Value <= 9
                         ? outlineLevel
-                        : (int?)null;
+                        : null;
                     if (!headingLevel.HasValue)
                     {
                         var bold = HasUniformDirectRunProperty(paragraphElement, word, "b");
@@ -660,13 +660,12 @@ namespace PrideDor.WordAddIn.Services
             Microsoft.Office.Interop.Word.Document document,
             int insertionPosition)
         {
-            var profile = new TargetDocumentFormattingProfile
+            return new TargetDocumentFormattingProfile
             {
                 BodyFontSize = CaptureBodyFontSize(document),
                 Table = CaptureNearestTableFormatting(document, insertionPosition),
                 Image = CaptureNearestImageFormatting(document, insertionPosition),
             };
-            return profile;
         }
 
         private static TargetTableFormattingProfile CaptureNearestTableFormatting(
