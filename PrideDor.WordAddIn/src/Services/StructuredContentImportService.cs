@@ -307,9 +307,9 @@ namespace PrideDor.WordAddIn.Services
                     try
                     {
                         paragraphRange = paragraph.Range;
-                        var insertionMarkerIsAtParagraphStart = paragraphRange.Start < insertionPosition;
+                        var insertionMarkerIsAfterParagraphStart = paragraphRange.Start < insertionPosition;
                         var markerOutlineLevel = (int)paragraph.OutlineLevel;
-                        if (insertionMarkerIsAtParagraphStart &&
+                        if (insertionMarkerIsAfterParagraphStart &&
                             markerOutlineLevel >= 1 &&
                             markerOutlineLevel <= 9)
                         {
