@@ -2532,7 +2532,7 @@ namespace PrideDor.WordAddIn.Services
             Microsoft.Office.Interop.Word.Range paragraphRange = null;
             Microsoft.Office.Interop.Word.Paragraphs paragraphs = null;
             Microsoft.Office.Interop.Word.Paragraph paragraph = null;
-            Microsoft.Office.Interop.Word.Range testRange = null;
+            Microsoft.Office.Interop.Word.Range paragraphMarkRange = null;
             Microsoft.Office.Interop.Word.Range textRange = null;
             try
             {
@@ -2561,8 +2561,8 @@ namespace PrideDor.WordAddIn.Services
                 // always a new empty one, or the last source paragraph would run into its text.
                 if (requestedPosition <= paragraphRange.Start)
                 {
-                    testRange = document.Range(paragraphRange.Start, paragraphRange.Start);
-                    testRange.InsertAfter("\r");
+                    paragraphMarkRange = document.Range(paragraphRange.Start, paragraphRange.Start);
+                    paragraphMarkRange.InsertAfter("\r");
                     documentChanged = true;
                     return paragraphRange.Start;
                 }
@@ -2570,21 +2570,21 @@ namespace PrideDor.WordAddIn.Services
                 var visibleTextEnd = Math.Max(paragraphRange.Start, paragraphRange.End - 1);
                 if (requestedPosition >= visibleTextEnd)
                 {
-                    testRange = document.Range(visibleTextEnd, visibleTextEnd);
-                    testRange.InsertAfter("\r");
+                    paragraphMarkRange = document.Range(visibleTextEnd, visibleTextEnd);
+                    paragraphMarkRange.InsertAfter("\r");
                     documentChanged = true;
                     return visibleTextEnd + 1;
                 }
 
-                testRange = document.Range(requestedPosition, requestedPosition);
+                paragraphMarkRange = document.Range(requestedPosition, requestedPosition);
                 documentChanged = true;
-                testRange.InsertAfter("\r\r");
+                paragraphMarkRange.InsertAfter("\r\r");
                 return requestedPosition + 1;
             }
             finally
             {
                 ComRelease.Final(textRange);
-                ComRelease.Final(testRange);
+                ComRelease.Final(paragraphMarkRange);
                 ComRelease.Final(paragraph);
                 ComRelease.Final(paragraphs);
                 ComRelease.Final(paragraphRange);
