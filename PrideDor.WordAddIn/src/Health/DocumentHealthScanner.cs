@@ -1275,7 +1275,7 @@ namespace PrideDor.WordAddIn.Health
                     table = tables[tableNumber];
                     // Only top-level tables are checked. The Tables collection also lists nested
                     // tables, which are skipped here.
-                    var nestingLevel = (int)table.NestingLevel;
+                    var nestingLevel = table.NestingLevel;
                     if (nestingLevel != 1)
                     {
                         continue;
@@ -1326,13 +1326,13 @@ namespace PrideDor.WordAddIn.Health
                     float availableWidth = pageSetup.PageWidth - pageSetup.LeftMargin - pageSetup.RightMargin - pageSetup.Gutter;
                     // With more than one text column, the first column's width is used as the
                     // available width.
-                    if ((int)textColumns.Count > 1)
+                    if (textColumns.Count > 1)
                     {
                         textColumn = textColumns[1];
-                        availableWidth = (float)textColumn.Width;
+                        availableWidth = textColumn.Width;
                     }
 
-                    var leftIndent = (float)rows.LeftIndent;
+                    var leftIndent = rows.LeftIndent;
                     // The 0.5 pt tolerance on both sides keeps rounding in the column widths from
                     // producing false hits. A left indent below −0.5 pt counts as crossing the
                     // left margin.
@@ -1345,11 +1345,11 @@ namespace PrideDor.WordAddIn.Health
 
                     // Non-uniform rows, nested tables, multiple text columns or text wrapping all
                     // make the issue review-only and not fixable.
-                    var hasComplexLayout = !(bool)table.Uniform ||
-                        (int)nestedTables.Count > 1 ||
-                        (int)textColumns.Count > 1 ||
+                    var hasComplexLayout = !table.Uniform ||
+                        nestedTables.Count > 1 ||
+                        textColumns.Count > 1 ||
                         rows.WrapAroundText != 0;
-                    var orientation = (Word.WdOrientation)pageSetup.Orientation == Word.WdOrientation.wdOrientLandscape ? "横向" : "纵向";
+                    var orientation = pageSetup.Orientation == Word.WdOrientation.wdOrientLandscape ? "横向" : "纵向";
                     var side = exceedsLeftMargin && exceedsRightMargin ? "左右两侧" : (exceedsLeftMargin ? "左侧" : "右侧");
                     issues.Add(new HealthIssue(
                         "table.page-width-overflow:" + tableRange.Start.ToString(),
@@ -1407,7 +1407,7 @@ namespace PrideDor.WordAddIn.Health
             System.Action checkpoint,
             System.Func<bool> cancellationRequested)
         {
-            if (!(bool)table.Uniform || (int)table.NestingLevel != 1 || hasNestedTables)
+            if (!table.Uniform || table.NestingLevel != 1 || hasNestedTables)
             {
                 return;
             }
@@ -1424,12 +1424,12 @@ namespace PrideDor.WordAddIn.Health
                 }
 
                 textColumns = pageSetup.TextColumns;
-                var hasSingleTextColumn = (int)textColumns.Count == 1;
+                var hasSingleTextColumn = textColumns.Count == 1;
                 // A table counts as standalone only with a single text column and no text
                 // wrapping. This decides whether the header and row-split issues are offered as
                 // fixable.
                 var isStandaloneTable = hasSingleTextColumn && rows.WrapAroundText == 0;
-                var pageHeight = (float)pageSetup.PageHeight - (float)pageSetup.TopMargin - (float)pageSetup.BottomMargin;
+                var pageHeight = pageSetup.PageHeight - pageSetup.TopMargin - pageSetup.BottomMargin;
                 int firstPage;
                 int lastPage;
                 GetPhysicalPages(tableRange, out firstPage, out lastPage);
@@ -1437,7 +1437,7 @@ namespace PrideDor.WordAddIn.Health
 
                 row = rows[1];
                 inlineShapes = tableRange.InlineShapes;
-                var hasHeadingFormat = (int)row.HeadingFormat != 0;
+                var hasHeadingFormat = row.HeadingFormat != 0;
                 // A single-row table, or one containing inline shapes, is not reported as having a
                 // header row that fails to repeat.
                 if (rowCount > 1 &&
@@ -1479,7 +1479,7 @@ namespace PrideDor.WordAddIn.Health
                         if (spansPages && TablePaginationPolicy.SpansPages(currentRowFirstPage, currentRowLastPage))
                         {
                             var canPreventRowSplit = TablePaginationPolicy.CanPreventRowSplit(
-                                (float)currentRow.Height,
+                                currentRow.Height,
                                 pageHeight,
                                 isStandaloneTable,
                                 currentRow.AllowBreakAcrossPages != 0);
@@ -1496,7 +1496,7 @@ namespace PrideDor.WordAddIn.Health
                                 false));
                         }
 
-                        var rowRule = (Word.WdRowHeightRule)currentRow.HeightRule;
+                        var rowRule = currentRow.HeightRule;
                         // The clipping estimate runs only for rows with exact height. Auto and
                         // at-least rows can grow to fit their content.
                         if (rowRule == Word.WdRowHeightRule.wdRowHeightExactly &&
@@ -1595,30 +1595,30 @@ namespace PrideDor.WordAddIn.Health
                         // Drops the end-of-cell marker so that text and statistics cover only the
                         // content.
                         cellRange.End = Math.Max(cellRange.Start, cellRange.End - 1);
-                        var verticalPadding = Math.Max(0f, (float)cell.TopPadding) + Math.Max(0f, (float)cell.BottomPadding);
+                        var verticalPadding = Math.Max(0f, cell.TopPadding) + Math.Max(0f, cell.BottomPadding);
                         inlineShapes = cellRange.InlineShapes;
                         for (var shapeIndex = 1; shapeIndex <= inlineShapes.Count; shapeIndex++)
                         {
                             ThrowIfCancellationRequested(cancellationRequested);
                             ComRelease.Final(inlineShape);
                             inlineShape = inlineShapes[shapeIndex];
-                            if (TablePaginationPolicy.HasClippingEvidence((float)row.Height, (float)inlineShape.Height + verticalPadding))
+                            if (TablePaginationPolicy.HasClippingEvidence(row.Height, inlineShape.Height + verticalPadding))
                             {
                                 return true;
                             }
                         }
 
-                        if ((int)inlineShapes.Count == 0 && !string.IsNullOrWhiteSpace(TrimWordMarkers(cellRange.Text)))
+                        if (inlineShapes.Count == 0 && !string.IsNullOrWhiteSpace(TrimWordMarkers(cellRange.Text)))
                         {
                             font = cellRange.Font;
-                            var fontSize = (float)font.Size;
+                            var fontSize = font.Size;
                             // The size check rules out values that are not a usable single size,
                             // such as the undefined value Word gives for mixed sizes.
                             if (fontSize > 0f && fontSize <= 200f)
                             {
-                                var lineCount = (int)cellRange.ComputeStatistics(Word.WdStatistic.wdStatisticLines);
+                                var lineCount = cellRange.ComputeStatistics(Word.WdStatistic.wdStatisticLines);
                                 if (lineCount > 0 &&
-                                    TablePaginationPolicy.HasClippingEvidence((float)row.Height, lineCount * fontSize + verticalPadding))
+                                    TablePaginationPolicy.HasClippingEvidence(row.Height, lineCount * fontSize + verticalPadding))
                                 {
                                     return true;
                                 }
@@ -1816,8 +1816,8 @@ namespace PrideDor.WordAddIn.Health
                 return;
             }
 
-            var pictureWidth = (float)picture.Width;
-            var pictureHeight = (float)picture.Height;
+            var pictureWidth = picture.Width;
+            var pictureHeight = picture.Height;
             if (issues.Count < MaximumIssues &&
                 PictureLayoutPolicy.IsOverflow(pictureWidth, pictureHeight, availableWidth, availableHeight, 0.5f))
             {
@@ -1838,8 +1838,8 @@ namespace PrideDor.WordAddIn.Health
                 return;
             }
 
-            var scaleWidth = (float)picture.ScaleWidth;
-            var scaleHeight = (float)picture.ScaleHeight;
+            var scaleWidth = picture.ScaleWidth;
+            var scaleHeight = picture.ScaleHeight;
             // The 2 is the tolerance passed to the policy for the gap between horizontal and
             // vertical scale percentages.
             if (!PictureLayoutPolicy.HasAnisotropicScaling(scaleWidth, scaleHeight, 2f))
@@ -1876,15 +1876,15 @@ namespace PrideDor.WordAddIn.Health
                 return;
             }
 
-            var width = (float)picture.Width;
-            var height = (float)picture.Height;
+            var width = picture.Width;
+            var height = picture.Height;
             var overflow = PictureLayoutPolicy.IsOverflow(
                 width,
                 height,
                 metrics.ColumnWidth,
                 metrics.BodyHeight,
                 0.5f);
-            var left = (float)picture.Left;
+            var left = picture.Left;
             switch (picture.RelativeHorizontalPosition)
             {
                 case Word.WdRelativeHorizontalPosition.wdRelativeHorizontalPositionPage:
@@ -1900,7 +1900,7 @@ namespace PrideDor.WordAddIn.Health
                     break;
             }
 
-            var top = (float)picture.Top;
+            var top = picture.Top;
             switch (picture.RelativeVerticalPosition)
             {
                 case Word.WdRelativeVerticalPosition.wdRelativeVerticalPositionMargin:
@@ -1959,7 +1959,7 @@ namespace PrideDor.WordAddIn.Health
                     }
 
                     cell = cells[1];
-                    availableWidth = (float)cell.Width - (float)cell.LeftPadding - (float)cell.RightPadding;
+                    availableWidth = cell.Width - cell.LeftPadding - cell.RightPadding;
                     areaDescription = "所在表格单元格的";
                 }
                 else
@@ -1969,7 +1969,7 @@ namespace PrideDor.WordAddIn.Health
                 }
 
                 paragraphFormat = range.ParagraphFormat;
-                availableWidth -= Math.Max(0, (float)paragraphFormat.LeftIndent) + Math.Max(0, (float)paragraphFormat.RightIndent);
+                availableWidth -= Math.Max(0, paragraphFormat.LeftIndent) + Math.Max(0, paragraphFormat.RightIndent);
                 availableHeight = metrics.BodyHeight;
                 return availableWidth > 1f && availableHeight > 1f;
             }
@@ -2011,7 +2011,7 @@ namespace PrideDor.WordAddIn.Health
                 textColumns = pageSetup.TextColumns;
                 var bodyWidth = pageSetup.PageWidth - pageSetup.LeftMargin - pageSetup.RightMargin - pageSetup.Gutter;
                 var columnWidth = bodyWidth;
-                var columnCount = (int)textColumns.Count;
+                var columnCount = textColumns.Count;
                 if (columnCount > 1)
                 {
                     textColumn = textColumns[1];
@@ -2070,7 +2070,7 @@ namespace PrideDor.WordAddIn.Health
             try
             {
                 paragraphFormat = range.ParagraphFormat;
-                return (int)paragraphFormat.PageBreakBefore != 0;
+                return paragraphFormat.PageBreakBefore != 0;
             }
             finally
             {
