@@ -603,10 +603,9 @@ internal sealed class DocumentHealthControl : System.Windows.Forms.UserControl
             var filter = status?.Filter ?? ResultFilter.Actionable;
             // This is only called from RefreshIssues after the null check on session, which makes
             // the null-forgiving operator hold.
-            var count = item.Category is null
+            item.Count = item.Category is null
                 ? session!.Issues.Count(issue => MatchesResultFilter(issue, filter))
                 : session!.Issues.Count(issue => MatchesResultFilter(issue, filter) && issue.Category == item.Category.Value);
-            item.Count = count;
         }
 
         categoryFilter.Refresh();

@@ -1275,8 +1275,7 @@ namespace PrideDor.WordAddIn.Health
                     table = tables[tableNumber];
                     // Only top-level tables are checked. The Tables collection also lists nested
                     // tables, which are skipped here.
-                    var nestingLevel = table.NestingLevel;
-                    if (nestingLevel != 1)
+                    if (table.NestingLevel != 1)
                     {
                         continue;
                     }
@@ -1496,10 +1495,9 @@ namespace PrideDor.WordAddIn.Health
                                 false));
                         }
 
-                        var rowRule = currentRow.HeightRule;
                         // The clipping estimate runs only for rows with exact height. Auto and
                         // at-least rows can grow to fit their content.
-                        if (rowRule == Word.WdRowHeightRule.wdRowHeightExactly &&
+                        if (currentRow.HeightRule == Word.WdRowHeightRule.wdRowHeightExactly &&
                             HasFixedHeightClippingEvidence(currentRow, rowRange, checkpoint, cancellationRequested) &&
                             issues.Count < MaximumIssues)
                         {
