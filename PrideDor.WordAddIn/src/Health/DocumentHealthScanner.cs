@@ -1070,7 +1070,7 @@ namespace PrideDor.WordAddIn.Health
                     // empty, so the position is taken at the end of the heading.
                     var headingEndMarkerStart = Math.Max(headingRange.Start, headingRange.End - 1);
                     headingEndMarkerRange.SetRange(headingEndMarkerStart, headingEndMarkerStart);
-                    var headingFontSize = (float)Convert.ToSingle(headingEndMarkerRange.Information[Word.WdInformation.wdVerticalPositionRelativeToPage]);
+                    var headingVerticalPosition = (float)Convert.ToSingle(headingEndMarkerRange.Information[Word.WdInformation.wdVerticalPositionRelativeToPage]);
                     sections = headingRange.Sections;
                     if (sections.Count == 0)
                     {
@@ -1083,7 +1083,7 @@ namespace PrideDor.WordAddIn.Health
                     if (!HeadingOrphanPolicy.IsCandidate(
                             headingPage,
                             nextPage,
-                            headingFontSize,
+                            headingVerticalPosition,
                             pageSetup.PageHeight,
                             pageSetup.TopMargin,
                             pageSetup.BottomMargin,
@@ -1428,7 +1428,7 @@ namespace PrideDor.WordAddIn.Health
                 // wrapping. This decides whether the header and row-split issues are offered as
                 // fixable.
                 var isStandaloneTable = hasSingleTextColumn && rows.WrapAroundText == 0;
-                var pageHeight = pageSetup.PageHeight - pageSetup.TopMargin - pageSetup.BottomMargin;
+                var bodyHeight = pageSetup.PageHeight - pageSetup.TopMargin - pageSetup.BottomMargin;
                 int firstPage;
                 int lastPage;
                 GetPhysicalPages(tableRange, out firstPage, out lastPage);
@@ -1479,7 +1479,7 @@ namespace PrideDor.WordAddIn.Health
                         {
                             var canPreventRowSplit = TablePaginationPolicy.CanPreventRowSplit(
                                 currentRow.Height,
-                                pageHeight,
+                                bodyHeight,
                                 isStandaloneTable,
                                 currentRow.AllowBreakAcrossPages != 0);
                             issues.Add(new HealthIssue(
