@@ -67,11 +67,11 @@ namespace PrideDor.WordAddIn.Health
                 return "仅禁止这一行的内容跨页。表格仍可跨页，上一页可能增加留白；超过单页或复杂布局的行会跳过。";
             }
 
-            string _initial;
-            string _description;
-            if (SpecialCharacterRepairPolicy.TryCreateReplacement(issue.RuleId, ExpectedSourceText(issue.RuleId, issue.Location), out _initial, out _description))
+            string replacement;
+            string description;
+            if (SpecialCharacterRepairPolicy.TryCreateReplacement(issue.RuleId, ExpectedSourceText(issue.RuleId, issue.Location), out replacement, out description))
             {
-                return _description + "。";
+                return description + "。";
             }
 
             return "该问题暂不支持自动修复。";
