@@ -12,7 +12,7 @@ using WordSections = Microsoft.Office.Interop.Word.Sections;
 using WordSection = Microsoft.Office.Interop.Word.Section;
 using WordPageSetup = Microsoft.Office.Interop.Word.PageSetup;
 using WordTextColumns = Microsoft.Office.Interop.Word.TextColumns;
-using WordCharacterFormat = Microsoft.Office.Interop.Word.Font;
+using WordFont = Microsoft.Office.Interop.Word.Font;
 
 namespace PrideDor.WordAddIn.Health
 {
@@ -154,8 +154,8 @@ namespace PrideDor.WordAddIn.Health
         private static void RestoreStyleFonts(WordRange range)
         {
             Microsoft.Office.Interop.Word.Style style = null;
-            WordCharacterFormat styleFont = null;
-            WordCharacterFormat repairedFont = null;
+            WordFont styleFont = null;
+            WordFont repairedFont = null;
 
             try
             {
