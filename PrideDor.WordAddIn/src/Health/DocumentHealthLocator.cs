@@ -3,7 +3,6 @@ using PrideDor.WordAddIn.Core.Health;
 using WordApplication = Microsoft.Office.Interop.Word.Application;
 using WordDocument = Microsoft.Office.Interop.Word.Document;
 using WordRange = Microsoft.Office.Interop.Word.Range;
-using WordParagraphRange = Microsoft.Office.Interop.Word.Range;
 using PrideDor.WordAddIn.Services;
 
 namespace PrideDor.WordAddIn.Health
