@@ -589,8 +589,7 @@ namespace PrideDor.WordAddIn.Services
             {
                 object doNotSave = Word.WdSaveOptions.wdDoNotSaveChanges;
                 object missing = Type.Missing;
-                object missing2 = Type.Missing;
-                sourceDocument.Close(ref doNotSave, ref missing, ref missing2);
+                sourceDocument.Close(ref doNotSave, ref missing, ref missing);
             }
             finally
             {
@@ -1539,8 +1538,7 @@ namespace PrideDor.WordAddIn.Services
                 {
                     which = Word.WdGoToDirection.wdGoToFirst;
                     count = pageNumber + 1;
-                    object navigatedPart = Type.Missing;
-                    pageEnd = document.GoTo(ref what, ref which, ref count, ref navigatedPart);
+                    pageEnd = document.GoTo(ref what, ref which, ref count, ref missing);
                     end = Math.Max(pageStart.Start, pageEnd.Start - 1);
                 }
                 else
