@@ -1004,7 +1004,7 @@ internal sealed class TableToolsService
         Word.Range tableRange = null;
         Word.Range markerRange = null;
         Word.Range separatorRange = null;
-        Word.Tables story = null;
+        Word.Tables tables = null;
         Word.Rows sourceRows = null;
         Word.Columns sourceColumns = null;
         var replaced = false;
@@ -1034,10 +1034,10 @@ internal sealed class TableToolsService
             // The new table is anchored just after the separator. For a source ending at 500, the
             // mark occupies 500–501 and the table starts at 501.
             markerRange = document.Range(insertionPoint + 1, insertionPoint + 1);
-            story = document.Tables;
+            tables = document.Tables;
             // Rows and columns are swapped on creation. A 3 × 5 source produces a 5 × 3 target,
             // and source cell (r, c) fills target cell (c, r).
-            target = story.Add(markerRange, columnCount, rowCount);
+            target = tables.Add(markerRange, columnCount, rowCount);
             for (var row = 1; row <= rowCount; row++)
             {
                 for (var column = 1; column <= columnCount; column++)
@@ -1103,7 +1103,7 @@ internal sealed class TableToolsService
             ComRelease.Final(target);
             ComRelease.Final(sourceColumns);
             ComRelease.Final(sourceRows);
-            ComRelease.Final(story);
+            ComRelease.Final(tables);
             ComRelease.Final(separatorRange);
             ComRelease.Final(markerRange);
             ComRelease.Final(tableRange);
