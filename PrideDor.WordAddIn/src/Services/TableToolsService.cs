@@ -1087,9 +1087,9 @@ internal sealed class TableToolsService
             // The source table is deleted before the separator. Deleting the separator while the
             // source still precedes it would leave the two tables adjacent.
             source.Delete();
-            object noneCount = System.Type.Missing;
-            object noneUnit = System.Type.Missing;
-            separatorRange.Delete(ref noneCount, ref noneUnit);
+            object unit = System.Type.Missing;
+            object count = System.Type.Missing;
+            separatorRange.Delete(ref unit, ref count);
             // The entry now refers to the new table, so later steps act on the transposed table.
             // Clearing target stops the finally block from releasing the reference the entry now
             // owns.
