@@ -109,7 +109,7 @@ namespace PrideDor.WordAddIn.Core.Documents
         /// Returns the hit count without indent preservation first, then with the leading indent
         /// kept.
         /// </summary>
-        public static ValueTuple<int, int> CountSpaces(DocumentSnapshot snapshot)
+        public static (int, int) CountSpaces(DocumentSnapshot snapshot)
         {
             IReadOnlyList<ParagraphSlice> slices = DocumentScanner.Scan(snapshot);
             int all = 0, keepIndent = 0;
@@ -120,7 +120,7 @@ namespace PrideDor.WordAddIn.Core.Documents
                 all += SpaceRules.Count(slice.Text, false);
                 keepIndent += SpaceRules.Count(slice.Text, true);
             }
-            return new ValueTuple<int, int>(all, keepIndent);
+            return (all, keepIndent);
         }
 
         public static int CountPunctuation(DocumentSnapshot snapshot, PunctuationDirection direction)

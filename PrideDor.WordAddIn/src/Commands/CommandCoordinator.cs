@@ -66,7 +66,7 @@ namespace PrideDor.WordAddIn.Commands
         {
             Execute("清除空行", false,
                 "仅处理正文中的空段；表格内容不会修改。",
-                snapshot => new ValueTuple<int, int>(CleanupPlanner.CountBlankLines(snapshot), 0),
+                snapshot => (CleanupPlanner.CountBlankLines(snapshot), 0),
                 (snapshot, keepIndent) => CleanupPlanner.PlanBlankLines(snapshot));
         }
 
@@ -82,7 +82,7 @@ namespace PrideDor.WordAddIn.Commands
         {
             Execute("清除空白页", false,
                 "只处理连续/文末手动分页符造成的空白页，以及正文末尾至少两个多余空段；分节符、封面、目录和普通页面留白不会删除。",
-                snapshot => new ValueTuple<int, int>(CleanupPlanner.CountBlankPages(snapshot), 0),
+                snapshot => (CleanupPlanner.CountBlankPages(snapshot), 0),
                 (snapshot, keepIndent) => CleanupPlanner.PlanBlankPages(snapshot));
         }
 
@@ -91,7 +91,7 @@ namespace PrideDor.WordAddIn.Commands
             string operationName = direction == PunctuationDirection.ZhToEn
                 ? "中文标点转英文" : "英文标点转中文";
             Execute(operationName, false, "仅转换正文标点；表格内容不会修改。",
-                snapshot => new ValueTuple<int, int>(
+                snapshot => (
                     CleanupPlanner.CountPunctuation(snapshot, direction), 0),
                 (snapshot, keepIndent) => CleanupPlanner.PlanPunctuation(snapshot, direction));
         }
@@ -1397,7 +1397,7 @@ namespace PrideDor.WordAddIn.Commands
         /// what is applied.
         /// </summary>
         private void Execute(string operationName, bool supportsKeepIndent, string note,
-            Func<DocumentSnapshot, ValueTuple<int, int>> count,
+            Func<DocumentSnapshot, (int, int)> count,
             Func<DocumentSnapshot, bool, IReadOnlyList<TextEdit>> plan)
         {
             Word.Document document = null;
@@ -1415,7 +1415,7 @@ namespace PrideDor.WordAddIn.Commands
                 progress.SetStage("正在分析文档内容");
                 progress.Report(0, 100);
                 DocumentSnapshot snapshot = snapshotService.Capture(document);
-                ValueTuple<int, int> counts = count(snapshot);
+                (int, int) counts = count(snapshot);
                 progress.Report(100, 100);
                 progress.Dispose(); progress = null;
                 OperationPreview preview = new OperationPreview
