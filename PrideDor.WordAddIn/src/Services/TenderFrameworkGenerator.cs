@@ -337,9 +337,9 @@ namespace PrideDor.WordAddIn.Services
                 var scopeStart = workingRange.Start;
                 var scopeEnd = workingRange.End;
                 var documentEnd = content.End;
-                // The scope counts as the full document when it reaches the content end, even if
-                // it starts partway through.
-                var isFullDocument = scopeEnd == documentEnd;
+                // The scope counts as ending at the document end when it reaches the content end,
+                // even if it starts partway through.
+                var endsAtDocumentEnd = scopeEnd == documentEnd;
                 var text = hasVisibleSelection ? selectionText : (workingRange.Text ?? string.Empty);
                 var spans = new List<Core.Documents.TextSpan>();
 
@@ -377,7 +377,7 @@ namespace PrideDor.WordAddIn.Services
 
                 // Span positions are absolute document offsets, and scopeStart is passed along so
                 // the text offsets can be mapped back onto them.
-                return new Core.Documents.DocumentSnapshot(scopeStart, text, spans, isFullDocument);
+                return new Core.Documents.DocumentSnapshot(scopeStart, text, spans, endsAtDocumentEnd);
             }
             finally
             {
