@@ -135,7 +135,7 @@ namespace PrideDor.WordAddIn.Services
                 target.Bold = bold == -1 || bold == 1;
                 target.Italic = italic == -1 || italic == 1;
                 int color = (int)font.Color;
-                target.Color = color == 9999999 || color == (int)WdColor.wdColorAutomatic ? Color.Empty : ColorTranslator.FromOle(color);
+                target.Color = color == (int)WdConstants.wdUndefined || color == (int)WdColor.wdColorAutomatic ? Color.Empty : ColorTranslator.FromOle(color);
             }
             finally
             {
