@@ -1,5 +1,5 @@
 // Stand-in for Office core (Microsoft.Office.Core, office.dll): the ribbon interfaces the add-in
-// implements or receives, and COMAddIn (only aliased by the add-in). The Mso enums are in Enums.cs.
+// implements or receives. The Mso enums are in Enums.cs.
 namespace Microsoft.Office.Core
 {
     /// <summary>Implemented by the add-in's ribbon; the host asks it for the ribbon XML.</summary>
@@ -15,10 +15,6 @@ namespace Microsoft.Office.Core
 
     /// <summary>Passed by the host to the ribbon's onLoad callback (the add-in keeps it but calls none of its members).</summary>
     public interface IRibbonUI
-    {
-    }
-
-    public class COMAddIn
     {
     }
 }

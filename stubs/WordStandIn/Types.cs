@@ -39,7 +39,6 @@ namespace Microsoft.Office.Interop.Word
     public partial class Section { }
     public partial class Sections { }
     public partial class Selection { }
-    public partial class Settings { }
     public partial class Shading { }
     public partial class Shape { }
     public partial class ShapeRange { }
@@ -52,5 +51,4 @@ namespace Microsoft.Office.Interop.Word
     public partial class TextColumns { }
     public partial class UndoRecord { }
     public partial class Window { }
-    public partial class XMLMap { }
 }

@@ -8,12 +8,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
-using WordApplication = Microsoft.Office.Interop.Word.Application;
-using WordComAddIn = Microsoft.Office.Core.COMAddIn;
-using PrideDor.WordAddIn.Services;
-using WordDocument = Microsoft.Office.Interop.Word.Document;
-using WordSettings = Microsoft.Office.Interop.Word.Settings;
-using WordXmlMap = Microsoft.Office.Interop.Word.XMLMap;
 
 namespace PrideDor.WordAddIn.Services
 {
