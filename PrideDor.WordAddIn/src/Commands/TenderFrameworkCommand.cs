@@ -391,8 +391,8 @@ namespace PrideDor.WordAddIn.Commands
             foreach (char invalid in Path.GetInvalidFileNameChars())
                 result = result.Replace(invalid, '_');
             result = result.Trim();
-            return (result.Length > 100 ? result.Substring(0, 100).Trim() : result)
-                .Length == 0 ? "响应文件" : (result.Length > 100 ? result.Substring(0, 100).Trim() : result);
+            if (result.Length > 100) result = result.Substring(0, 100).Trim();
+            return result.Length == 0 ? "响应文件" : result;
         }
     }
 }

@@ -46,8 +46,8 @@ namespace PrideDor.WordAddIn.Dialogs
 
             currentStyle.Text = "使用当前文档的标题和正文样式";
             currentStyle.SetBounds(20, 66, 310, 24);
-            // Without an open document this option stays disabled, and line 103 checks the default
-            // style instead.
+            // Without an open document this option stays disabled, and the default style is
+            // checked instead (below, once the buttons are in their group).
             currentStyle.Enabled = currentDocumentAvailable;
 
             presetStyle.Text = "使用已有样式预设：";
