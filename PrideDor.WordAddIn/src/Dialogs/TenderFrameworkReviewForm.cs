@@ -302,7 +302,7 @@ namespace PrideDor.WordAddIn.Dialogs
                     int level = Math.Max(1, item.Level);
                     while (stack.Count > level) stack.RemoveAt(stack.Count - 1);
                     while (stack.Count < level) stack.Add(stack[stack.Count - 1]);
-                    var parent = stack.Count >= level ? stack[level - 1] : root;
+                    var parent = stack[level - 1];
                     var node = new TreeNode(item.Text + (item.HasMatchedFormat
                         ? "  [已匹配：第" + item.PageNumber + "页]"
                         : "  [未找到格式：将仅生成标题]") +
